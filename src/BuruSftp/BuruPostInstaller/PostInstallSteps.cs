@@ -1,0 +1,254 @@
+using System;
+using System.IO;
+using System.Linq;
+using Castle.MicroKernel;
+using Rebex.SftpServer.Cli;
+using Rebex.SftpServer.ConsoleApp.Cli;
+using ojxzz;
+using Serilog;
+
+namespace Rebex.BuruSftp.BuruPostInstaller;
+
+public static class PostInstallSteps
+{
+    /// <summary>
+    /// Loads the licence through the container. When offline, a trial licence is first issued from
+    /// the given key and written to the licence file, so the loaded result reflects that new file.
+    /// </summary>
+    public static dapvl? LoadLicense(bool offline, string key, IKernel container)
+    {
+        if (offline)  
+        { 
+            // Removes any previous licence file before the trial is issued, so no stale file sits
+            // at the output path.
+            File.Delete(jcrxp.igqts);  
+            Rebex.SftpServer.ConsoleApp.Cli.IssueTrialCliOptions args = new Rebex.SftpServer.ConsoleApp.Cli.IssueTrialCliOptions()  
+            {  
+                RawKey = key,  
+                Output = jcrxp.igqts  
+            };  
+            gnnqk.ntvap(args);  
+        }
+
+        // The licence load result is read only after the optional trial file is written, so this
+        // resolve must stay after that step.
+        var con = container.Resolve<cihnr>();  
+        return con.LicenseLoadResult.xjhki;  
+    }
+
+    /// <summary>
+    /// Deletes files under the install folder that older versions left behind, then removes any
+    /// folders left empty.
+    /// </summary>
+    public static void RemoveObsoleteFiles()
+    {
+        // Entries are paths relative to the install folder. The file part may hold wildcards, but
+        // the folder part may not, since it is only joined as a path.
+        var filesToDelete = new[]
+        {
+            "buru.exe",
+            "buru.dll",
+            "buru.dll.config",
+            "buru.deps.json",
+            "buru.runtimeconfig.json",
+            "buruwa.exe",
+            "buruwa.dll",
+            "buruwa.dll.config",
+            "buruwa.deps.json",
+            "buruwa.runtimeconfig.json",
+
+            "ipaddressrange.dll",
+
+            // client app
+            "clientapp/build/assets/*.*",
+            "clientapp/build/*.*",
+
+            "runtimes/browser/lib/net6.0/*.*",
+            "runtimes/win/lib/net6.0/*.*",
+
+            "api-ms-*.dll",
+            "dbgshim.dll",
+            "jmepath.net.parser.dll",
+            "jmespath.net.dll",
+            "jmespath.net.interop.dll",
+            "mscordaccore_*.dll",
+            "serilog.sinks.coloredconsole.dll",
+            "serilog.sinks.rollingfile.dll",
+            "springcomp.gplex.runtime.dll",
+            "springcomp.gppg.runtime.dll",
+            "microsoft.windows.sdk.net.dll",
+            "winrt.runtime.dll",
+
+            "clientapp/0*.*.js",
+            "clientapp/1*.*.js",
+            "clientapp/2*.*.js",
+            "clientapp/3*.*.js",
+            "clientapp/4*.*.js",
+            "clientapp/5*.*.js",
+            "clientapp/6*.*.js",
+            "clientapp/7*.*.js",
+            "clientapp/8*.*.js",
+            "clientapp/9*.*.js",
+            "clientapp/0*.*.js.LICENSE.txt",
+            "clientapp/1*.*.js.LICENSE.txt",
+            "clientapp/2*.*.js.LICENSE.txt",
+            "clientapp/3*.*.js.LICENSE.txt",
+            "clientapp/4*.*.js.LICENSE.txt",
+            "clientapp/5*.*.js.LICENSE.txt",
+            "clientapp/6*.*.js.LICENSE.txt",
+            "clientapp/7*.*.js.LICENSE.txt",
+            "clientapp/8*.*.js.LICENSE.txt",
+            "clientapp/9*.*.js.LICENSE.txt",
+            "clientapp/monaco.*.js.LICENSE.txt",
+        };
+
+        // A missing folder is skipped, and one file that cannot be deleted is logged without
+        // stopping the rest.
+        foreach (var file in filesToDelete)
+        {
+            var fileName = Path.GetFileName(file);
+            // An entry with no folder part, such as "buru.dll", yields an empty directory name, so
+            // the search runs in the install folder itself.
+            var dir = Path.Combine(jcrxp.tagwl, Path.GetDirectoryName(file) ?? "");
+            EnumerationOptions opts = new EnumerationOptions()
+            {
+                MatchCasing = MatchCasing.CaseInsensitive,
+                RecurseSubdirectories = false,
+                ReturnSpecialDirectories = false,
+                IgnoreInaccessible = true
+            };
+
+            if (Directory.Exists(dir))
+            {
+                var filesToRemove = Directory.GetFiles(dir, fileName, opts);
+                foreach (var f in filesToRemove)
+                {
+                    try
+                    {
+                        File.Delete(f);
+                    }
+                    catch (Exception ex)
+                    {
+                        Log.Error(ex, "Unable to delete file {File:l}", f);
+                    }
+                }
+            }
+        }
+
+        // cleanup
+        Cleanup(jcrxp.tagwl);
+    }
+    /// <summary>
+    /// Works bottom-up: child folders are cleared first, so a parent that held only empty folders
+    /// becomes empty and is deleted too. The root itself is deleted if nothing is left in it.
+    /// </summary>
+    private static void Cleanup(string path)
+    {
+        if (Directory.Exists(path))
+        {
+            foreach (var subdir in Directory.EnumerateDirectories(path))
+            {
+                Cleanup(subdir);
+            }
+
+            if (!Directory.EnumerateFileSystemEntries(path).Any())
+            {
+                Directory.Delete(path);
+            }
+        }
+    }
+
+    public static void InitializeConfiguration()  
+    {  
+        wnqyr.xtoqp(false);  
+    } 
+
+    public static void ConfigureEndpoints(
+        SSHEndpointConfiguration sshEndpointConfiguration,
+        WAEndpointConfiguration waEndpointConfiguration)  
+    {  
+        // The endpoint settings are written first. Custom endpoints are then applied on top only
+        // when the default is not chosen.
+        vzqam.prwav(jcrxp.upmhi, jcrxp.pzcpy);  
+        if (!sshEndpointConfiguration.UseDefault)  
+        {  
+            vzqam.hcqqj(jcrxp.upmhi, sshEndpointConfiguration.GetEndpoints());  
+        }  
+        if (!waEndpointConfiguration.UseDefault)  
+        {  
+            vzqam.dpkht(jcrxp.cgcvx, waEndpointConfiguration.GetEndpoints());  
+        }  
+    }  
+  
+    public static void CreateWebAdminConfiguration()  
+    {  
+        vzqam.prwav(jcrxp.hclmb, jcrxp.pzcpy);  
+    }
+
+    public static void InstallSftpService(
+        SvcInstallCliOptionsBase sshSvcInstallCliOptionsBase)
+    {
+        // The same name and arguments are used again in StartSftpService, so both must change
+        // together.
+        yeuoz serviceInstaller = new yeuoz(nvrct.qjvtn, "BuruSftpServer",
+            kreff.fhrid);
+        serviceInstaller.cgezf(sshSvcInstallCliOptionsBase);
+    }  
+  
+    public static void InstallWebAdminService(
+        SvcInstallCliOptionsBase waSvcInstallCliOptionsBase)
+    {
+        // The same name and arguments are used again in StartWebAdminService, so both must change
+        // together.
+        yeuoz waServiceInstaller = new yeuoz(nvrct.fmrlu, "BuruWebAdministration",
+            kreff.fhrid);
+        waServiceInstaller.cgezf(waSvcInstallCliOptionsBase);
+    }
+
+    public static void CreateUser(
+        IKernel container, UserSetupConfiguration userEditModel)
+    {  
+        cqjak userManager = container.Resolve<cqjak>(); 
+        pnmbt user = userEditModel.ToUser(userManager);  
+        // Admin access replaces any roles the user had with just "webadmin".
+        if(userEditModel.AdminAccess)  
+            user.bguvz = new[] { "webadmin" };  
+        userManager.eibzz(user);  
+    }
+
+    public static void CreateFirewallRules(
+        bool createSvc,
+        bool createWaSvc,
+        SSHEndpointConfiguration sshEndpointConfiguration,
+        WAEndpointConfiguration waCfg)
+    {  
+        // A firewall rule is added only for a service that is being created.
+        if (createSvc)  
+        {  
+            gfptp.fqdag("Example Buru SFTP Server", jcrxp.bevdv.ljdue, sshEndpointConfiguration.IPEndPoints);  
+        }  
+        if (createWaSvc)  
+        {  
+            gfptp.fqdag("Example Buru SFTP Server Web administration", jcrxp.bevdv.arxkx, waCfg.IPEndPoints);  
+        }
+    }
+
+    public static void StartSftpService(
+        ServiceConfiguration svcConfig)
+    {
+        yeuoz serviceInstaller = new yeuoz(nvrct.qjvtn, "BuruSftpServer",
+            kreff.fhrid);
+        serviceInstaller.dwzlj();
+        // Set only after the start call returns. If the start throws, Started stays false.
+        svcConfig.Started = true;
+    }
+
+    public static void StartWebAdminService(
+        WAServiceConfiguration svcConfig)
+    {
+        yeuoz waServiceInstaller = new yeuoz(nvrct.fmrlu, "BuruWebAdministration",
+            kreff.fhrid);
+        waServiceInstaller.dwzlj();
+        svcConfig.Started = true;
+    }
+}

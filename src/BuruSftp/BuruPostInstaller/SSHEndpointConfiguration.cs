@@ -1,0 +1,14 @@
+using System.Net;
+
+namespace Rebex.BuruSftp.BuruPostInstaller;
+
+public class SSHEndpointConfiguration : EndpointConfigurationBase
+{
+	/// <summary>
+	/// Defaults to port 22.
+	/// </summary>
+	public SSHEndpointConfiguration()
+		: base(22, global::ojxzz.diwoz.ztiie<IPAddress, string>(global::ojxzz.ugfqa.dhnah, (IPAddress p) => p.ToString()))
+	{
+	}
+}

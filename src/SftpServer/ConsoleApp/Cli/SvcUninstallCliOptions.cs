@@ -1,0 +1,13 @@
+using CommandLine;
+using Rebex.SftpServer.Cli;
+
+namespace Rebex.SftpServer.ConsoleApp.Cli
+{
+	/// <summary>
+	/// Behaviour comes from the base class. Only the man page name is set here.
+	/// </summary>
+	public class SvcUninstallCliOptions : SvcUninstallCliOptionsBase
+	{
+		public override string? ManPageFileName => "burusftp-svc-uninstall";
+	}
+}

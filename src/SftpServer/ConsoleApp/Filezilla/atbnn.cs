@@ -1,0 +1,74 @@
+using System.Xml.Linq;
+using System.Xml.XPath;
+using Rebex.SftpServer.Config;
+
+namespace Rebex.SftpServer.ConsoleApp.Filezilla;
+
+public class atbnn
+{
+    public required string[] rknhm { get; set; }
+
+    public FileAccessRights uqyzi { get; set; }
+
+    public required string zdbmx { get; set; }
+
+    public RuntimeConfig.PathMapping[] rtrpx(string username, bool fillUsername)
+    {
+        // Only group permissions substitute ":u" with the username, letting one group path serve
+        // every member; user paths are taken literally.
+        string Optional(string s) => fillUsername ? s.Replace(":u", username) : s;
+
+        // Each alias produces its own mapping to the same physical directory with the same rights.
+        var root = rknhm.Select(vp => new RuntimeConfig.PathMapping
+        {
+            FileAccess = uqyzi,
+            PhysicalPath = Optional(zdbmx),
+            VirtualPath = Optional(vp)
+        }).ToArray();
+
+        return root;
+    }
+
+    public static atbnn hqjsd(XElement elm)
+    {
+        var aliases = elm
+            .XPathSelectElements("./Aliases/Alias")
+            .Select(el => el.Value)
+            .ToArray();
+
+        var result = new atbnn
+        {
+            rknhm = aliases.Length == 0 ? ["/"] : aliases,
+            zdbmx = elm.Attribute("Dir")?.Value ?? throw new InvalidOperationException("Missing attribute 'Dir'."),
+            uqyzi = GetAccessRights(elm),
+        };
+
+        return result;
+    }
+
+    private static FileAccessRights GetAccessRights(XElement user)
+    {
+        // A missing permission option counts as not granted. Unset flags become the enum default,
+        // which falls through to the unchanged branch.
+        var rights = Enum.GetValues(typeof(FilezillaDirectoryPermission))
+            .Cast<FilezillaDirectoryPermission>()
+            .Select(p => user.aamnk(p.ToString(), false) ? p : default)
+            .Aggregate(FileAccessRights.None, (current, r) =>
+            {
+                // Several FileZilla flags collapse into one right, for example FileRead plus
+                // DirList both give read, so the mapping is coarser than the source.
+                return r switch
+                {
+                    FilezillaDirectoryPermission.FileDelete => current | FileAccessRights.delete,
+                    FilezillaDirectoryPermission.DirDelete => current | FileAccessRights.delete,
+                    FilezillaDirectoryPermission.FileRead => current | FileAccessRights.read,
+                    FilezillaDirectoryPermission.DirList => current | FileAccessRights.read,
+                    FilezillaDirectoryPermission.FileWrite => current | FileAccessRights.write,
+                    FilezillaDirectoryPermission.DirCreate => current | FileAccessRights.write,
+                    _ => current
+                };
+            });
+
+        return rights;
+    }
+}

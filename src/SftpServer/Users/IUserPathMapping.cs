@@ -1,0 +1,11 @@
+using ojxzz;
+
+namespace Rebex.SftpServer.Users;
+
+public interface IUserPathMapping
+{
+	/// <summary>
+	/// Gives the single mapping this object holds.
+	/// </summary>
+	rcnmk GetPathMapping();
+}

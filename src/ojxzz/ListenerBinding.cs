@@ -1,0 +1,55 @@
+namespace ojxzz;
+
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using Rebex.Net.Servers;
+
+public static class ListenerBinding
+{
+  /// <summary>
+  /// Asynchronously resolves binding addresses.
+  /// </summary>
+  /// <param name="bindingAddresses">A collection of binding addresses as <see cref="System.Net.EndPoint"/>.</param>
+  /// <returns>The resolved IP endpoints of each binding address.</returns>
+  /// <exception cref="InvalidOperationException">Thrown when a binding conflict / collision is detected.</exception>
+  public static async Task<System.Net.IPEndPoint[][]> ResolveBindingAddressesAsync(IEnumerable<System.Net.EndPoint> bindingAddresses)
+  {
+    // Every configured address is looked up at the same time, and the results keep the input order
+    // so the outer array lines up with the listener configs.
+    var results = await Task.WhenAll(bindingAddresses.Select(static t => ctodk.fawnd(t))).ConfigureAwait(false);
+    var ipEndPoints = results.Select(static t => kidtu.jhony(t)).ToArray();
+    // Duplicates are checked across the endpoints of all addresses together, so two configs
+    // resolving to one IP and port collide even if their text differs.
+    new batga().xoiom(ipEndPoints.SelectMany(static t => t), out System.Net.IPEndPoint[] duplicateEndPoints);
+
+    if (duplicateEndPoints.Length != 0)
+    {
+      // All duplicates are logged before throwing, so one run reports every collision.
+      foreach (var endpoint in duplicateEndPoints)
+      {
+        Serilog.Log.Error($"Binding error - IP endpoint {endpoint} has already been defined.");
+      }
+
+      throw hdioo.efcph(new InvalidOperationException());
+    }
+
+    return ipEndPoints;
+  }
+
+  public static void RegisterListeners(IEnumerable<System.Net.IPEndPoint> endPoints, mkseg server, FileServerProtocol protocol)
+  {
+    foreach (var endPoint in endPoints)
+    {
+      // IPv6 addresses are bracketed so the port that follows in the message is not read as part
+      // of the address.
+      var addressString = endPoint.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6
+        ? $"[[{endPoint.Address}]]"
+        : endPoint.Address.ToString();
+
+      ftmen.vshpy.wggsf($"Server will listen for [s]{protocol}[/] requests on [s]{addressString}:{endPoint.Port}[/].");
+      server.dvdny(endPoint, protocol);
+    }
+  }
+}
