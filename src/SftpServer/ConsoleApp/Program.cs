@@ -16,6 +16,9 @@ using Rebex.SftpServer.SshSettings;
 using Rebex.SftpServer.Util;
 using Rebex.SftpServer.Util.Console;
 using Rebex.SftpServer.Util.Legacy;
+using Rebex.SftpServer.ConsoleApp.Options;
+using Rebex.SftpServer.ConsoleApp.Handlers;
+using Rebex.SftpServer.ConsoleApp.Filezilla;
 
 namespace Rebex.SftpServer.ConsoleApp
 {
@@ -83,7 +86,7 @@ namespace Rebex.SftpServer.ConsoleApp
                 {
                     // Blocks on the async start with .Result, so a startup failure surfaces
                     // wrapped in an AggregateException rather than as the inner exception.
-                    var svchost = _sp.RunAppAsync().Result;
+                    var svchost = ServiceWrapping.ConnectApplication(_sp).Result;
                     return svchost;
                 }
                 case CertGenCliOptions cert:
@@ -126,7 +129,7 @@ namespace Rebex.SftpServer.ConsoleApp
                     // explicit access string still clash with each other.
                     if (string.IsNullOrWhiteSpace(user.RootDirectory))
                     {
-                        OptionsGuard.RequireAbsent<UserAddCliOptions, bool, string>(
+                        global::BuruSftp.Parameters.Forbidden<UserAddCliOptions, bool, string>(
                             user,
                             m => m.ReadOnly,
                             m => m.SetFileAccessString);
@@ -139,37 +142,37 @@ namespace Rebex.SftpServer.ConsoleApp
                         }
                     }
 
-                    _sp.Resolve<UserManagerCliHandler>().HandleUserAdd(user);
+                    _sp.Resolve<UserOptions>().AddUser(user);
                     break;
                 }
                 case UserDeleteCliOptions delete:
                 {
-                    _sp.Resolve<UserManagerCliHandler>().HandleUserDelete(delete);
+                    _sp.Resolve<UserOptions>().DeleteUser(delete);
                     break;
                 }
                 case UserListCliOptions usersList:
                 {
-                    _sp.Resolve<UserManagerCliHandler>().HandleUserList(usersList);
+                    _sp.Resolve<UserOptions>().ListUsers(usersList);
                     break;
                 }
                 case UserInspectCliOptions userInspect:
                 {
-                    _sp.Resolve<UserManagerCliHandler>().HandleUserInspect(userInspect);
+                    _sp.Resolve<UserOptions>().InspectUser(userInspect);
                     break;
                 }
                 case UserInspectPrintSchemaCliOptions:
                 {
-                    StdOut.Instance.Output(UserProfileModel.GetSchemaDefinition());
+                    StdOut.Instance.Output(UserInspectCmd.SchemaJson());
                     break;
                 }
                 case UserKeyAddCliOptions userKeyAdd:
                 {
-                    _sp.Resolve<UserManagerCliHandler>().HandleUserKeyAdd(userKeyAdd);
+                    _sp.Resolve<UserOptions>().AddUserKey(userKeyAdd);
                     break;
                 }
                 case UserKeyDeleteCliOptions userKeyDelete:
                 {
-                    _sp.Resolve<UserManagerCliHandler>().HandleUserKeyDelete(userKeyDelete);
+                    _sp.Resolve<UserOptions>().DeleteUserKey(userKeyDelete);
                     break;
                 }
                 // Unlock is carried out as an update that sets only the unlock flag, so it follows
@@ -181,29 +184,29 @@ namespace Rebex.SftpServer.ConsoleApp
                         Username = userUnlock.Username,
                         Unlock = true
                     };
-                    _sp.Resolve<UserManagerCliHandler>().HandleUserUpdate(user);
+                    _sp.Resolve<UserOptions>().UpdateUser(user);
                     break;
                 }
                 case UserUpdateCliOptions userUpdate:
                 {
-                    _sp.Resolve<UserManagerCliHandler>().HandleUserUpdate(userUpdate);
+                    _sp.Resolve<UserOptions>().UpdateUser(userUpdate);
                     break;
                 }
                 // Path delete and path list come before the general PathCliOptions case, because
                 // C# picks the first case pattern that matches.
                 case PathDeleteCliOptions pathDelete:
                 {
-                    _sp.Resolve<VirtualPathCliHandler>().DeletePath(pathDelete.Username, pathDelete.VirtualPath);
+                    _sp.Resolve<UserVirtualPathsCliHandler>().RemovePath(pathDelete.Username, pathDelete.VirtualPath);
                     break;
                 }
                 case PathListCliOptions pathList:
                 {
-                    _sp.Resolve<VirtualPathCliHandler>().ListPaths(pathList.Username, pathList.Format);
+                    _sp.Resolve<UserVirtualPathsCliHandler>().ListVirtualPaths(pathList.Username, pathList.Format);
                     break;
                 }
                 case PathCliOptions pathSet:
                 {
-                    _sp.Resolve<VirtualPathCliHandler>().SetPath(pathSet);
+                    _sp.Resolve<UserVirtualPathsCliHandler>().AddOrModifyPath(pathSet);
                     break;
                 }
                 case GenerateSingleKeyCliOptions opts:
@@ -268,17 +271,17 @@ namespace Rebex.SftpServer.ConsoleApp
                 }
                 case IssueFreeCliOptions issueOptions:
                 {
-                    LicenseIssue.HandleIssue(issueOptions);
+                    IssueLicenseCommand.Execute(issueOptions);
                     break;
                 }
                 case IssueProCliOptions issueOptions:
                 {
-                    LicenseIssue.HandleIssue(issueOptions);
+                    IssueLicenseCommand.Execute(issueOptions);
                     break;
                 }
                 case IssueTrialCliOptions issueOptions:
                 {
-                    LicenseIssue.HandleIssue(issueOptions);
+                    IssueLicenseCommand.Execute(issueOptions);
                     break;
                 }
                 case FilezillaUserImportCliOptions importOpts:
@@ -346,7 +349,7 @@ namespace Rebex.SftpServer.ConsoleApp
                 LicenseMode? licm = LicenseMode.TrialMonth;
                 if (installOptions.TrialKey != null)
                 {
-                    licm = BuruInstaller.ApplyTrialKey(
+                    licm = PostInstallSteps.LoadLicense(
                         !installOptions.Upgrade,
                         installOptions.TrialKey,
                         _sp);
@@ -367,45 +370,45 @@ namespace Rebex.SftpServer.ConsoleApp
                 // given.
                 if (installOptions.Upgrade)
                 {
-                    BuruInstaller.UpgradeExe();
+                    PostInstallSteps.RemoveObsoleteFiles();
                 }
 
                 if (installOptions.Upgrade)
                 {
                     if (installOptions.SshPort > 0)
                     {
-                        ListenerConfigUpdater
-                            .UpdateConfiguration(Const.ServerConfigPath, sshEndpointConfiguration.GetEndpoints());
+                        vzqam
+                            .hcqqj(Const.ServerConfigPath, sshEndpointConfiguration.GetEndpoints());
                     }
                 }
                 else
                 {
                     // A fresh install creates a new data repository and writes both endpoint
                     // configurations.
-                    BuruInstaller.NewDataRepository();
-                    BuruInstaller.ApplyEndpointConfiguration(sshEndpointConfiguration, waEndpointConfiguration);
+                    PostInstallSteps.InitializeConfiguration();
+                    PostInstallSteps.ConfigureEndpoints(sshEndpointConfiguration, waEndpointConfiguration);
                 }
 
                 // Services are registered before they are started, because starting needs the
                 // registration to exist.
                 if (buruServiceConfiguration.RegisterAsService)
                 {
-                    BuruInstaller.RegisterServiceFromOptions(buruServiceConfiguration.ToOptions());
+                    PostInstallSteps.InstallSftpService(buruServiceConfiguration.ToOptions());
                 }
 
                 if (buruwaServiceConfiguration.RegisterAsService)
                 {
-                    BuruInstaller.RegisterWAServiceFromOptions(buruwaServiceConfiguration.ToOptions());
+                    PostInstallSteps.InstallWebAdminService(buruwaServiceConfiguration.ToOptions());
                 }
 
                 if (buruServiceConfiguration.StartImmediately)
                 {
-                    BuruInstaller.StartService(buruServiceConfiguration);
+                    PostInstallSteps.StartSftpService(buruServiceConfiguration);
                 }
 
                 if (buruwaServiceConfiguration.StartImmediately)
                 {
-                    BuruInstaller.StartWAService(buruwaServiceConfiguration);
+                    PostInstallSteps.StartWebAdminService(buruwaServiceConfiguration);
                 }
 
                 Console.WriteLine("Done.");
@@ -477,10 +480,10 @@ namespace Rebex.SftpServer.ConsoleApp
         /// </summary>
         private void HandleFilezillaUserImport(FilezillaUserImportCliOptions opts)
         {
-            var path = FilezillaUserConfigImporter.GetUserConfig(opts.ConfigPath);
+            var path = jlgvm.rhagv(opts.ConfigPath);
             var um = _sp.Resolve<IUserManager>();
-            var cfgImporter = new FilezillaUserConfigImporter(path, um);
-            cfgImporter.Import();
+            var cfgImporter = new jlgvm(path, um);
+            cfgImporter.lcjqf();
         }
     }
 }

@@ -67,7 +67,7 @@ public static class ServiceWrapping
     {
         if (runAsService)
         {
-            var service = new ServerService(startServer);
+            var service = new Rebex.BuruSftp.BuruService(startServer);
             var host = new Win32ServiceHost(service);
             host.Run();
         }

@@ -1,0 +1,1 @@
+// Global usings and aliases shared by every file of the program.
