@@ -52,6 +52,8 @@ namespace burusftp
             this.providerFactory = providerFactory;
             this.authorization = authorization;
         }
+
+        public FileSystemProviderFactory ProviderFactory => providerFactory;
         public void FileSystemProvider_Authenticating(object sender, AuthenticatingEventArgs e)
         {
             // On the first attempt the authority carries no data, so a default credential type and

@@ -121,6 +121,8 @@ namespace burusftp
             var isVirtual = shellType.GetValueOrDefault(_options.Terminal.Type.GetValueOrDefault()) == ShellType.Virtual;
             if (isVirtual)
                 _providerFactory.PrepareShell(e, (ExecutionContext)e.Context);
+            else
+                TerminalSession.Attach(e, context);
         }
 
         internal static KeyPairs LoadServerKeys(string[] filenames)

@@ -465,8 +465,8 @@ public static class Program
     {
         Execute(console, "Checking license", () => {
             var licenseManager = ContainerExtensions.GetRequired<LicenseManager>(kernel);
-            licenseManager.Verify();
-        });
+            return licenseManager.Verify();
+        }, valid => valid);
     }
 
     public static void PatchUserDatabase(UserDatabase database)

@@ -6,7 +6,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Rebex.Net.Servers;
 
-public class FtpServerBuilder(
+public partial class FtpServerBuilder(
   bgzbb serverSetup, krhjp serverFactory, qqqzw userProvider, xzzhn accessProvider, wvjfe auditProvider, luwpp runtimeConfig
 ) : ixkrz
 {

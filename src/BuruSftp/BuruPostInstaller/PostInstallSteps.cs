@@ -27,7 +27,7 @@ public static class PostInstallSteps
                 RawKey = key,  
                 Output = jcrxp.igqts  
             };  
-            gnnqk.ntvap(args);  
+            Rebex.SftpServer.ConsoleApp.IssueLicenseCommand.Execute(args);  
         }
 
         // The licence load result is read only after the optional trial file is written, so this
@@ -68,9 +68,7 @@ public static class PostInstallSteps
 
             "api-ms-*.dll",
             "dbgshim.dll",
-            "jmepath.net.parser.dll",
-            "jmespath.net.dll",
-            "jmespath.net.interop.dll",
+            // The JmesPath.Net files are in use again (user queries), so they are not listed.
             "mscordaccore_*.dll",
             "serilog.sinks.coloredconsole.dll",
             "serilog.sinks.rollingfile.dll",
@@ -160,7 +158,8 @@ public static class PostInstallSteps
 
     public static void InitializeConfiguration()  
     {  
-        wnqyr.xtoqp(false);  
+        AppDataPath.CreateFolders();
+        Rebex.Sftp.Program.Initialize(false);  
     } 
 
     public static void ConfigureEndpoints(
@@ -190,9 +189,9 @@ public static class PostInstallSteps
     {
         // The same name and arguments are used again in StartSftpService, so both must change
         // together.
-        yeuoz serviceInstaller = new yeuoz(nvrct.qjvtn, "BuruSftpServer",
+        ServiceControlHandler serviceInstaller = new ServiceControlHandler(nvrct.qjvtn, "BuruSftpServer",
             kreff.fhrid);
-        serviceInstaller.cgezf(sshSvcInstallCliOptionsBase);
+        serviceInstaller.Install(sshSvcInstallCliOptionsBase);
     }  
   
     public static void InstallWebAdminService(
@@ -200,9 +199,9 @@ public static class PostInstallSteps
     {
         // The same name and arguments are used again in StartWebAdminService, so both must change
         // together.
-        yeuoz waServiceInstaller = new yeuoz(nvrct.fmrlu, "BuruWebAdministration",
+        ServiceControlHandler waServiceInstaller = new ServiceControlHandler(nvrct.fmrlu, "BuruWebAdministration",
             kreff.fhrid);
-        waServiceInstaller.cgezf(waSvcInstallCliOptionsBase);
+        waServiceInstaller.Install(waSvcInstallCliOptionsBase);
     }
 
     public static void CreateUser(
@@ -236,9 +235,9 @@ public static class PostInstallSteps
     public static void StartSftpService(
         ServiceConfiguration svcConfig)
     {
-        yeuoz serviceInstaller = new yeuoz(nvrct.qjvtn, "BuruSftpServer",
+        ServiceControlHandler serviceInstaller = new ServiceControlHandler(nvrct.qjvtn, "BuruSftpServer",
             kreff.fhrid);
-        serviceInstaller.dwzlj();
+        serviceInstaller.Start();
         // Set only after the start call returns. If the start throws, Started stays false.
         svcConfig.Started = true;
     }
@@ -246,9 +245,11 @@ public static class PostInstallSteps
     public static void StartWebAdminService(
         WAServiceConfiguration svcConfig)
     {
-        yeuoz waServiceInstaller = new yeuoz(nvrct.fmrlu, "BuruWebAdministration",
+        ServiceControlHandler waServiceInstaller = new ServiceControlHandler(nvrct.fmrlu, "BuruWebAdministration",
             kreff.fhrid);
-        waServiceInstaller.dwzlj();
+        // The web administration is a separate program: without it, its service stays registered but stopped.
+        if (!File.Exists(jcrxp.bevdv.arxkx)) { Log.Warning("Web administration program {Path:l} not found; its service was not started.", jcrxp.bevdv.arxkx); return; }
+        waServiceInstaller.Start();
         svcConfig.Started = true;
     }
 }

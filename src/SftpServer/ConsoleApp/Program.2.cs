@@ -6,7 +6,7 @@ using Spectre.Console;
 
 internal class Program
 {
-    private static int Main(string[] args)
+    internal static int Main(string[] args)
     {
         // When parsing yields no options, a baseline set stands in, so the colour, output and
         // shutdown settings always have a value.
@@ -33,6 +33,8 @@ internal class Program
                 return (int)ExitCode.NoVerb;
 
             bootstrap.Apply(verbOptions);
+            // First-run setup runs once on a new data folder or after init; install runs it itself.
+            if (verbOptions is not (Cli.InitCliOptions or Cli.InstallCliOptions or Cli.UninstallCliOptions)) Setup.SetupState.EnsureSetup();
 
             var kernel = RegistrationExtensions.Create(bootstrap).Kernel;
             var handler = new ConsoleAppVerbHandler(kernel);

@@ -16,6 +16,15 @@ public class VirtualFileServer : IDisposable
         }
     }
 
+    public VirtualServer Server
+    {
+        get
+        {
+            ThrowIfDisposed();
+            return _virtualServer;
+        }
+    }
+
     public RuntimeContentProvider ContentProvider
     {
         get

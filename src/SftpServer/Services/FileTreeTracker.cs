@@ -2,9 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
-using Serilog;
 
 namespace Rebex.SftpServer.Services;
+
+using Serilog;
 
 /// <summary>
 /// Tracks known file and directory paths as two sorted sets, compared case-insensitively, so

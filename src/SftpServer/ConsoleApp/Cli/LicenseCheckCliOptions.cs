@@ -7,7 +7,7 @@ namespace Rebex.SftpServer.ConsoleApp.Cli
 	/// Two Verb attributes stack into a verb path, so the command is "__license check".
 	/// </summary>
 	[Verb("__license", HelpText = "Verify license")]
-	[Verb("check", HelpText = "Does a license check using the specified installation dir")]
+	[Verb("check", HelpText = "Does a license check using the specified installation dir", Index = 1)]
 	public class LicenseCheckCliOptions : VerbOptionsBase
 	{
 		[Option("installation-path", Required = true, HelpText = "Path to a directory with license file (licenseinfo.txt).")]

@@ -3,7 +3,6 @@
 using DasMulli.Win32.ServiceUtils;
 using Rebex.BuruSftp.Common.Data;
 using Spectre.Console;
-using StringExtensions = Spectre.Console.StringExtensions;
 
 namespace Rebex.SftpServer.ConsoleApp.Cli
 {
@@ -12,14 +11,14 @@ namespace Rebex.SftpServer.ConsoleApp.Cli
     /// </summary>
     public class UserInstallerCliHandler
     {
-        private readonly MyServiceInstaller _buruSvcInstallHandler;
-        private readonly MyServiceInstaller _buruwaSvcInstallHandler;
+        private readonly ServiceControlHandler _buruSvcInstallHandler;
+        private readonly ServiceControlHandler _buruwaSvcInstallHandler;
         private readonly BuruExceptionDialog _excHandler = BuruExceptionDialog.Instance;
 
         /// <summary>
         ///     Creates new handler instance.
         /// </summary>
-        public UserInstallerCliHandler(MyServiceInstaller buruSvcInstallHandler, MyServiceInstaller buruwaSvcInstallHandler)
+        public UserInstallerCliHandler(ServiceControlHandler buruSvcInstallHandler, ServiceControlHandler buruwaSvcInstallHandler)
         {
             _buruSvcInstallHandler = buruSvcInstallHandler ?? throw new ArgumentNullException(nameof(buruSvcInstallHandler));
             _buruwaSvcInstallHandler = buruwaSvcInstallHandler ?? throw new ArgumentNullException(nameof(buruwaSvcInstallHandler));
@@ -45,12 +44,12 @@ namespace Rebex.SftpServer.ConsoleApp.Cli
             AnsiConsole.MarkupLine("[blue]Uninstallation completed successfully[/]");
         }
 
-        private void DoUninstall(MyServiceInstaller installer, string name)
+        private void DoUninstall(ServiceControlHandler installer, string name)
         {
             // Failures during the check go through the exception dialog rather than reaching the
             // caller directly.
             var isInstalled = _excHandler.Invoke($"Checking whether {name} is registered as Windows Service",
-                installer.IsWindowsServiceInstalled);
+                installer.Exists);
 
             if (!isInstalled)
             {
@@ -63,8 +62,8 @@ namespace Rebex.SftpServer.ConsoleApp.Cli
 
             // The service is stopped before it is uninstalled so that removal does not hit a
             // running service.
-            _excHandler.Invoke("Stopping service", installer.StopWindowsService);
-            _excHandler.Invoke("Uninstalling", installer.UninstallWindowsService);
+            _excHandler.Invoke("Stopping service", installer.Stop);
+            _excHandler.Invoke("Uninstalling", installer.Uninstall);
         }
     }
 }

@@ -1,6 +1,6 @@
 using Rebex.SftpServer.Config.RuntimeConfig;
+using Rebex.SftpServer.Users;
 using Spectre.Console;
-using StringExtensions = Spectre.Console.StringExtensions;
 #nullable enable
 
 namespace Rebex.SftpServer.ConsoleApp.Cli
@@ -35,7 +35,7 @@ namespace Rebex.SftpServer.ConsoleApp.Cli
             var map = userRc.PathMap.SingleOrDefault(x => x.VirtualPath == virtualPath);
             if (map == null)
             {
-                AnsiConsole.MarkupLine("Path mapping for virtual path [s]" + virtualPath.EscapeMarkup() + "[/] was not found");
+                MarkupLine("Path mapping for virtual path [s]" + virtualPath.EscapeMarkup() + "[/] was not found");
                 return;
             }
 
@@ -47,7 +47,7 @@ namespace Rebex.SftpServer.ConsoleApp.Cli
             // stays in memory only.
             userRc.PathMap = newVirtualPaths;
             _userManager.SetUserItem(userRc);
-            AnsiConsole.MarkupLine("Path mapping for virtual path [s]" + virtualPath.EscapeMarkup() + "[/] was removed");
+            MarkupLine("Path mapping for virtual path [s]" + virtualPath.EscapeMarkup() + "[/] was removed");
         }
 
         /// <summary>
@@ -92,12 +92,14 @@ namespace Rebex.SftpServer.ConsoleApp.Cli
                 case PahListOutputFormat.Legacy:
                     foreach (var user in users)
                     foreach (var path in user.PathMap)
-                        AnsiConsole.MarkupLine($"[s]{(user.Username + ":").PadRight(maxUserNameLength + 1).EscapeMarkup()}[/] [s]{path.VirtualPath.PadRight(maxVirtualPathLength).EscapeMarkup()}[/] => [s]{path.PhysicalPath.EscapeMarkup()}[/]");
+                        MarkupLine($"[s]{(user.Username + ":").PadRight(maxUserNameLength + 1).EscapeMarkup()}[/] [s]{path.VirtualPath.PadRight(maxVirtualPathLength).EscapeMarkup()}[/] => [s]{path.PhysicalPath.EscapeMarkup()}[/]");
                     break;
                 default:
                     throw new ArgumentOutOfRangeException(nameof(format), format, null);
             }
         }
+
+        private static void MarkupLine(string markup) => AnsiConsole.MarkupLine(Output.ToSpectre(markup));
 
         private void EnsurePhysicalPathExistsAndIsWritable(string physicalPath, FileAccessRights rights)
         {
@@ -146,7 +148,7 @@ namespace Rebex.SftpServer.ConsoleApp.Cli
 
                 _userManager.SetUserItem(userRc);
 
-                AnsiConsole.MarkupLine($"Path [s]{virtualPath.EscapeMarkup()}[/] => [s]{physicalPath.EscapeMarkup()}[/] set for user [s]{userRc.Username.EscapeMarkup()}[/].");
+                MarkupLine($"Path [s]{virtualPath.EscapeMarkup()}[/] => [s]{physicalPath.EscapeMarkup()}[/] set for user [s]{userRc.Username.EscapeMarkup()}[/].");
             }
             else if (physicalPath != null)
             {
@@ -163,11 +165,11 @@ namespace Rebex.SftpServer.ConsoleApp.Cli
 
                 _userManager.SetUserItem(userRc);
 
-                AnsiConsole.MarkupLine($"Path [s]{virtualPath.EscapeMarkup()}[/] => [s]{physicalPath.EscapeMarkup()}[/] updated for user [s]{userRc.Username.EscapeMarkup()}[/].");
+                MarkupLine($"Path [s]{virtualPath.EscapeMarkup()}[/] => [s]{physicalPath.EscapeMarkup()}[/] updated for user [s]{userRc.Username.EscapeMarkup()}[/].");
             }
             else if (accessRights == null)
             {
-                AnsiConsole.MarkupLine("No changes done to user path mapping.");
+                MarkupLine("No changes done to user path mapping.");
                 return;
             }
             else
@@ -180,7 +182,7 @@ namespace Rebex.SftpServer.ConsoleApp.Cli
 
                 _userManager.SetUserItem(userRc);
 
-                AnsiConsole.MarkupLine($"Updated access to path [s]{existingVirtPath.VirtualPath.EscapeMarkup()}[/] => [s]{existingVirtPath.PhysicalPath.EscapeMarkup()}[/] for user [s]{userRc.Username.EscapeMarkup()}[/]");
+                MarkupLine($"Updated access to path [s]{existingVirtPath.VirtualPath.EscapeMarkup()}[/] => [s]{existingVirtPath.PhysicalPath.EscapeMarkup()}[/] for user [s]{userRc.Username.EscapeMarkup()}[/]");
             }
         }
 

@@ -26,9 +26,9 @@ public class hcviv
 
     public static hcviv[] jjwzg(XDocument document)
     {
-        // Only groups nested under a Group element are matched, and each becomes one entry that
-        // users later find by exact name.
-        return document.XPathSelectElements("//Group/Group")
+        // Only groups in a Groups element are matched, and each becomes one entry that users later
+        // find by exact name.
+        return document.XPathSelectElements("//Groups/Group")
             .Select(dzezk)
             .ToArray();
     }

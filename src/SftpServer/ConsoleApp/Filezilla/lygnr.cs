@@ -44,7 +44,7 @@ public class lygnr
 
         var result = new pnmbt(ktznu)
         {
-            nplzt = new ihxkz(hash, HashingAlgorithmId.SHA512, System.Text.Encoding.ASCII.GetBytes(rpaih), SaltOrder.FRONT),
+            nplzt = new ihxkz(hash, HashingAlgorithmId.SHA512, System.Text.Encoding.ASCII.GetBytes(rpaih), SaltOrder.SaltFirst),
             ayetd = userDirs.Concat(groupDirs).Distinct(VirtualPathComparer.Instance).ToList()
         };
 
@@ -53,7 +53,7 @@ public class lygnr
 
     private static lygnr FromElement(XElement user, hcviv[] ftpGroups)
     {
-        var groupName = user.lyjnb("group");
+        var groupName = user.lyjnb("Group");
         var result = new lygnr
         {
             ktznu = user.Attribute("Name")?.Value ?? throw new ArgumentException("Missing attribute 'Name'."),

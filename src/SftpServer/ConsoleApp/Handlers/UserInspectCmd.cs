@@ -181,12 +181,13 @@ public static class UserInspectCmd
             AddTokenByFlag(FileAccessRights.Create);
             AddTokenByFlag(FileAccessRights.Read);
             AddTokenByFlag(FileAccessRights.Write);
+            AddTokenByFlag(FileAccessRights.Delete);
         }
 
         return list;
 
         // HasFlag is true when every bit of the given flag is set, so each right appears at most
-        // once, and in the fixed order create, read, write.
+        // once, and in the fixed order create, read, write, delete.
         void AddTokenByFlag(FileAccessRights flag)
         {
             if (fal.HasFlag(flag)) list.Add(flag.ToString().ToLowerInvariant());

@@ -83,7 +83,7 @@ namespace Rebex.SftpServer.ConsoleApp.Options
 			HashData? hashData = null;
 			if (options.PasswordHash != null)
 			{
-				var err = WindsorCorePasswords.TryParsePasswordHash(options.PasswordHash, out hashData);
+				var err = PasswordHashHelper.ParsePasswordHashCliOption(options.PasswordHash, out hashData);
 				if (err != null) throw DomainException.New(new ArgumentException("Invalid password hash: " + err));
 			}
 
@@ -159,7 +159,7 @@ namespace Rebex.SftpServer.ConsoleApp.Options
 
 			if (options.RootDirectory != null)
 			{
-				var pm = new PathMapping("/", options.RootDirectory, FileAccessRights.Absolute)
+				var pm = new PathMapping("/", CliExtensions.normalizePath(options.RootDirectory)!, FileAccessRights.Absolute)
 				{
 					FileAccess = options.SetFileAccessString == null ? (options.ReadOnly ? FileAccessRights.Read : FileAccessRights.Absolute) : PathMapping.ToFileAccessRights(options.SetFileAccessString),
 				};
@@ -404,7 +404,7 @@ namespace Rebex.SftpServer.ConsoleApp.Options
 			// the next line.
 			if (!userManager.TryGetUserData(options.Username, out var user))
 				UserMessages.printNotFound(options.Username);
-			ConsoleOutput.Raw.write(blockInspector.printUser(user, accountLockoutService, options.Query));
+			ConsoleOutput.Raw.Output(Handlers.UserInspectCmd.Run(user, accountLockoutService, options.Query));
 		}
 
 		public void DeleteUser(UserDeleteCliOptions options)
@@ -662,7 +662,7 @@ namespace Rebex.SftpServer.ConsoleApp.Options
 			{
 				var oType = options.ShellType switch
 				{
-					UserUpdateCliOptions.ShellTypeExtended.Default => null,
+					UserUpdateCliOptions.ShellTypeExtended.Default => (ShellType?)null,
 					UserUpdateCliOptions.ShellTypeExtended.None => ShellType.None,
 					UserUpdateCliOptions.ShellTypeExtended.Legacy => ShellType.Legacy,
 					UserUpdateCliOptions.ShellTypeExtended.Terminal => ShellType.Standard,

@@ -8,10 +8,10 @@ using Rebex.SftpServer.Util.Legacy;
 using Rebex.SftpServer.Util.Model;
 using Rebex.SftpServer.WebConfig;
 using Spectre.Console;
-using Config = Rebex.SftpServer.ConsoleApp.ConsoleAppVerbHandler;
 
 namespace Rebex.SftpServer.ConsoleApp.Setup
 {
+    using Config = Rebex.SftpServer.ConsoleApp.ConsoleAppVerbHandler;
     // Describes steps and actions typically performed during Buru SFTP Server installation.
     // Uses ConsoleAppVerbHandler to interact with the APIs.
     public class InteractiveInstaller

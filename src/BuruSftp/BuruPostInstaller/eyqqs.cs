@@ -1,0 +1,35 @@
+namespace ojxzz;
+
+/// <summary>
+/// An account of this machine (stands in for a Windows account SID): looked up in /etc/passwd.
+/// </summary>
+public sealed class eyqqs
+{
+    public string Name { get; }
+    public int Uid { get; }
+
+    private eyqqs(string name, int uid)
+    {
+        Name = name;
+        Uid = uid;
+    }
+
+    public static bool xnqkz(string userName, out eyqqs sid)
+    {
+        sid = null;
+        var name = userName.Trim();
+        // DOMAIN\user and .\user name a local user here.
+        name = name[(name.LastIndexOf('\\') + 1)..];
+        if (!File.Exists("/etc/passwd")) return false;
+        foreach (var line in File.ReadLines("/etc/passwd"))
+        {
+            var f = line.Split(':');
+            if (f.Length > 2 && f[0] == name && int.TryParse(f[2], out var uid))
+            {
+                sid = new eyqqs(name, uid);
+                return true;
+            }
+        }
+        return false;
+    }
+}

@@ -1,0 +1,65 @@
+// Stands in for the library's key handling (Rebex.Security.Cryptography): turns a .NET RSA or ECDSA private key into
+// the key pair Microsoft.DevTunnels.Ssh signs with.
+using System.Security.Cryptography;
+using Microsoft.DevTunnels.Ssh.Algorithms;
+
+namespace Rebex.Security.Cryptography;
+
+public static class SshKeyPairs
+{
+    public static IKeyPair FromPrivateKey(AsymmetricAlgorithm privateKey)
+    {
+        switch (privateKey)
+        {
+            case RSA rsa:
+                var rsaPair = new SshRsaKeyPair();
+                rsaPair.ImportParameters(rsa.ExportParameters(true));
+                return rsaPair;
+            case System.Security.Cryptography.ECDsa ec:
+                var ecPair = new Microsoft.DevTunnels.Ssh.Algorithms.ECDsa.KeyPair();
+                ecPair.ImportParameters(ec.ExportParameters(true));
+                return ecPair;
+            default:
+                throw new NotSupportedException($"Host key type {privateKey.GetType().Name} is not supported.");
+        }
+    }
+
+    /// <summary>An RSA key whose blob names the key type "ssh-rsa" (only signatures name rsa-sha2-256/512).</summary>
+    private sealed class SshRsaKeyPair() : Rsa.KeyPair(null), IKeyPair
+    {
+        Microsoft.DevTunnels.Ssh.Buffer IKeyPair.GetPublicKeyBytes(string? algorithmName) => GetPublicKeyBytes(Rsa.KeyAlgorithmName);
+    }
+}
+
+/// <summary>
+/// A client key type the transport cannot verify (ssh-rsa with SHA-1, Ed25519, DSA): listed so that such a login
+/// attempt is refused and the client may try its next key, rather than the connection failing. Its key-type name
+/// differs from the real one, so it is never offered as a host key algorithm.
+/// </summary>
+public sealed class UnverifiableKeyAlgorithm(string name) : PublicKeyAlgorithm(name, name + "@unverified", "SHA256")
+{
+    public static readonly string[] Names = { "ssh-rsa", "ssh-ed25519", "ssh-dss", "sk-ssh-ed25519@openssh.com" };
+
+    public override IKeyPair CreateKeyPair() => new OpaqueKey(KeyAlgorithmName);
+    public override IKeyPair GenerateKeyPair(int? keySizeInBits) => throw new NotSupportedException();
+    public override ISigner CreateSigner(IKeyPair keyPair) => throw new NotSupportedException();
+    public override IVerifier CreateVerifier(IKeyPair keyPair) => new Refusing();
+
+    private sealed class OpaqueKey(string keyAlgorithmName) : IKeyPair
+    {
+        private Microsoft.DevTunnels.Ssh.Buffer _bytes;
+        public string KeyAlgorithmName => keyAlgorithmName;
+        public bool HasPrivateKey => false;
+        public string? Comment { get; set; }
+        public void SetPublicKeyBytes(Microsoft.DevTunnels.Ssh.Buffer keyBytes) => _bytes = keyBytes.Copy();
+        public Microsoft.DevTunnels.Ssh.Buffer GetPublicKeyBytes(string? algorithmName) => _bytes;
+        public void Dispose() { }
+    }
+
+    private sealed class Refusing : IVerifier
+    {
+        public int DigestLength => 32;
+        public bool Verify(Microsoft.DevTunnels.Ssh.Buffer data, Microsoft.DevTunnels.Ssh.Buffer signature) => false;
+        public void Dispose() { }
+    }
+}
