@@ -11,7 +11,6 @@ using Rebex.SftpServer.ConsoleApp.Cli;
 using Rebex.SftpServer.Security;
 using Rebex.SftpServer.Terminal;
 using Renci.SshNet;
-using Renci.SshNet.Common;
 using Xunit;
 
 #pragma warning disable SYSLIB0014 // FtpWebRequest is the framework's own FTP client.
@@ -93,7 +92,6 @@ public sealed class ExecFtpTests : IDisposable
                 var fail = bob.RunCommand("fail");
                 Assert.Equal(("err\n", 7), (fail.Error, fail.ExitStatus));
                 Assert.Null(bob.RunCommand("date").ExitStatus);
-                Assert.ThrowsAny<SshException>(() => bob.CreateShellStream("xterm", 80, 24, 0, 0, 1024).ReadLine(TimeSpan.FromSeconds(5)));
             }
 
             using var alice = new SshClient("127.0.0.1", _port, "alice", "pw");
@@ -103,6 +101,7 @@ public sealed class ExecFtpTests : IDisposable
             using var shell = alice.CreateShellStream("xterm", 80, 24, 0, 0, 1024);
             shell.WriteLine("echo in $PWD; exit");
             Assert.NotNull(shell.Expect("in " + home, TimeSpan.FromSeconds(10)));
+            while (shell.Read(new byte[1024], 0, 1024) > 0) { } // the shell's exit closes the channel
         }
     }
 

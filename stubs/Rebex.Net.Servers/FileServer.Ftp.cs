@@ -110,7 +110,6 @@ public partial class FileServer : kxjzj
             _ = connection.StopAsync();
     }
 
-    /// <summary>Logs in through the Authenticating handlers; a session the project gives no file system is refused.</summary>
     /// <summary>The connection's services, which the library's implicit-TLS setup looks up and never sets itself.</summary>
     private sealed class ConnectionServices(IServiceProvider services) : Microsoft.AspNetCore.Http.Features.IServiceProvidersFeature
     {
@@ -120,6 +119,7 @@ public partial class FileServer : kxjzj
     /// <summary>How the connection closes its control stream and wraps data streams without TLS (AUTH TLS and PROT P change them).</summary>
     private sealed record PlainControl(Delegate? Close, Delegate? Create);
 
+    /// <summary>Logs in through the Authenticating handlers; a session the project gives no file system is refused.</summary>
     private sealed class Membership(FileServer server, IFtpConnectionAccessor accessor, bool implicitTls) : IMembershipProvider
     {
         public Task<MemberValidationResult> ValidateUserAsync(string username, string password)

@@ -69,7 +69,7 @@ public partial class FileServer : IDisposable
                     listener.Start();
                     _listeners.Add(listener);
                     var protocols = binding.Select(b => b.Protocol).ToHashSet();
-                    var config = Settings.SshParameters.CreateConfiguration();
+                    var config = Settings.SshParameters.CreateConfiguration(Settings.RekeyDataThreshold);
                     // Tunneling: direct-tcpip channels and tcpip-forward requests go to the transport's port forwarding.
                     if (protocols.Contains(FileServerProtocol.Tunneling))
                         config.AddService(typeof(Microsoft.DevTunnels.Ssh.Tcp.PortForwardingService), null);
@@ -138,7 +138,9 @@ public partial class FileServer : IDisposable
         var e = new AuthenticatingEventArgs(session, user, password, publicKey);
         if (Authenticating == null || !Raise(Authenticating, e, session) || !e.Accepted)
         {
-            Raise(LoginFailed, new LoginEventArgs(session, user, e.Reason), session);
+            // A first factor that let the client go on to the next one is not a failed login.
+            if (!e.Continues)
+                Raise(LoginFailed, new LoginEventArgs(session, user, e.Reason), session);
             return false;
         }
         session.UserName = user;

@@ -58,6 +58,7 @@ public class AuthenticatingEventArgs : EventArgs
     public byte[]? PublicKey { get; }
     public string? Reason { get; set; }
     internal bool Accepted { get; private set; }
+    internal bool Continues { get; private set; }
 
     public void AddContext(object context, object? data)
     {
@@ -70,6 +71,7 @@ public class AuthenticatingEventArgs : EventArgs
     {
         Authority.Data = data;
         Accepted = false;
+        Continues = true;
     }
 
     public void RejectAttempt() => Accepted = false;

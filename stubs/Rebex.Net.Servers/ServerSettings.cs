@@ -100,9 +100,13 @@ public class SshServerParameters
         setter.Invoke(null, new object[] { version });
     }
 
-    internal SshSessionConfiguration CreateConfiguration()
+    internal SshSessionConfiguration CreateConfiguration(long rekeyDataThreshold)
     {
         var config = new SshSessionConfiguration(useSecurity: true, enableCompression: false, enableReconnect: false);
+        // The transport re-exchanges keys after this many bytes (its setting is internal); it has no time-based rekey.
+        if (rekeyDataThreshold > 0)
+            typeof(SshSessionConfiguration).GetProperty("KeyRotationThreshold", BindingFlags.Instance | BindingFlags.NonPublic)!
+                .SetValue(config, (int)Math.Min(rekeyDataThreshold, int.MaxValue));
         config.AuthenticationMethods.Clear();
         config.AuthenticationMethods.Add(AuthenticationMethods.PublicKey);
         config.AuthenticationMethods.Add(AuthenticationMethods.Password);

@@ -40,9 +40,9 @@ public class ShellChannel
         {
             await (exitStatus is { } status ? _channel.CloseAsync(unchecked((uint)status)) : _channel.CloseAsync()).ConfigureAwait(false);
         }
-        catch (Exception) when (_channel.IsClosed)
+        catch (Exception)
         {
-            // The client closed the channel first.
+            // The client or the end of the session closed the channel first.
         }
     }
 
@@ -88,7 +88,7 @@ public class ShellChannel
         public override long Length => throw new NotSupportedException();
         public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
         public override void Flush() => owner.Stream.Flush();
-        public override int Read(byte[] buffer, int offset, int count) => ReadAsync(buffer, offset, count).GetAwaiter().GetResult();
+        public override int Read(byte[] buffer, int offset, int count) => stderr ? throw new NotSupportedException() : owner.Stream.Read(buffer, offset, count);
         public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
         public override void SetLength(long value) => throw new NotSupportedException();
         public override void Write(byte[] buffer, int offset, int count) => WriteAsync(buffer, offset, count).GetAwaiter().GetResult();

@@ -34,18 +34,18 @@ namespace Rebex.SftpServer.Terminal
                 return Execute(command) ?? status;
             var input = channel.GetInputStream();
             var line = new StringBuilder();
-            Write("$ ");
+            Prompt();
             int b;
             while ((b = input.ReadByte()) >= 0)
             {
                 if (b is '\r' or '\n')
                 {
-                    if (echo || b == '\r')
+                    if (echo)
                         Write("\r\n");
                     if (Execute(line.ToString()) is { } status)
                         return status;
                     line.Clear();
-                    Write("$ ");
+                    Prompt();
                 }
                 else if (b is 0x7f or 0x08)
                 {
@@ -72,7 +72,7 @@ namespace Rebex.SftpServer.Terminal
                 return null;
             var path = Resolve(words.Length > 1 ? words[1] : words[0] == "cd" ? "/" : ".");
             status = 0;
-            var entry = server.GetEntry(Mount + path);
+            var entry = server.GetEntry(Mount + path.TrimEnd('/'));
             switch (words[0])
             {
                 case "exit":
@@ -84,7 +84,7 @@ namespace Rebex.SftpServer.Terminal
                     directory = path;
                     break;
                 case "ls" when entry is { IsDirectory: true }:
-                    foreach (var child in server.List(Mount + path).OrderBy(c => c.Name, StringComparer.Ordinal))
+                    foreach (var child in server.List(Mount + path.TrimEnd('/')).OrderBy(c => c.Name, StringComparer.Ordinal))
                         WriteLine(child.IsDirectory ? child.Name + "/" : child.Name);
                     break;
                 case "cd" or "ls":
@@ -113,6 +113,12 @@ namespace Rebex.SftpServer.Terminal
                     parts.Add(part);
             }
             return "/" + string.Join('/', parts);
+        }
+
+        private void Prompt()
+        {
+            if (echo)
+                Write("$ ");
         }
 
         private void WriteLine(string text) => Write(text + (echo ? "\r\n" : "\n"));
