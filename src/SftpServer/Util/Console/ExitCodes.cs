@@ -56,7 +56,8 @@ namespace Rebex.SftpServer
 			var domain = ex as DomainException;
 			if (domain is not { IsSilent: true })
 			{
-				ConsoleLogger.Error.WriteError(ex.Message);
+				// Handlers build their messages as markup with the values escaped; other text falls back to plain.
+				ConsoleLogger.Error.Error(ex.Message);
 				if (domain?.Hint != null) Output.Err.WriteLine(domain.Hint);
 			}
 
