@@ -21,7 +21,7 @@ namespace tests;
 public sealed class ExecFtpTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("buru-exec-").FullName;
-    private readonly int _port = FreePort();
+    private readonly int _port = ServerTests.FreePort();
 
     public ExecFtpTests() => AppDataPath.Root = _dir;
 
@@ -29,15 +29,6 @@ public sealed class ExecFtpTests : IDisposable
     {
         AppDataPath.Root = null;
         Directory.Delete(_dir, true);
-    }
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
     }
 
     private string Folder(string name) => Directory.CreateDirectory(Path.Combine(_dir, name)).FullName;
@@ -108,7 +99,7 @@ public sealed class ExecFtpTests : IDisposable
     [Fact]
     public void FtpListenersServeFtpUsersWithinTheirRights()
     {
-        var ftpPort = FreePort();
+        var ftpPort = ServerTests.FreePort();
         void WriteConfig(params int[] ports) => File.WriteAllText(Path.Combine(Folder("config"), "config.yaml"), $"""
             keys:
               - config/keys
@@ -140,7 +131,7 @@ public sealed class ExecFtpTests : IDisposable
         }
 
         // Two listeners resolving to one endpoint: the start fails before any port is opened.
-        WriteConfig(ftpPort, FreePort(), ftpPort);
+        WriteConfig(ftpPort, ServerTests.FreePort(), ftpPort);
         using (var container = RegistrationExtensions.Create(new AppBootstrap()))
             Assert.IsType<DomainException>(Assert.ThrowsAny<AggregateException>(() => Run(container)).InnerException);
         Assert.Throws<SocketException>(() => new TcpClient().Connect(IPAddress.Loopback, ftpPort));

@@ -33,7 +33,7 @@ public sealed class ServerTests : IDisposable
         Directory.Delete(_dir, true);
     }
 
-    private static int FreePort()
+    internal static int FreePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
