@@ -33,7 +33,7 @@ public sealed class CliTests : IDisposable
         return Assert.IsType<T>(result.Options);
     }
 
-    private static (int Code, string Out, string Err) Run(params string[] args)
+    internal static (string Out, string Err) Capture(Action action)
     {
         var (savedOut, savedErr) = (Console.Out, Console.Error);
         var (stdout, stderr) = (new StringWriter(), new StringWriter());
@@ -41,13 +41,22 @@ public sealed class CliTests : IDisposable
         Console.SetError(stderr);
         try
         {
-            return (Rebex.SftpServer.ConsoleApp.Program.Main(args), stdout.ToString(), stderr.ToString());
+            action();
         }
         finally
         {
             Console.SetOut(savedOut);
             Console.SetError(savedErr);
         }
+
+        return (stdout.ToString(), stderr.ToString());
+    }
+
+    internal static (int Code, string Out, string Err) Run(params string[] args)
+    {
+        var code = 0;
+        var (stdout, stderr) = Capture(() => code = Rebex.SftpServer.ConsoleApp.Program.Main(args));
+        return (code, stdout, stderr);
     }
 
     [Fact]
@@ -162,10 +171,7 @@ public sealed class CliTests : IDisposable
     [Fact]
     public void ExitCodeMapperMapsExceptionsAndPrintsThem()
     {
-        var saved = Console.Error;
-        var stderr = new StringWriter();
-        Console.SetError(stderr);
-        try
+        var text = Capture(() =>
         {
             Assert.Equal(ExitCode.NotFound, ExitCodeMapper.FromException(DomainException.New(DomainException.WithCode(new ArgumentException("no alice"), ExitCode.NotFound))));
             Assert.Equal(ExitCode.NotFound, ExitCodeMapper.FromException(DomainException.New(new KeyNotFoundException("no bob"))));
@@ -174,13 +180,7 @@ public sealed class CliTests : IDisposable
             Assert.Equal(ExitCode.Error, ExitCodeMapper.FromException(new InvalidOperationException("broken")));
             Assert.Equal(ExitCode.InvalidArguments, ExitCodeMapper.FromException(DomainException.Silent(new ArgumentException("quiet dave"))));
             Assert.Equal(ExitCode.InvalidArguments, ExitCodeMapper.FromException(DomainException.WithHint(new ArgumentException("eve"), "try -f")));
-        }
-        finally
-        {
-            Console.SetError(saved);
-        }
-
-        var text = stderr.ToString();
+        }).Err;
         foreach (var shown in new[] { "no alice", "no bob", "bad carol", "path is required", "broken", "eve", "try -f" })
             Assert.Contains(shown, text);
         Assert.DoesNotContain("quiet dave", text);

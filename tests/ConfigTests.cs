@@ -22,28 +22,14 @@ public sealed class ConfigTests : IDisposable
 
     private static string Capture(Action action)
     {
-        var (savedOut, savedError) = (Console.Out, Console.Error);
-        var output = new StringWriter();
-        Console.SetOut(output);
-        Console.SetError(output);
-        try
-        {
-            action();
-        }
-        finally
-        {
-            Console.SetOut(savedOut);
-            Console.SetError(savedError);
-        }
-
-        return output.ToString();
+        var (stdout, stderr) = CliTests.Capture(action);
+        return stdout + stderr;
     }
 
     private static (int Code, string Output) Run(params string[] args)
     {
-        var code = 0;
-        var output = Capture(() => code = Rebex.SftpServer.ConsoleApp.Program.Main(args));
-        return (code, output);
+        var (code, stdout, stderr) = CliTests.Run(args);
+        return (code, stdout + stderr);
     }
 
     [Fact]

@@ -33,7 +33,7 @@ namespace Rebex.SftpServer.Cli
 		public static ParseResult Parse(Type[] verbTypes, string[] args)
 		{
 			var words = args.Where(a => !CommonSwitches.Contains(a)).TakeWhile(a => !a.StartsWith('-') && a != "/?").ToArray();
-			var paths = verbTypes.Where(t => !t.IsAbstract).SelectMany(t => VerbPaths(t).Select(p => (Type: t, Path: p))).ToList();
+			var paths = Commands(verbTypes);
 			var baseline = new VerbOptionsBaseline
 			{
 				NoColor = args.Contains("--no-color"),
@@ -102,6 +102,10 @@ namespace Rebex.SftpServer.Cli
 			}
 		}
 
+		/// <summary>Every verb path of the concrete verb classes.</summary>
+		internal static List<(Type Type, string[] Path)> Commands(Type[] verbTypes) =>
+			verbTypes.Where(t => !t.IsAbstract).SelectMany(t => VerbPaths(t).Select(p => (t, p))).ToList();
+
 		/// <summary>Verb words with the same index are other names of one word (<c>filezilla</c> / <c>import-users</c>).</summary>
 		internal static IEnumerable<string[]> VerbPaths(Type type) =>
 			type.GetCustomAttributes<VerbAttribute>(true).GroupBy(v => Math.Max(v.Index, 0)).OrderBy(g => g.Key)
@@ -109,6 +113,16 @@ namespace Rebex.SftpServer.Cli
 
 		internal static IEnumerable<(PropertyInfo Property, OptionAttribute Option)> Options(Type type) =>
 			type.GetProperties().Select(p => (p, p.GetCustomAttribute<OptionAttribute>())).Where(x => x.Item2 != null)!;
+
+		/// <summary>Positional values: a <c>[Value]</c> index counts from the first verb word, a <c>[Parameter]</c> one after the verb path.</summary>
+		internal static IEnumerable<(PropertyInfo Property, string Name, bool Required, int Index, bool AfterVerb)> Positions(Type type)
+		{
+			foreach (var p in type.GetProperties())
+			{
+				if (p.GetCustomAttribute<ValueAttribute>() is { } v) yield return (p, v.Name, v.Required, v.Index, false);
+				else if (p.GetCustomAttribute<ParameterAttribute>() is { } a) yield return (p, a.Name, a.Required, a.Index, true);
+			}
+		}
 
 		internal static string Name(OptionAttribute option) => option.LongName != null ? "--" + option.LongName : "-" + option.ShortName;
 
@@ -161,12 +175,8 @@ namespace Rebex.SftpServer.Cli
 				Set(target, match.Property, values, name, errors);
 			}
 
-			for (var i = 0; i < verbWords; i++) positional.RemoveAt(0);
-			var positions = type.GetProperties()
-				.Select(p => (Property: p, Value: p.GetCustomAttribute<ValueAttribute>(), Parameter: p.GetCustomAttribute<ParameterAttribute>()))
-				.Where(x => x.Value != null || x.Parameter != null)
-				.Select(x => (x.Property, Index: x.Value != null ? x.Value.Index - verbWords : x.Parameter!.Index,
-					Name: x.Value?.Name ?? x.Parameter!.Name, Required: x.Value?.Required ?? x.Parameter!.Required))
+			positional.RemoveRange(0, verbWords);
+			var positions = Positions(type).Select(x => (x.Property, Index: x.AfterVerb ? x.Index : x.Index - verbWords, x.Name, x.Required))
 				.OrderBy(x => x.Index).ToList();
 			var used = 0;
 			foreach (var position in positions)

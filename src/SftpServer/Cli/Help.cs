@@ -11,7 +11,7 @@ namespace Rebex.SftpServer.Cli
 
 		public static string Text(string program, IReadOnlyList<string> path, Type[] verbTypes)
 		{
-			var types = verbTypes.Where(t => !t.IsAbstract).SelectMany(t => CommandLine.VerbPaths(t).Select(p => (Type: t, Path: p))).ToList();
+			var types = CommandLine.Commands(verbTypes);
 			var prefix = string.Join(" ", path);
 			var exact = types.Where(t => string.Join(" ", t.Path).Equals(prefix, StringComparison.OrdinalIgnoreCase) && (path.Count > 0 || t.Type == typeof(HelpCliOptions))).ToList();
 			var sub = types.Where(t => t.Path.Length > path.Count && t.Path.Take(path.Count).SequenceEqual(path, StringComparer.OrdinalIgnoreCase) && !t.Path[0].StartsWith("__"))
@@ -59,9 +59,7 @@ namespace Rebex.SftpServer.Cli
 		/// <summary>Enum names as typed on the command line (<c>SftpsApp</c> is <c>sftps-app</c>).</summary>
 		public static string Kebab(string name) => string.Concat(name.Select((c, i) => i > 0 && char.IsUpper(c) && char.IsLower(name[i - 1]) ? "-" + c : c.ToString())).ToLowerInvariant();
 
-		private static string Positionals(Type type) => string.Concat(type.GetProperties()
-			.Select(p => (p.GetCustomAttribute<ValueAttribute>() is { } v ? (v.Name, v.Required, Order: v.Index) : p.GetCustomAttribute<ParameterAttribute>() is { } a ? (a.Name, a.Required, Order: 100 + a.Index) : default))
-			.Where(x => x.Name != null).OrderBy(x => x.Order)
+		private static string Positionals(Type type) => string.Concat(CommandLine.Positions(type).OrderBy(x => x.AfterVerb ? 100 + x.Index : x.Index)
 			.Select(x => x.Required ? $" <{x.Name}>" : $" [{x.Name}]"));
 
 		private static void Options(StringBuilder sb, Type type, bool own, bool showRequired = true)
@@ -82,7 +80,8 @@ namespace Rebex.SftpServer.Cli
 		private static string Placeholder(PropertyInfo property)
 		{
 			var type = property.PropertyType;
-			var element = Nullable.GetUnderlyingType(type.IsArray ? type.GetElementType()! : type) ?? (type.IsArray ? type.GetElementType()! : type);
+			var element = type.IsArray ? type.GetElementType()! : type;
+			element = Nullable.GetUnderlyingType(element) ?? element;
 			var isSwitch = property.GetCustomAttribute<SwitchArgumentAttribute>() != null;
 			if (element == typeof(bool)) return isSwitch ? " [true|false]" : "";
 			var value = element.IsEnum ? string.Join("|", Enum.GetNames(element).Select(Kebab)) : "value";

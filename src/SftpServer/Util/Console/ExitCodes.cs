@@ -61,8 +61,9 @@ namespace Rebex.SftpServer
 				if (domain?.Hint != null) Output.Err.WriteLine(domain.Hint);
 			}
 
-			if (CodeOf(ex) == ExitCode.Error) Serilog.Log.Debug(ex, "Command failed");
-			return CodeOf(ex);
+			var code = CodeOf(ex);
+			if (code == ExitCode.Error) Serilog.Log.Debug(ex, "Command failed");
+			return code;
 		}
 
 		internal static ExitCode CodeOf(Exception ex) => Unwrap(ex) switch

@@ -77,8 +77,6 @@ namespace Rebex.SftpServer.Util.Console
 		/// <summary>Data, written as it is.</summary>
 		public void Output(string text) => Raw(text + Environment.NewLine);
 
-		public void write(string text) => Raw(text);
-
 		public void WriteLine(string text) => Line(Kind, text.EscapeMarkup());
 		public void MarkupLine(string markup) => Line(Kind, markup);
 		public void WriteLineMarkup(string markup) => Line(Kind, markup);
