@@ -25,8 +25,9 @@ namespace Rebex.BuruSftp
         private readonly Process _process;
         private readonly AsyncSubject<int> _exited = new();
 
-        protected BuruInstance(BuruParameters parameters, string? path, IPAddress address)
+        protected BuruInstance(BuruParameters parameters, string? path)
         {
+            var address = Resolve(parameters.Host);
             Endpoint = new IPEndPoint(address, (ushort)parameters.Port);
             var start = path is null ? OwnRun() : new ProcessStartInfo(path)
             {
@@ -60,8 +61,6 @@ namespace Rebex.BuruSftp
 
         public PipeStream? Pipe => null;
 
-        public int ProcessId => _process.Id;
-
         private static ProcessStartInfo OwnRun()
         {
             var exe = AppDataPath.ExecutablePath("burusftp");
@@ -70,7 +69,7 @@ namespace Rebex.BuruSftp
             return start;
         }
 
-        internal static IPAddress Resolve(string? host)
+        private static IPAddress Resolve(string? host)
         {
             if (host is null)
                 return IPAddress.Loopback;
@@ -87,7 +86,7 @@ namespace Rebex.BuruSftp
             _process.Dispose();
         }
 
-        internal static BuruInstance Start(BuruParameters parameters, string? path) => new(parameters, path, Resolve(parameters.Host));
+        internal static BuruInstance Start(BuruParameters parameters, string? path) => new(parameters, path);
     }
 
     /// <summary>
@@ -109,7 +108,7 @@ namespace Rebex.BuruSftp
     public sealed class ImpersonatedBuruInstance : BuruInstance
     {
         private ImpersonatedBuruInstance(BuruParameters parameters)
-            : base(parameters, parameters.BuruHostPath ?? parameters.BuruClientPath, Resolve(parameters.Host))
+            : base(parameters, parameters.BuruHostPath ?? parameters.BuruClientPath)
         {
             Identity = parameters.Identity!;
         }

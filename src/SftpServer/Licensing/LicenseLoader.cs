@@ -46,15 +46,16 @@ public static class LicenseLoader
 		if (signatureLine < 0)
 			return new(null, $"The license file '{path}' is not signed.");
 
-		var body = string.Concat(lines.Take(signatureLine).Select(l => l + "\n"));
+		var head = lines[..signatureLine];
+		var body = string.Concat(head.Select(l => l + "\n"));
 		if (!Verify(Encoding.UTF8.GetBytes(body), lines[signatureLine].Substring("Signature: ".Length).Trim()))
 			return new(null, $"The license in '{path}' has an invalid signature.");
 
 		LicenseData license;
 		try
 		{
-			license = LicenseData.Parse(lines.Take(signatureLine).Where(l => l.Contains(": "))
-				.ToDictionary(l => l[..l.IndexOf(": ", StringComparison.Ordinal)], l => l[(l.IndexOf(": ", StringComparison.Ordinal) + 2)..]));
+			license = LicenseData.Parse(head.Where(l => l.Contains(": ")).Select(l => l.Split(": ", 2))
+				.ToDictionary(p => p[0], p => p[1]));
 		}
 		catch (Exception e) when (e is FormatException or KeyNotFoundException or ArgumentException or OverflowException)
 		{

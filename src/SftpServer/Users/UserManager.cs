@@ -50,7 +50,7 @@ namespace Rebex.SftpServer.Users
 
 		public void SetUserItem(UserRuntimeConfig user) => UpdateUser(user);
 
-		public IReadOnlyCollection<UserRuntimeConfig> ListAllUsers() => ListUsers().ToList();
+		public IReadOnlyCollection<UserRuntimeConfig> ListAllUsers() => ListUsers();
 
 		public bool TryGetUserByName(string name, out UserRuntimeConfig user) => TryGetUserData(name, out user);
 

@@ -35,7 +35,7 @@ namespace Rebex.SftpServer.ConsoleApp.Cli
             var map = userRc.PathMap.SingleOrDefault(x => x.VirtualPath == virtualPath);
             if (map == null)
             {
-                MarkupLine("Path mapping for virtual path [s]" + virtualPath.EscapeMarkup() + "[/] was not found");
+                StdOut.Instance.MarkupLine("Path mapping for virtual path [s]" + virtualPath.EscapeMarkup() + "[/] was not found");
                 return;
             }
 
@@ -47,7 +47,7 @@ namespace Rebex.SftpServer.ConsoleApp.Cli
             // stays in memory only.
             userRc.PathMap = newVirtualPaths;
             _userManager.SetUserItem(userRc);
-            MarkupLine("Path mapping for virtual path [s]" + virtualPath.EscapeMarkup() + "[/] was removed");
+            StdOut.Instance.MarkupLine("Path mapping for virtual path [s]" + virtualPath.EscapeMarkup() + "[/] was removed");
         }
 
         /// <summary>
@@ -92,14 +92,12 @@ namespace Rebex.SftpServer.ConsoleApp.Cli
                 case PahListOutputFormat.Legacy:
                     foreach (var user in users)
                     foreach (var path in user.PathMap)
-                        MarkupLine($"[s]{(user.Username + ":").PadRight(maxUserNameLength + 1).EscapeMarkup()}[/] [s]{path.VirtualPath.PadRight(maxVirtualPathLength).EscapeMarkup()}[/] => [s]{path.PhysicalPath.EscapeMarkup()}[/]");
+                        StdOut.Instance.MarkupLine($"[s]{(user.Username + ":").PadRight(maxUserNameLength + 1).EscapeMarkup()}[/] [s]{path.VirtualPath.PadRight(maxVirtualPathLength).EscapeMarkup()}[/] => [s]{path.PhysicalPath.EscapeMarkup()}[/]");
                     break;
                 default:
                     throw new ArgumentOutOfRangeException(nameof(format), format, null);
             }
         }
-
-        private static void MarkupLine(string markup) => AnsiConsole.MarkupLine(Output.ToSpectre(markup));
 
         private void EnsurePhysicalPathExistsAndIsWritable(string physicalPath, FileAccessRights rights)
         {
@@ -148,7 +146,7 @@ namespace Rebex.SftpServer.ConsoleApp.Cli
 
                 _userManager.SetUserItem(userRc);
 
-                MarkupLine($"Path [s]{virtualPath.EscapeMarkup()}[/] => [s]{physicalPath.EscapeMarkup()}[/] set for user [s]{userRc.Username.EscapeMarkup()}[/].");
+                StdOut.Instance.MarkupLine($"Path [s]{virtualPath.EscapeMarkup()}[/] => [s]{physicalPath.EscapeMarkup()}[/] set for user [s]{userRc.Username.EscapeMarkup()}[/].");
             }
             else if (physicalPath != null)
             {
@@ -165,11 +163,11 @@ namespace Rebex.SftpServer.ConsoleApp.Cli
 
                 _userManager.SetUserItem(userRc);
 
-                MarkupLine($"Path [s]{virtualPath.EscapeMarkup()}[/] => [s]{physicalPath.EscapeMarkup()}[/] updated for user [s]{userRc.Username.EscapeMarkup()}[/].");
+                StdOut.Instance.MarkupLine($"Path [s]{virtualPath.EscapeMarkup()}[/] => [s]{physicalPath.EscapeMarkup()}[/] updated for user [s]{userRc.Username.EscapeMarkup()}[/].");
             }
             else if (accessRights == null)
             {
-                MarkupLine("No changes done to user path mapping.");
+                StdOut.Instance.MarkupLine("No changes done to user path mapping.");
                 return;
             }
             else
@@ -182,7 +180,7 @@ namespace Rebex.SftpServer.ConsoleApp.Cli
 
                 _userManager.SetUserItem(userRc);
 
-                MarkupLine($"Updated access to path [s]{existingVirtPath.VirtualPath.EscapeMarkup()}[/] => [s]{existingVirtPath.PhysicalPath.EscapeMarkup()}[/] for user [s]{userRc.Username.EscapeMarkup()}[/]");
+                StdOut.Instance.MarkupLine($"Updated access to path [s]{existingVirtPath.VirtualPath.EscapeMarkup()}[/] => [s]{existingVirtPath.PhysicalPath.EscapeMarkup()}[/] for user [s]{userRc.Username.EscapeMarkup()}[/]");
             }
         }
 

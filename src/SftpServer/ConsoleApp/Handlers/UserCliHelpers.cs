@@ -189,7 +189,7 @@ namespace Rebex.SftpServer
 
 	public static class FileSystemUtil
 	{
-		public static string? ResolvePath(string? path) => string.IsNullOrWhiteSpace(path) ? null : Path.GetFullPath(path.Trim());
+		public static string? ResolvePath(string? path) => CliExtensions.normalizePath(path);
 
 		/// <summary>
 		/// The folder must exist; for rights that change content, this process must be able to write into it.
