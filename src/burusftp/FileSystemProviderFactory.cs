@@ -9,29 +9,18 @@ namespace burusftp
     /// </summary>
     public partial class FileSystemProviderFactory(ISubsystemEventListener listener)
     {
-        private readonly Dictionary<SessionInfo, VirtualFileServer> _fileSystems = new();
+        private readonly object _lock = new();
 
+        /// <summary>The session's file system, made on first use and kept on the session (disposed at disconnect).</summary>
         public VirtualFileServer GetFileSystem(SessionInfo session)
         {
             var context = session.Context as ExecutionContext ?? throw new InvalidOperationException("Session is not signed in.");
-            lock (_fileSystems)
-            {
-                if (!_fileSystems.TryGetValue(session, out var fileSystem))
-                {
-                    fileSystem = new VirtualFileServer(context.Policies.Mappings);
-                    _fileSystems.Add(session, fileSystem);
-                    session.FileSystem = fileSystem;
-                }
-                return fileSystem;
-            }
+            lock (_lock)
+                return (VirtualFileServer)(session.FileSystem ??= new VirtualFileServer(context.Policies.Mappings));
         }
 
-        /// <summary>Forgets the session; its file system is disposed by the caller.</summary>
-        public void Free(SessionInfo session)
-        {
-            lock (_fileSystems) _fileSystems.Remove(session);
-            listener.OnDisposed(session);
-        }
+        /// <summary>Tells the subsystem listener the session ended; its file system is disposed by the caller.</summary>
+        public void Free(SessionInfo session) => listener.OnDisposed(session);
 
         public async Task ServeSftpAsync(FileServer server, SessionInfo session, Stream channel)
         {

@@ -22,7 +22,7 @@ namespace burusftp
             server.Connecting += provider.FileSystemProvider_ClientConnecting;
             server.Authenticating += provider.FileSystemProvider_Authenticating;
             server.Permission += provider.FileSystemProvider_Permission;
-            server.Error += (sender, e) => provider.FileSystemProvider_Error(sender, new ErrorEventArgs(e.Error, e.Session, e.SessionId));
+            server.Error += (sender, e) => provider.FileSystemProvider_Error(sender, new ErrorEventArgs(e.Error, e.Session));
             server.Disconnected += provider.FileSystemProvider_Disconnected;
             server.SftpHandler = (session, channel) => provider.ProviderFactory.ServeSftpAsync(server, session, channel);
             server.CommandRequested += (_, session) => provider.ProviderFactory.OnCommand(server, session);
@@ -158,11 +158,11 @@ namespace burusftp
             error is IOException or UnauthorizedAccessException or System.Net.Sockets.SocketException or EndOfStreamException;
     }
 
-    public class ErrorEventArgs(Exception? error, SessionInfo? session, int sessionId) : EventArgs
+    public class ErrorEventArgs(Exception? error, SessionInfo? session) : EventArgs
     {
         public Exception? Error { get; } = error;
         public SessionInfo? Session { get; } = session;
-        public int SessionId { get; } = sessionId;
+        public int SessionId => Session?.SessionId ?? 0;
     }
 }
 
