@@ -121,7 +121,7 @@ internal sealed class VirtualFtpFileSystem(VirtualServer fs, FileServer server, 
             throw new FileUnavailableException($"{path}: permission denied.");
     }
 
-    private static string Virtual(string path) => path == "/" ? Rebex.BuruSftp.SessionContext.MountDir : Rebex.BuruSftp.SessionContext.MountDir + path;
+    private static string Virtual(string path) => Rebex.BuruSftp.FileSystemContext.ToVirtualPath(path);
 
     private static string Combine(string directory, string name) => name.StartsWith('/') ? name : directory.TrimEnd('/') + "/" + name;
 

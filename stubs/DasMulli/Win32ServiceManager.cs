@@ -27,7 +27,7 @@ public static class Win32ServiceManager
 
     public static string LogFile(string name) => Path.Combine(Path.GetDirectoryName(RegistryFile)!, name + ".log");
 
-    public static ServiceDefinition? Find(string name) => Update(d => d.GetValueOrDefault(name));
+    public static ServiceDefinition? Find(string name) => Update(d => d.GetValueOrDefault(name), write: false);
 
     public static bool Exists(string name) => Find(name) != null;
 
@@ -95,7 +95,7 @@ public static class Win32ServiceManager
         }
     }
 
-    private static T Update<T>(Func<Dictionary<string, ServiceDefinition>, T> change)
+    private static T Update<T>(Func<Dictionary<string, ServiceDefinition>, T> change, bool write = true)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(RegistryFile)!);
         for (var attempt = 0; ; attempt++)
@@ -105,8 +105,11 @@ public static class Win32ServiceManager
                 using var fs = new FileStream(RegistryFile, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
                 var all = fs.Length == 0 ? new() : JsonSerializer.Deserialize<Dictionary<string, ServiceDefinition>>(fs)!;
                 var result = change(all);
-                fs.SetLength(0);
-                JsonSerializer.Serialize(fs, all, new JsonSerializerOptions { WriteIndented = true });
+                if (write)
+                {
+                    fs.SetLength(0);
+                    JsonSerializer.Serialize(fs, all, new JsonSerializerOptions { WriteIndented = true });
+                }
                 return result;
             }
             catch (IOException) when (attempt < 50)

@@ -6,7 +6,7 @@ namespace Rebex.BuruSftp
 {
     public static class PipeHelper
     {
-        public static void CreatePipe(out Stream read, out Stream write, int bufferSize)
+        public static void CreatePipe(out PipeStream read, out PipeStream write, int bufferSize)
         {
             var server = new AnonymousPipeServerStream(PipeDirection.In, HandleInheritability.None, bufferSize);
             read = server;

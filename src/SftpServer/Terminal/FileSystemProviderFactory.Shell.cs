@@ -1,4 +1,5 @@
 using System.Text;
+using Rebex.BuruSftp;
 using Rebex.SftpServer.Terminal;
 
 namespace burusftp
@@ -22,7 +23,6 @@ namespace Rebex.SftpServer.Terminal
 {
     internal sealed class VirtualShell(VirtualServer server, ShellChannel channel)
     {
-        private const string Mount = "/mount";
         private readonly Stream output = channel.GetOutputStream();
         private readonly bool echo = channel.Term != null;
         private string directory = "/";
@@ -70,9 +70,9 @@ namespace Rebex.SftpServer.Terminal
             var words = commandLine.Split(' ', StringSplitOptions.RemoveEmptyEntries);
             if (words.Length == 0)
                 return null;
-            var path = Resolve(words.Length > 1 ? words[1] : words[0] == "cd" ? "/" : ".");
+            var path = FileSystemContext.Normalize(directory, words.Length > 1 ? words[1] : words[0] == "cd" ? "/" : ".");
+            var virtualPath = FileSystemContext.ToVirtualPath(path);
             status = 0;
-            var entry = server.GetEntry(Mount + path.TrimEnd('/'));
             switch (words[0])
             {
                 case "exit":
@@ -80,11 +80,11 @@ namespace Rebex.SftpServer.Terminal
                 case "pwd":
                     WriteLine(directory);
                     break;
-                case "cd" when entry is { IsDirectory: true }:
+                case "cd" when server.GetEntry(virtualPath) is { IsDirectory: true }:
                     directory = path;
                     break;
-                case "ls" when entry is { IsDirectory: true }:
-                    foreach (var child in server.List(Mount + path.TrimEnd('/')).OrderBy(c => c.Name, StringComparer.Ordinal))
+                case "ls" when server.GetEntry(virtualPath) is { IsDirectory: true }:
+                    foreach (var child in server.List(virtualPath).OrderBy(c => c.Name, StringComparer.Ordinal))
                         WriteLine(child.IsDirectory ? child.Name + "/" : child.Name);
                     break;
                 case "cd" or "ls":
@@ -97,22 +97,6 @@ namespace Rebex.SftpServer.Terminal
                     break;
             }
             return null;
-        }
-
-        private string Resolve(string path)
-        {
-            var parts = new List<string>();
-            foreach (var part in (path.StartsWith('/') ? path : directory + "/" + path).Split('/', StringSplitOptions.RemoveEmptyEntries))
-            {
-                if (part == "..")
-                {
-                    if (parts.Count > 0)
-                        parts.RemoveAt(parts.Count - 1);
-                }
-                else if (part != ".")
-                    parts.Add(part);
-            }
-            return "/" + string.Join('/', parts);
         }
 
         private void Prompt()

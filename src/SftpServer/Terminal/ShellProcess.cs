@@ -45,8 +45,6 @@ public record ShellProcessInfo(int ProcessId, string FileName, string WorkingDir
 
 public class ShellProcess(Process process) : IDisposable
 {
-    protected Process Process => process;
-
     public Task WaitForExitAsync() => process.WaitForExitAsync();
 
     public void Dispose()
@@ -120,8 +118,7 @@ public sealed class ShellProcessResult
         info.Environment["TERM"] = term ?? "dumb";
 
         var process = Process.Start(info)!;
-        var input = new AnonymousPipeServerStream(PipeDirection.In);
-        var inputWriter = new AnonymousPipeClientStream(PipeDirection.Out, input.ClientSafePipeHandle);
+        PipeHelper.CreatePipe(out var input, out var inputWriter, 0);
         _ = PipeHelper.CopyToStreamAsync(input, process.StandardInput.BaseStream, true)
             .ContinueWith(_ => process.StandardInput.Close(), TaskScheduler.Default);
         var output = PipeHelper.CopyToStreamAsync(process.StandardOutput.BaseStream, channel.Output, false);
