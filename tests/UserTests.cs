@@ -236,7 +236,7 @@ public sealed class UserTests : IDisposable
         new("User", new XAttribute("Name", name), Option("Enabled", enabled ? "1" : "0"), Option("Pass", password), Option("Salt", "s@lt"),
             Option("Group", group ?? ""), new XElement("Permissions", permissions));
 
-    private static string Sha512(string password) => Convert.ToHexString(SHA512.HashData(Encoding.ASCII.GetBytes("s@lt" + password)));
+    private static string Sha512(string password) => Convert.ToHexString(SHA512.HashData(Encoding.ASCII.GetBytes(password + "s@lt")));
 
     private static XDocument FzConfig(params XElement[] users) => new(new XElement("FileZillaServer",
         new XElement("Groups", new XElement("Group", new XAttribute("Name", "staff"),
@@ -272,7 +272,7 @@ public sealed class UserTests : IDisposable
         Run(new FilezillaUserImportCliOptions { ConfigPath = _dir }, "n\n");
         Assert.Null(Get("eve"));
         Run(new FilezillaUserImportCliOptions { ConfigPath = file }, "y\n");
-        Assert.True(Get("eve")!.Password!.Verify("pw") && Get("eve")!.CanLogInWithPassword);
+        Assert.True(Get("eve")!.Password!.Verify("pw") && !Get("eve")!.Password!.Verify("other") && Get("eve")!.CanLogInWithPassword);
         Assert.Equal(["/home", "/eve"], Get("eve")!.UserDirs.Select(p => p.VirtualPath));
         Assert.Null(Get("trudy"));
         Assert.True(Get("alice")!.Password!.Verify("s3cret"));

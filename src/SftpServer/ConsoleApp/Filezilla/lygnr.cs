@@ -44,7 +44,7 @@ public class lygnr
 
         var result = new pnmbt(ktznu)
         {
-            nplzt = new ihxkz(hash, HashingAlgorithmId.SHA512, System.Text.Encoding.ASCII.GetBytes(rpaih), SaltOrder.SaltFirst),
+            nplzt = new ihxkz(hash, HashingAlgorithmId.SHA512, System.Text.Encoding.ASCII.GetBytes(rpaih), SaltOrder.PasswordFirst),
             ayetd = userDirs.Concat(groupDirs).Distinct(VirtualPathComparer.Instance).ToList()
         };
 
