@@ -56,9 +56,8 @@ namespace Rebex.SftpServer
 			var domain = ex as DomainException;
 			if (domain is not { IsSilent: true })
 			{
-				// Handlers build their messages as markup with the values escaped; other text falls back to plain.
-				ConsoleLogger.Error.Error(ex.Message);
-				if (domain?.Hint != null) Output.Err.WriteLine(domain.Hint);
+				// Handlers build their messages and hints as markup with the values escaped; other text falls back to plain.
+				ConsoleLogger.Error.Error(domain?.Hint == null ? ex.Message : ex.Message + Environment.NewLine + domain.Hint);
 			}
 
 			var code = CodeOf(ex);
