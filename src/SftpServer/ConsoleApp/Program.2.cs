@@ -18,6 +18,8 @@ internal class Program
         // still print in full.
         if (options.OutputRestricted && parseResult is ParseSuccess) Output.RestrictOutput();
 
+        // An installer's exit switch holds for the run that set it only.
+        InstallerState.SetExitCommand(null);
         var bootstrap = new AppBootstrap();
         bootstrap.Apply(options);
         PluginRegistration.RegisterPlugins();
@@ -78,8 +80,9 @@ internal class Program
         }
         finally
         {
-            // Runs on every path, including the early returns, so a requested key wait and the
-            // bootstrap shutdown always happen.
+            // Runs on every path, including the early returns, so a requested key wait (by the
+            // command line or by the installer) and the bootstrap shutdown always happen.
+            options.WaitForKeyPress |= InstallerState.ExitCommand == "--wait-for-keypress";
             options.WaitForKeyPressIfRequested();
             bootstrap.Shutdown();
         }

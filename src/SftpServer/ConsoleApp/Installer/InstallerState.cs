@@ -7,7 +7,7 @@ public static class InstallerState
     /// <summary>The switch an installer passes to keep the console open when the program ends.</summary>
     public static string? ExitCommand { get; private set; }
 
-    public static void SetExitCommand(string option) => ExitCommand = option;
+    public static void SetExitCommand(string? option) => ExitCommand = option;
 
     /// <summary>Ctrl+C at a prompt cancels the installation with the cursor shown again.</summary>
     public static void Prepare()
