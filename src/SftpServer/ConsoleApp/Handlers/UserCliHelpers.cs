@@ -26,11 +26,12 @@ namespace Rebex.SftpServer
 	}
 
 	/// <summary>
-	/// Features this installation offers; Windows authentication needs Windows.
+	/// Features this installation offers; Windows authentication needs Windows and a valid licence of an edition
+	/// that offers it (not Free).
 	/// </summary>
-	public class FeatureDescription
+	public class FeatureDescription(AppLicenseResult license)
 	{
-		public bool winAuth { get; init; } = OperatingSystem.IsWindows();
+		public bool winAuth { get; init; } = OperatingSystem.IsWindows() && license.LicenseLoadResult.xjhki is not (null or LicenseMode.Free);
 	}
 
 	public static class nagscreen
