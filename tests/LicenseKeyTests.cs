@@ -165,16 +165,12 @@ public sealed class LicenseKeyTests : IDisposable
     [Fact]
     public void CertgenWritesSelfSignedCertificate()
     {
-        Verb(new CertGenCliOptions { CertFile = P("server.pem"), Subject = "ftp.example.org" });
+        Verb(new CertGenCliOptions { CertFile = P("server.pem"), Subject = "ftp.example.org", Days = 10 });
         using var pem = X509Certificate2.CreateFromPemFile(P("server.pem"), P("server.key"));
         Assert.Equal("CN=ftp.example.org", pem.Subject);
         Assert.True(pem.HasPrivateKey);
+        Assert.InRange(pem.NotAfter, DateTime.Now.AddDays(9), DateTime.Now.AddDays(11));
         Assert.Contains("ftp.example.org", Run("openssl", "x509", "-noout", "-subject", "-in", P("server.pem")));
-
-        Verb(new CertGenCliOptions { CertFile = P("server.pfx"), Pfx = true, Password = "pw", Days = 10 });
-        using var pfx = X509CertificateLoader.LoadPkcs12FromFile(P("server.pfx"), "pw");
-        Assert.True(pfx.HasPrivateKey);
-        Assert.InRange(pfx.NotAfter, DateTime.Now.AddDays(9), DateTime.Now.AddDays(11));
         Assert.Contains("does not exist", Refused(new CertGenCliOptions { CertFile = P("none/c.pem") }).Message);
     }
 

@@ -36,7 +36,7 @@ namespace ojxzz
 
     /// <summary>
     /// One FTP listener: "address:port", mode, the address announced for passive data connections, the server
-    /// certificate for TLS modes (PEM with its key file, or PFX) and the passive port range ("first-last").
+    /// certificate for TLS modes (PEM with its key file) and the passive port range ("first-last").
     /// </summary>
     public class wisbl
     {
@@ -45,7 +45,6 @@ namespace ojxzz
         public string? ExternalAddress { get; set; }
         public string? Certificate { get; set; }
         public string? CertificateKey { get; set; }
-        public string? CertificatePassword { get; set; }
         public string? PassivePorts { get; set; }
 
         [YamlIgnore] public EndPoint avoaw => ctodk.Parse(Endpoint);
@@ -58,13 +57,8 @@ namespace ojxzz
         {
             if (string.IsNullOrWhiteSpace(Certificate))
                 throw hwhqk.vjagt($"FTP listener [s]{ftmen.anjud(Endpoint)}[/] in mode [s]{Mode}[/] needs a certificate (create one with [s]certgen[/]).");
-            var path = AppDataPath.ResolvePath(Certificate);
-            if (Path.GetExtension(path).ToLowerInvariant() is ".pfx" or ".p12")
-                return X509CertificateLoader.LoadPkcs12FromFile(path, CertificatePassword);
             var key = AppDataPath.ResolvePath(CertificateKey ?? Path.ChangeExtension(Certificate, ".key"));
-            return CertificatePassword is null
-                ? X509Certificate2.CreateFromPemFile(path, key)
-                : X509Certificate2.CreateFromEncryptedPemFile(path, CertificatePassword, key);
+            return X509Certificate2.CreateFromPemFile(AppDataPath.ResolvePath(Certificate), key);
         }
 
         private int[] ParsePorts()

@@ -37,7 +37,7 @@ namespace Rebex.SftpServer.Cli
 	[Verb("certgen", HelpText = "Generate a self-signed certificate and its key for FTP over TLS.")]
 	public abstract class CertGenCliOptionsBase : VerbOptionsBase
 	{
-		[Parameter("file", 0, Required = true, HelpText = "Certificate file to write (PEM, or PFX with --pfx).")]
+		[Parameter("file", 0, Required = true, HelpText = "Certificate file to write (PEM).")]
 		public required string CertFile { get; set; }
 
 		[Option('k', "key", HelpText = "Key file to write (PEM). Default: the certificate file with extension .key.")]
@@ -49,11 +49,5 @@ namespace Rebex.SftpServer.Cli
 		[Option("days", HelpText = "Days the certificate is valid.")]
 		[DefaultValueNames("365")]
 		public int Days { get; set; }
-
-		[Option("pfx", HelpText = "Write certificate and key into one PFX file.")]
-		public bool Pfx { get; set; }
-
-		[Option("password", HelpText = "Password protecting the key.")]
-		public string? Password { get; set; }
 	}
 }

@@ -8,7 +8,7 @@ namespace Rebex.SftpServer.Security;
 public static class CertGenCommand
 {
 	/// <summary>
-	/// Writes a self-signed server certificate for FTP over TLS: PEM certificate + PEM key, or one PFX file.
+	/// Writes a self-signed server certificate for FTP over TLS: PEM certificate + PEM key.
 	/// </summary>
 	public static void HandleCertGenCliOptions(CertGenCliOptions options)
 	{
@@ -26,23 +26,17 @@ public static class CertGenCommand
 		request.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.DigitalSignature | X509KeyUsageFlags.KeyEncipherment, false));
 		request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension(new OidCollection { new Oid("1.3.6.1.5.5.7.3.1") }, false));
 		var names = new SubjectAlternativeNameBuilder();
-		names.AddDnsName(subject);
+		if (System.Net.IPAddress.TryParse(subject, out var address))
+			names.AddIpAddress(address);
+		else
+			names.AddDnsName(subject);
 		request.CertificateExtensions.Add(names.Build());
 
 		var now = DateTimeOffset.UtcNow;
 		using var certificate = request.CreateSelfSigned(now.AddMinutes(-5), now.AddDays(days));
-		if (options.Pfx)
-		{
-			File.WriteAllBytes(options.CertFile, certificate.Export(X509ContentType.Pfx, options.Password));
-			if (!OperatingSystem.IsWindows())
-				File.SetUnixFileMode(options.CertFile, UnixFileMode.UserRead | UnixFileMode.UserWrite);
-			StdOut.Info.Print($"Generated certificate [s]CN={subject.EscapeMarkup()}[/] valid until {certificate.NotAfter:yyyy-MM-dd} and saved to [s]{options.CertFile.EscapeMarkup()}[/].");
-			return;
-		}
-
 		var keyFile = options.KeyFile ?? Path.ChangeExtension(options.CertFile, ".key");
 		File.WriteAllText(options.CertFile, certificate.ExportCertificatePem() + "\n");
-		new HostPrivateKey(rsa).SaveToFile(keyFile, options.Password, KeyFileFormat.Pkcs8);
+		new HostPrivateKey(rsa).SaveToFile(keyFile, null, KeyFileFormat.Pkcs8);
 		StdOut.Info.Print($"Generated certificate [s]CN={subject.EscapeMarkup()}[/] valid until {certificate.NotAfter:yyyy-MM-dd} and saved to [s]{options.CertFile.EscapeMarkup()}[/] (key [s]{keyFile.EscapeMarkup()}[/]).");
 	}
 }
