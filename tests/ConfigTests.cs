@@ -71,6 +71,17 @@ public sealed class ConfigTests : IDisposable
         Assert.DoesNotContain("Checking config.yaml", Run("user", "list").Output);
     }
 
+    [Fact]
+    public void CommandsNameTheLineAndCauseOfAnEditedConfig()
+    {
+        Assert.Equal(0, Run("user", "list").Code);
+        var lines = File.ReadAllText(AppDataPath.ConfigPath).Split('\n').Length;
+        File.AppendAllText(AppDataPath.ConfigPath, "\nbogus: 1\n");
+        var run = Run("run");
+        Assert.Equal(1, run.Code);
+        Assert.Contains($"Unsupported configuration key 'bogus' on line {lines + 1}", run.Output);
+    }
+
     [Theory]
     [InlineData("ssh:\n  bogus: 1", "Unsupported configuration key 'bogus' on line 2")]
     [InlineData("sshShell:\n  type: Bogus", "Invalid value on line 2: 'Bogus' is not a valid value")]

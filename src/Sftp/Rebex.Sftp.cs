@@ -346,6 +346,25 @@ public static class Program
 
     private static void HandleYamlException(YamlException yamlException)
     {
+        var error = DescribeYamlException(yamlException);
+
+        // With no recognised cause the whole exception and the inner message are printed so
+        // nothing is lost.
+        if (error is null)
+        {
+            WriteLine(yamlException.ToString());
+            if (yamlException.InnerException != null)
+                WriteLine(yamlException.InnerException.Message);
+        }
+        else
+        {
+            WriteLine(error);
+        }
+    }
+
+    /// <summary>The line and cause of a configuration error, or null when the cause is not recognised.</summary>
+    internal static string? DescribeYamlException(YamlException yamlException)
+    {
         var innerException = yamlException.InnerException;
         string? error;
 
@@ -391,18 +410,7 @@ public static class Program
             }
         }
 
-        // With no recognised cause the whole exception and the inner message are printed so
-        // nothing is lost.
-        if (error is null)
-        {
-            WriteLine(yamlException.ToString());
-            if (yamlException.InnerException != null)
-                WriteLine(yamlException.InnerException.Message);
-        }
-        else
-        {
-            WriteLine(error);
-        }
+        return error;
     }
 
     internal static bool AnyKeysExist()

@@ -20,7 +20,18 @@ public static class KeyValueBasedConfig
         return config;
     }
 
-    public static BuruSftpConfiguration Load(string path) => Parse(File.ReadAllText(path), acceptDefaults: true);
+    /// <summary>Reads config.yaml for a command; an error names the line and cause as the setup check does.</summary>
+    public static BuruSftpConfiguration Load(string path)
+    {
+        try
+        {
+            return Parse(File.ReadAllText(path), acceptDefaults: true);
+        }
+        catch (YamlException e)
+        {
+            throw e.Msg(Spectre.Console.Markup.Escape(Rebex.Sftp.Program.DescribeYamlException(e) ?? e.Message));
+        }
+    }
 
     internal static T? Deserialize<T>(string yaml)
     {
