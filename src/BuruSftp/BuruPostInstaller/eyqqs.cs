@@ -5,14 +5,7 @@ namespace ojxzz;
 /// </summary>
 public sealed class eyqqs
 {
-    public string Name { get; }
-    public int Uid { get; }
-
-    private eyqqs(string name, int uid)
-    {
-        Name = name;
-        Uid = uid;
-    }
+    private eyqqs() { }
 
     public static bool xnqkz(string userName, out eyqqs sid)
     {
@@ -24,9 +17,9 @@ public sealed class eyqqs
         foreach (var line in File.ReadLines("/etc/passwd"))
         {
             var f = line.Split(':');
-            if (f.Length > 2 && f[0] == name && int.TryParse(f[2], out var uid))
+            if (f.Length > 2 && f[0] == name && int.TryParse(f[2], out _))
             {
-                sid = new eyqqs(name, uid);
+                sid = new eyqqs();
                 return true;
             }
         }
