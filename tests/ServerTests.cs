@@ -3,6 +3,9 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using Castle.Windsor;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Crypto.Utilities;
+using Org.BouncyCastle.Security;
 using Rebex.SftpServer.Config;
 using Rebex.SftpServer.ConsoleApp;
 using Rebex.SftpServer.ConsoleApp.Cli;
@@ -23,7 +26,9 @@ public sealed class ServerTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("buru-run-").FullName;
     private readonly int _port = FreePort();
-    private readonly PrivateKeyFile _bobKey = new(new MemoryStream(Encoding.ASCII.GetBytes(ECDsa.Create(ECCurve.NamedCurves.nistP256).ExportECPrivateKeyPem())));
+    private readonly PrivateKeyFile _bobKey = new(new MemoryStream(Encoding.ASCII.GetBytes("-----BEGIN OPENSSH PRIVATE KEY-----\n"
+        + Convert.ToBase64String(OpenSshPrivateKeyUtilities.EncodePrivateKey(new Ed25519PrivateKeyParameters(new SecureRandom())), Base64FormattingOptions.InsertLineBreaks)
+        + "\n-----END OPENSSH PRIVATE KEY-----\n")));
 
     public ServerTests() => AppDataPath.Root = _dir;
 
@@ -55,14 +60,14 @@ public sealed class ServerTests : IDisposable
           deny: [{deny}]
         """);
 
-    /// <summary>alice (password; "/" writable, "/ro" read-only), bob (public key), carol (both required).</summary>
+    /// <summary>alice (password; "/" writable, "/ro" read-only), bob (Ed25519 public key), carol (both required).</summary>
     private void SetUp(ConsoleAppVerbHandler handler)
     {
         handler.HandleVerb(new GenerateSingleKeyCliOptions { KeyFile = Path.Combine(Folder("config/keys"), "ecdsa.key"), Algorithm = AsymmetricKeyAlgorithmName.ECDSA });
         File.WriteAllText(Path.Combine(Folder("ro"), "readme.txt"), "read only");
         handler.HandleVerb(new UserAddCliOptions { Username = "alice", Password = "alice-pw", RootDirectory = Folder("rw") });
         handler.HandleVerb(new PathCliOptions { Username = "alice", VirtualPath = "/ro", PhysicalPath = Folder("ro"), SetFileAccessString = "read" });
-        var bobPublic = "ecdsa-sha2-nistp256 " + Convert.ToBase64String(((KeyHostAlgorithm)_bobKey.HostKeyAlgorithms.First()).Data);
+        var bobPublic = "ssh-ed25519 " + Convert.ToBase64String(((KeyHostAlgorithm)_bobKey.HostKeyAlgorithms.First()).Data);
         handler.HandleVerb(new UserAddCliOptions { Username = "bob", Keys = new[] { bobPublic }, RootDirectory = Folder("bob") });
         handler.HandleVerb(new UserAddCliOptions { Username = "carol", Password = "carol-pw", Keys = new[] { bobPublic }, RootDirectory = Folder("bob") });
     }

@@ -111,8 +111,12 @@ public class SshServerParameters
         config.AuthenticationMethods.Add(AuthenticationMethods.PublicKey);
         config.AuthenticationMethods.Add(AuthenticationMethods.Password);
         Fill(config.EncryptionAlgorithms, _encryption, Encryptions, EncryptionAlgorithms != SshEncryptionAlgorithm.None);
-        // The transport offers only the algorithms a host key is there for; the same list checks client keys.
+        // The transport offers only the algorithms a host key is there for; the same list checks client keys, of
+        // every supported type whatever the host-key list holds.
         Fill(config.PublicKeyAlgorithms, _hostKey, HostKeys, HostKeyAlgorithms != SshHostKeyAlgorithm.None);
+        foreach (var name in Names(HostKeys).Except(_hostKey))
+            config.PublicKeyAlgorithms.Add(new ClientKeyAlgorithm(HostKeys.First(a => a?.Name == name)!));
+        config.PublicKeyAlgorithms.Add(new Ed25519KeyAlgorithm());
         foreach (var name in UnverifiableKeyAlgorithm.Names)
             config.PublicKeyAlgorithms.Add(new UnverifiableKeyAlgorithm(name));
         // Diffie-Hellman groups are 2048 (group 14) and 4096 (group 16) bits.

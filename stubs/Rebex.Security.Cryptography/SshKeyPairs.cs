@@ -1,7 +1,11 @@
 // Stands in for the library's key handling (Rebex.Security.Cryptography): turns a .NET RSA or ECDSA private key into
-// the key pair Microsoft.DevTunnels.Ssh signs with.
+// the key pair Microsoft.DevTunnels.Ssh signs with; Ed25519 client keys are verified through BouncyCastle.
 using System.Security.Cryptography;
+using System.Text;
 using Microsoft.DevTunnels.Ssh.Algorithms;
+using Microsoft.DevTunnels.Ssh.IO;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Crypto.Signers;
 
 namespace Rebex.Security.Cryptography;
 
@@ -32,20 +36,60 @@ public static class SshKeyPairs
 }
 
 /// <summary>
-/// A client key type the transport cannot verify (ssh-rsa with SHA-1, Ed25519, DSA): listed so that such a login
+/// A client key type the host-key list leaves out: verified by the transport's algorithm under a key-type name no
+/// host key has, so it is never offered as a host key algorithm.
+/// </summary>
+public sealed class ClientKeyAlgorithm(PublicKeyAlgorithm algorithm)
+    : PublicKeyAlgorithm(algorithm.Name, algorithm.KeyAlgorithmName + "@client", algorithm.HashAlgorithmName)
+{
+    public override IKeyPair CreateKeyPair() => algorithm.CreateKeyPair();
+    public override IKeyPair GenerateKeyPair(int? keySizeInBits) => throw new NotSupportedException();
+    public override ISigner CreateSigner(IKeyPair keyPair) => throw new NotSupportedException();
+    public override IVerifier CreateVerifier(IKeyPair keyPair) => algorithm.CreateVerifier(keyPair);
+}
+
+/// <summary>Ed25519 client keys, verified through BouncyCastle; no Ed25519 host key is loaded, so never offered as one.</summary>
+public sealed class Ed25519KeyAlgorithm() : PublicKeyAlgorithm("ssh-ed25519", "ssh-ed25519", "SHA512")
+{
+    public override IKeyPair CreateKeyPair() => new UnverifiableKeyAlgorithm.OpaqueKey(KeyAlgorithmName);
+    public override IKeyPair GenerateKeyPair(int? keySizeInBits) => throw new NotSupportedException();
+    public override ISigner CreateSigner(IKeyPair keyPair) => throw new NotSupportedException();
+    public override IVerifier CreateVerifier(IKeyPair keyPair) => new Verifier(keyPair.GetPublicKeyBytes(null));
+
+    private sealed class Verifier(Microsoft.DevTunnels.Ssh.Buffer keyBytes) : IVerifier
+    {
+        public int DigestLength => 64;
+
+        public bool Verify(Microsoft.DevTunnels.Ssh.Buffer data, Microsoft.DevTunnels.Ssh.Buffer signature)
+        {
+            // The key blob: string "ssh-ed25519", string the 32-byte public key.
+            var reader = new SshDataReader(keyBytes);
+            reader.ReadString(Encoding.ASCII);
+            var verifier = new Ed25519Signer();
+            verifier.Init(false, new Ed25519PublicKeyParameters(reader.ReadBinary().ToArray()));
+            verifier.BlockUpdate(data.ToArray(), 0, data.Count);
+            return verifier.VerifySignature(signature.ToArray());
+        }
+
+        public void Dispose() { }
+    }
+}
+
+/// <summary>
+/// A client key type the transport cannot verify (ssh-rsa with SHA-1, DSA): listed so that such a login
 /// attempt is refused and the client may try its next key, rather than the connection failing. Its key-type name
 /// differs from the real one, so it is never offered as a host key algorithm.
 /// </summary>
 public sealed class UnverifiableKeyAlgorithm(string name) : PublicKeyAlgorithm(name, name + "@unverified", "SHA256")
 {
-    public static readonly string[] Names = { "ssh-rsa", "ssh-ed25519", "ssh-dss", "sk-ssh-ed25519@openssh.com" };
+    public static readonly string[] Names = { "ssh-rsa", "ssh-dss", "sk-ssh-ed25519@openssh.com" };
 
     public override IKeyPair CreateKeyPair() => new OpaqueKey(KeyAlgorithmName);
     public override IKeyPair GenerateKeyPair(int? keySizeInBits) => throw new NotSupportedException();
     public override ISigner CreateSigner(IKeyPair keyPair) => throw new NotSupportedException();
     public override IVerifier CreateVerifier(IKeyPair keyPair) => new Refusing();
 
-    private sealed class OpaqueKey(string keyAlgorithmName) : IKeyPair
+    internal sealed class OpaqueKey(string keyAlgorithmName) : IKeyPair
     {
         private Microsoft.DevTunnels.Ssh.Buffer _bytes;
         public string KeyAlgorithmName => keyAlgorithmName;
