@@ -97,6 +97,36 @@ public sealed class ExecFtpTests : IDisposable
     }
 
     [Fact]
+    public void BuiltInShellListsOnlyFoldersTheUserMayRead()
+    {
+        File.WriteAllText(Path.Combine(Folder("config"), "config.yaml"), $"""
+            sshBindings:
+              - endpoint: 127.0.0.1:{_port}
+                shell: true
+            keys:
+              - config/keys
+            sshShell:
+              type: Server
+            """);
+        File.WriteAllText(Path.Combine(Folder("drop"), "secret.txt"), "");
+        using var container = RegistrationExtensions.Create(new AppBootstrap());
+        var handler = new ConsoleAppVerbHandler(container.Kernel);
+        handler.HandleVerb(new GenerateSingleKeyCliOptions { KeyFile = Path.Combine(Folder("config/keys"), "ecdsa.key"), Algorithm = AsymmetricKeyAlgorithmName.ECDSA });
+        handler.HandleVerb(new UserAddCliOptions { Username = "bob", Password = "pw", RootDirectory = Folder("bob") });
+        handler.HandleVerb(new PathCliOptions { Username = "bob", VirtualPath = "/drop", PhysicalPath = Folder("drop"), SetFileAccessString = "create" });
+
+        using (Run(container))
+        {
+            using var bob = new SshClient("127.0.0.1", _port, "bob", "pw");
+            bob.Connect();
+            var listed = bob.RunCommand("ls /");
+            Assert.Equal(("drop/\n", 0), (listed.Result, listed.ExitStatus));
+            var refused = bob.RunCommand("ls /drop");
+            Assert.Equal(("ls: /drop: No such directory\n", 1), (refused.Result, refused.ExitStatus));
+        }
+    }
+
+    [Fact]
     public void FtpListenersServeFtpUsersWithinTheirRights()
     {
         var ftpPort = ServerTests.FreePort();

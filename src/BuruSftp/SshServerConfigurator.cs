@@ -120,7 +120,7 @@ namespace burusftp
             // enum's default value is compared.
             var isVirtual = shellType.GetValueOrDefault(_options.Terminal.Type.GetValueOrDefault()) == ShellType.Virtual;
             if (isVirtual)
-                _providerFactory.PrepareShell(e, (ExecutionContext)e.Context);
+                _providerFactory.PrepareShell((FileServer)sender!, e, (ExecutionContext)e.Context);
             else
                 TerminalSession.Attach(e, context);
         }

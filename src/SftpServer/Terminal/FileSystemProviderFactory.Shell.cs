@@ -10,18 +10,18 @@ namespace burusftp
         /// The server's own (virtual) shell: <c>pwd</c>, <c>cd</c>, <c>ls</c> and <c>exit</c> over the session's virtual
         /// file system, one command for an exec request, a prompt per line otherwise.
         /// </summary>
-        public void PrepareShell(ShellStartingEventArgs e, ExecutionContext context)
+        public void PrepareShell(FileServer server, ShellStartingEventArgs e, ExecutionContext context)
         {
-            var server = GetFileSystem(e.Session).Server;
+            var session = new SafeSession(server, e.Session, Stream.Null, GetFileSystem(e.Session));
             var channel = e.Channel;
-            e.Runner = () => Task.Run(() => new VirtualShell(server, channel).Run(e.Command));
+            e.Runner = () => Task.Run(() => new VirtualShell(session, channel).Run(e.Command));
         }
     }
 }
 
 namespace Rebex.SftpServer.Terminal
 {
-    internal sealed class VirtualShell(VirtualServer server, ShellChannel channel)
+    internal sealed class VirtualShell(SafeSession session, ShellChannel channel)
     {
         private readonly Stream output = channel.GetOutputStream();
         private readonly bool echo = channel.Term != null;
@@ -80,11 +80,11 @@ namespace Rebex.SftpServer.Terminal
                 case "pwd":
                     WriteLine(directory);
                     break;
-                case "cd" when server.GetEntry(virtualPath) is { IsDirectory: true }:
+                case "cd" when CanList(path):
                     directory = path;
                     break;
-                case "ls" when server.GetEntry(virtualPath) is { IsDirectory: true }:
-                    foreach (var child in server.List(virtualPath).OrderBy(c => c.Name, StringComparer.Ordinal))
+                case "ls" when CanList(path):
+                    foreach (var child in session.FileSystem.Server.List(virtualPath).OrderBy(c => c.Name, StringComparer.Ordinal))
                         WriteLine(child.IsDirectory ? child.Name + "/" : child.Name);
                     break;
                 case "cd" or "ls":
@@ -98,6 +98,10 @@ namespace Rebex.SftpServer.Terminal
             }
             return null;
         }
+
+        /// <summary>A directory the session may list, by the permission checks SFTP uses.</summary>
+        private bool CanList(string path) => session.FileSystem.Server.GetEntry(FileSystemContext.ToVirtualPath(path)) is { IsDirectory: true }
+            && session.IsAllowed(path, FileSystemOperation.List, FileSystemObjectType.Directory);
 
         private void Prompt()
         {
