@@ -233,7 +233,8 @@ internal sealed class SshConnection
                     }
                     catch (Exception ex)
                     {
-                        _owner._server.RaiseError(ex, _owner._info);
+                        // A connection the client dropped or the session timeout closed is an I/O failure to the project.
+                        _owner._server.RaiseError(ex is SshConnectionException ? new IOException(ex.Message.ReplaceLineEndings(" "), ex) : ex, _owner._info);
                     }
                     await _shell.CloseAsync(exitStatus).ConfigureAwait(false);
                 });
