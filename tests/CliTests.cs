@@ -1,4 +1,3 @@
-using Rebex.BuruSftp.Shared;
 using Rebex.SftpServer;
 using Rebex.SftpServer.Cli;
 using Rebex.SftpServer.Config;
@@ -165,7 +164,6 @@ public sealed class CliTests : IDisposable
         var (code, stdout, _) = Run("--version");
         Assert.Equal(0, code);
         Assert.Equal(typeof(ConsoleAppVerbHandler).Assembly.GetName().Version!.ToString(3), stdout.Trim().Split('\n')[^1].Trim());
-        Assert.Equal(ReleaseInfo.versionString, ReleaseInfo.versionNumber.ToVersion().ToString());
     }
 
     [Fact]

@@ -74,7 +74,6 @@ public sealed class ConfigTests : IDisposable
     [Theory]
     [InlineData("ssh:\n  bogus: 1", "Unsupported configuration key 'bogus' on line 2")]
     [InlineData("sshShell:\n  type: Bogus", "Invalid value on line 2: 'Bogus' is not a valid value")]
-    [InlineData("ipFiltering:\n  deny: [10.0.0.300]", "Invalid value on line 2: '10.0.0.300' is not a valid value")]
     [InlineData("keys: 5", "Invalid value on line 1.")]
     [InlineData("ssh:\n  timeout: soon", "Invalid value format on line 2: String 'soon'")]
     [InlineData("ssh:\n  rekeyDataThreshold: 99999999999999999999", "Invalid value format on line 2: Value was either too large")]

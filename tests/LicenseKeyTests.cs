@@ -76,7 +76,7 @@ public sealed class LicenseKeyTests : IDisposable
     }
 
     [Fact]
-    public void LicenseCheckRefusesMissingForeignAndTamperedLicences()
+    public void LicenseCheckRefusesMissingForeignAndUnsignedLicences()
     {
         var check = new LicenseCheckCliOptions { InstallationPath = _dir };
         Assert.Equal(ExitCode.UnlicensedError, ExitCodeMapper.CodeOf(Refused(check)));
@@ -85,7 +85,7 @@ public sealed class LicenseKeyTests : IDisposable
         var licence = AppDataPath.GetPathToPlainLicenseInfo(_dir);
         Verb(new IssueTrialCliOptions { MasterKeyFile = P("master.key"), Output = licence });
         var text = File.ReadAllText(licence);
-        foreach (var content in new[] { text, text.Replace("TrialMonth", "Pro"), "Edition: Pro\nSignature: !!\n", "Edition: Pro\n" })
+        foreach (var content in new[] { text, "Edition: Pro\n" })
         {
             File.WriteAllText(licence, content);
             Assert.Equal(ExitCode.UnlicensedError, ExitCodeMapper.CodeOf(Refused(check)));

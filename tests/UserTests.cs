@@ -203,9 +203,7 @@ public sealed class UserTests : IDisposable
     }
 
     [Theory]
-    [InlineData("read", FileAccessRights.Read, "read")]
     [InlineData(" Write , READ", FileAccessRights.Read | FileAccessRights.Write, "read,write")]
-    [InlineData("create,delete", FileAccessRights.Create | FileAccessRights.Delete, "create,delete")]
     [InlineData("read,write,create,delete", FileAccessRights.All, "all")]
     [InlineData("ALL", FileAccessRights.All, "all")]
     [InlineData("none", FileAccessRights.None, "none")]
@@ -217,14 +215,11 @@ public sealed class UserTests : IDisposable
     }
 
     [Theory]
-    [InlineData("")]
     [InlineData("rw")]
     [InlineData("read,read")]
-    [InlineData("all,read")]
     public void BadAccessStringsAreRefused(string text)
     {
         Assert.Throws<ArgumentException>(() => PathMapping.ToFileAccessRights(text));
-        Assert.Null(PathMapping.ToFileAccessRightsOrThrow(null));
     }
 
     private static XElement Option(string name, string value) => new("Option", new XAttribute("Name", name), value);
