@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Runtime.InteropServices;
 using DasMulli.Win32.ServiceUtils;
 using Rebex.BuruSftp.BuruPostInstaller;
@@ -34,6 +35,17 @@ public sealed class ServiceInstallerTests : IDisposable
         return new ConsoleAppVerbHandler(kernel);
     }
 
+    /// <summary>Has the service manager stand-in report the service running, a sleeping process standing for it (unlicensed, `run` never stays up).</summary>
+    private static Process Running(string name)
+    {
+        var sleep = Process.Start("sleep", "60")!;
+        var service = Win32ServiceManager.Find(name) ?? new ServiceDefinition { Name = name };
+        Win32ServiceManager.DeleteService(name);
+        (service.Pid, service.Running) = (sleep.Id, true);
+        Win32ServiceManager.CreateOrUpdateService(service);
+        return sleep;
+    }
+
     [DllImport("libc")]
     private static extern int kill(int pid, int sig);
 
@@ -65,16 +77,30 @@ public sealed class ServiceInstallerTests : IDisposable
         Assert.False(service.Exists());
 
         handler.HandleVerb(new SvcInstallCliOptions());
-        handler.HandleVerb(new SvcInstallCliOptions());
+        handler.HandleVerb(new SvcInstallCliOptions { ServiceUser = "root" });
         var registration = Win32ServiceManager.Find(nvrct.qjvtn)!;
         Assert.EndsWith("burusftp' run --service", registration.CommandLine);
+        Assert.Equal("root", registration.Account);
         Assert.True(service.Exists());
 
+        using var server = Running(nvrct.qjvtn);
         handler.HandleVerb(new SvcStopCliOptions());
+        Assert.True(server.WaitForExit(5000));
+        Assert.False(Win32ServiceManager.IsRunning(nvrct.qjvtn));
         handler.HandleVerb(new SvcUninstallCliOptions());
         Assert.False(service.Exists());
         Assert.Throws<InvalidOperationException>(() => handler.HandleVerb(new SvcUninstallCliOptions()));
         Assert.Throws<InvalidOperationException>(() => handler.HandleVerb(new SvcStartCliOptions()));
+    }
+
+    [Fact]
+    public void SvcStartAndRestartReportThatTheUnlicensedServerDidNotStart()
+    {
+        var handler = Handler(out _);
+        handler.HandleVerb(new SvcInstallCliOptions());
+        Assert.Contains("did not start", Assert.ThrowsAny<Exception>(() => handler.HandleVerb(new SvcStartCliOptions())).Message);
+        Assert.Contains("This product is unlicensed", File.ReadAllText(Win32ServiceManager.LogFile(nvrct.qjvtn)));
+        Assert.Contains("did not start", Assert.ThrowsAny<Exception>(() => handler.HandleVerb(new SvcRestartCliOptions())).Message);
     }
 
     [Fact]
