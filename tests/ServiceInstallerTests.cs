@@ -2,12 +2,15 @@ using System.Diagnostics;
 using System.Runtime.InteropServices;
 using DasMulli.Win32.ServiceUtils;
 using Rebex.BuruSftp.BuruPostInstaller;
+using Rebex.SftpServer.Cli;
 using Rebex.SftpServer.Config;
 using Rebex.SftpServer.ConsoleApp;
 using Rebex.SftpServer.ConsoleApp.Cli;
 using Rebex.SftpServer.ConsoleApp.Installer;
 using Rebex.SftpServer.Users;
 using ojxzz;
+using Spectre.Console;
+using Spectre.Console.Testing;
 using Xunit;
 
 namespace tests;
@@ -33,6 +36,25 @@ public sealed class ServiceInstallerTests : IDisposable
     {
         kernel = RegistrationExtensions.Create(new AppBootstrap()).Kernel;
         return new ConsoleAppVerbHandler(kernel);
+    }
+
+    /// <summary>Runs a verb whose prompts (Spectre's console) take the answers in turn, the setup's key question its default; returns what it printed.</summary>
+    private static string Answering(ConsoleAppVerbHandler handler, VerbOptionsBase verb, params string[] answers)
+    {
+        var (console, input) = (new TestConsole().Interactive(), Console.In);
+        foreach (var answer in answers) console.Input.PushTextWithEnter(answer);
+        AnsiConsole.Console = console;
+        Console.SetIn(new StringReader(""));
+        try
+        {
+            var (stdout, stderr) = CliTests.Capture(() => handler.HandleVerb(verb));
+            return stdout + stderr;
+        }
+        finally
+        {
+            Console.SetIn(input);
+            Rebex.SftpServer.Util.Console.Output.Reset();
+        }
     }
 
     /// <summary>Has the service manager stand-in report the service running, a sleeping process standing for it (unlicensed, `run` never stays up).</summary>
@@ -101,6 +123,51 @@ public sealed class ServiceInstallerTests : IDisposable
         Assert.Contains("did not start", Assert.ThrowsAny<Exception>(() => handler.HandleVerb(new SvcStartCliOptions())).Message);
         Assert.Contains("This product is unlicensed", File.ReadAllText(Win32ServiceManager.LogFile(nvrct.qjvtn)));
         Assert.Contains("did not start", Assert.ThrowsAny<Exception>(() => handler.HandleVerb(new SvcRestartCliOptions())).Message);
+    }
+
+    [Fact]
+    public void InteractiveInstallRegistersServicesAndAddsTheUserOnlyOnce()
+    {
+        var handler = Handler(out var kernel);
+        // services: install, account, automatic start, no start now (twice); user: add, name, root, web admin, password
+        Answering(handler, new InstallCliOptions(), "", "", "", "n", "", "", "", "n", "", "alice", _dir, "y", "secret1");
+        Assert.Equal("Automatic", Win32ServiceManager.Find(nvrct.qjvtn)!.StartMode);
+        Assert.True(Win32ServiceManager.Exists(nvrct.fmrlu));
+        Assert.True(kernel.Resolve<IUserManager>().TryGetUserData("alice", out var alice));
+        Assert.True(alice.Password!.Verify("secret1"));
+        Assert.Equal((_dir, "webadmin"), (alice.PathMappings.Single().PhysicalPath, alice.Roles.Single()));
+
+        Assert.Contains("User alice already exists", Answering(handler, new InstallCliOptions(), "n", "n", "", "alice"));
+    }
+
+    [Fact]
+    public void SilentInstallOnAFreshFolderWritesTheSshPortAndRegistersBothServices()
+    {
+        var handler = Handler(out _);
+        // Unlicensed, `run` never stays up, and a failed start ends the installing process: the server's service runs already.
+        using var server = Running(nvrct.qjvtn);
+        handler.HandleVerb(new InstallCliOptions { Silent = true, SshPort = 2300 });
+        server.Kill();
+        Assert.Contains("- endpoint: 0.0.0.0:2300\n    sftp: true", File.ReadAllText(Const.ServerConfigPath));
+        Assert.EndsWith("burusftp' run --service", Win32ServiceManager.Find(nvrct.qjvtn)!.CommandLine);
+        Assert.EndsWith("burusftpwa' run --service", Win32ServiceManager.Find(nvrct.fmrlu)!.CommandLine);
+    }
+
+    [Fact]
+    public void UninstallBacksUpUsersAndConfigurationAndRemovesServicesOnlyWhenConfirmed()
+    {
+        var handler = Handler(out _);
+        PostInstallSteps.InitializeConfiguration();
+        handler.HandleVerb(new UserAddCliOptions { Username = "alice", Password = "pw" });
+        PostInstallSteps.InstallSftpService(new SvcInstallCliOptions());
+        PostInstallSteps.InstallWebAdminService(new SvcInstallCliOptions());
+
+        Answering(handler, new UninstallCliOptions(), "n", "n");
+        Assert.True(Win32ServiceManager.Exists(nvrct.qjvtn) && Win32ServiceManager.Exists(nvrct.fmrlu));
+        Answering(handler, new UninstallCliOptions(), "", "");
+        Assert.False(Win32ServiceManager.Exists(nvrct.qjvtn) || Win32ServiceManager.Exists(nvrct.fmrlu));
+        var backup = Directory.GetDirectories(Path.Combine(_dir, "backup")).Max()!;
+        Assert.True(File.Exists(Path.Combine(backup, "data", "users.ldb")) && File.Exists(Path.Combine(backup, "config", "config.yaml")));
     }
 
     [Fact]
