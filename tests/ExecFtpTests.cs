@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -135,6 +136,37 @@ public sealed class ExecFtpTests : IDisposable
         using (var container = RegistrationExtensions.Create(new AppBootstrap()))
             Assert.IsType<DomainException>(Assert.ThrowsAny<AggregateException>(() => Run(container)).InnerException);
         Assert.Throws<SocketException>(() => new TcpClient().Connect(IPAddress.Loopback, ftpPort));
+    }
+
+    [Fact]
+    public void FtpOverExplicitTlsServesWithTheCertgenCertificate()
+    {
+        var (ftpPort, certificate) = (ServerTests.FreePort(), Path.Combine(Folder("config"), "ftp.pem"));
+        File.WriteAllText(Path.Combine(_dir, "config", "config.yaml"), $"""
+            keys:
+              - config/keys
+            ftp:
+              listeners:
+                - endpoint: 127.0.0.1:{ftpPort}
+                  mode: ExplicitTls
+                  certificate: config/ftp.pem
+            """);
+        File.WriteAllText(Path.Combine(Folder("rw"), "hello.txt"), "hi");
+        using var container = RegistrationExtensions.Create(new AppBootstrap());
+        var handler = new ConsoleAppVerbHandler(container.Kernel);
+        handler.HandleVerb(new GenerateSingleKeyCliOptions { KeyFile = Path.Combine(Folder("config/keys"), "ecdsa.key"), Algorithm = AsymmetricKeyAlgorithmName.ECDSA });
+        handler.HandleVerb(new CertGenCliOptions { CertFile = certificate, Subject = "127.0.0.1" });
+        handler.HandleVerb(new UserAddCliOptions { Username = "alice", Password = "pw", RootDirectory = Folder("rw"), FtpEnabled = OptionsBooleanValue.True });
+
+        // FtpWebRequest garbles TLS data connections off Windows; Python's client trusts only the certificate certgen wrote.
+        using (Run(container))
+        using (var client = Process.Start(new ProcessStartInfo("python3", ["-c", """
+            import ftplib, ssl, sys
+            tls = ssl.create_default_context(cafile=sys.argv[1]); tls.check_hostname = False
+            ftp = ftplib.FTP_TLS(context=tls); ftp.connect("127.0.0.1", int(sys.argv[2])); ftp.login("alice", "pw"); ftp.prot_p()
+            print(ftp.nlst())
+            """, certificate, ftpPort.ToString()]) { RedirectStandardOutput = true })!)
+            Assert.Contains("'hello.txt'", client.StandardOutput.ReadToEnd());
     }
 
     private static string Ftp(string url, string user, string method, string? upload = null)
