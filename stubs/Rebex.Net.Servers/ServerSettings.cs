@@ -114,9 +114,12 @@ public class SshServerParameters
         // The transport offers only the algorithms a host key is there for; the same list checks client keys, of
         // every supported type whatever the host-key list holds.
         Fill(config.PublicKeyAlgorithms, _hostKey, HostKeys, HostKeyAlgorithms != SshHostKeyAlgorithm.None);
-        foreach (var name in Names(HostKeys).Except(_hostKey))
-            config.PublicKeyAlgorithms.Add(new ClientKeyAlgorithm(HostKeys.First(a => a?.Name == name)!));
-        config.PublicKeyAlgorithms.Add(new Ed25519KeyAlgorithm());
+        PublicKeyAlgorithm[] clientKeys = [.. config.PublicKeyAlgorithms.Select(a => new ClientKeyAlgorithm(a!, a!.KeyAlgorithmName)),
+            .. Names(HostKeys).Except(_hostKey).Select(name => HostKeys.First(a => a?.Name == name)!).Select(a => new ClientKeyAlgorithm(a, a.KeyAlgorithmName + "@client")),
+            new ClientKeyAlgorithm(new Ed25519KeyAlgorithm(), "ssh-ed25519")];
+        config.PublicKeyAlgorithms.Clear();
+        foreach (var algorithm in clientKeys)
+            config.PublicKeyAlgorithms.Add(algorithm);
         foreach (var name in UnverifiableKeyAlgorithm.Names)
             config.PublicKeyAlgorithms.Add(new UnverifiableKeyAlgorithm(name));
         // Diffie-Hellman groups are 2048 (group 14) and 4096 (group 16) bits.

@@ -112,7 +112,7 @@ internal sealed class SshConnection
             SshAuthenticationType.ClientPublicKeyQuery when key != null => Principal(e.Username!),
             SshAuthenticationType.ClientPassword =>
                 _server.Authenticate(info, e.Username!, e.Password, null) ? Principal(e.Username!) : null,
-            SshAuthenticationType.ClientPublicKey when key != null =>
+            SshAuthenticationType.ClientPublicKey when key != null && Rebex.Security.Cryptography.ClientKeyAlgorithm.IsVerified(key) =>
                 _server.Authenticate(info, e.Username!, null, key.GetPublicKeyBytes(key.KeyAlgorithmName).ToArray()) ? Principal(e.Username!) : null,
             _ => null,
         }, TaskScheduler.Default);

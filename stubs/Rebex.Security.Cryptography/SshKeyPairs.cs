@@ -36,16 +36,36 @@ public static class SshKeyPairs
 }
 
 /// <summary>
-/// A client key type the host-key list leaves out: verified by the transport's algorithm under a key-type name no
-/// host key has, so it is never offered as a host key algorithm.
+/// A key algorithm as the transport checks client keys with it, recording the keys whose signature held: the transport
+/// goes on to ask for the login of a signed request whose signature failed, so only a recorded key may log in. Under a
+/// key-type name no host key has (a type the host-key list leaves out), it is never offered as a host key algorithm.
 /// </summary>
-public sealed class ClientKeyAlgorithm(PublicKeyAlgorithm algorithm)
-    : PublicKeyAlgorithm(algorithm.Name, algorithm.KeyAlgorithmName + "@client", algorithm.HashAlgorithmName)
+public sealed class ClientKeyAlgorithm(PublicKeyAlgorithm algorithm, string keyAlgorithmName)
+    : PublicKeyAlgorithm(algorithm.Name, keyAlgorithmName, algorithm.HashAlgorithmName)
 {
+    private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<IKeyPair, object> Verified = new();
+
+    public static bool IsVerified(IKeyPair key) => Verified.TryGetValue(key, out _);
+
     public override IKeyPair CreateKeyPair() => algorithm.CreateKeyPair();
     public override IKeyPair GenerateKeyPair(int? keySizeInBits) => throw new NotSupportedException();
-    public override ISigner CreateSigner(IKeyPair keyPair) => throw new NotSupportedException();
-    public override IVerifier CreateVerifier(IKeyPair keyPair) => algorithm.CreateVerifier(keyPair);
+    public override ISigner CreateSigner(IKeyPair keyPair) => algorithm.CreateSigner(keyPair);
+    public override IVerifier CreateVerifier(IKeyPair keyPair) => new Recording(algorithm.CreateVerifier(keyPair), keyPair);
+
+    private sealed class Recording(IVerifier verifier, IKeyPair key) : IVerifier
+    {
+        public int DigestLength => verifier.DigestLength;
+
+        public bool Verify(Microsoft.DevTunnels.Ssh.Buffer data, Microsoft.DevTunnels.Ssh.Buffer signature)
+        {
+            var held = verifier.Verify(data, signature);
+            if (held)
+                Verified.AddOrUpdate(key, key);
+            return held;
+        }
+
+        public void Dispose() => verifier.Dispose();
+    }
 }
 
 /// <summary>Ed25519 client keys, verified through BouncyCastle; no Ed25519 host key is loaded, so never offered as one.</summary>
