@@ -80,10 +80,10 @@ namespace Rebex.SftpServer.Terminal
                 case "pwd":
                     WriteLine(directory);
                     break;
-                case "cd" when CanList(path):
+                case "cd" when CanList(path, virtualPath):
                     directory = path;
                     break;
-                case "ls" when CanList(path):
+                case "ls" when CanList(path, virtualPath):
                     foreach (var child in session.FileSystem.Server.List(virtualPath).OrderBy(c => c.Name, StringComparer.Ordinal))
                         WriteLine(child.IsDirectory ? child.Name + "/" : child.Name);
                     break;
@@ -100,7 +100,7 @@ namespace Rebex.SftpServer.Terminal
         }
 
         /// <summary>A directory the session may list, by the permission checks SFTP uses.</summary>
-        private bool CanList(string path) => session.FileSystem.Server.GetEntry(FileSystemContext.ToVirtualPath(path)) is { IsDirectory: true }
+        private bool CanList(string path, string virtualPath) => session.FileSystem.Server.GetEntry(virtualPath) is { IsDirectory: true }
             && session.IsAllowed(path, FileSystemOperation.List, FileSystemObjectType.Directory);
 
         private void Prompt()
