@@ -108,7 +108,8 @@ public sealed class UserTests : IDisposable
         Assert.Null(Get("carol"));
 
         var hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes("pw" + "NaCl")));
-        Run(new UserAddCliOptions { Username = "carol", PasswordHash = "password-first,0x" + hash + "," + Convert.ToHexString(Encoding.UTF8.GetBytes("NaCl")) });
+        // A hash backs an explicit --password-auth as --password does.
+        Run(new UserAddCliOptions { Username = "carol", PasswordHash = "password-first,0x" + hash + "," + Convert.ToHexString(Encoding.UTF8.GetBytes("NaCl")), PasswordAuth = AuthenticationMode.Required });
         Assert.True(Get("carol")!.Password!.Verify("pw"));
         Assert.Equal(HashingAlgorithmId.SHA256, Get("carol")!.Password!.Algorithm);
         Run(new UserAddCliOptions { Username = "dave", RootDirectory = Dir("d"), ReadOnly = true });

@@ -52,9 +52,8 @@ namespace Rebex.SftpServer.ConsoleApp.Options
 				throw DomainException.New(new ArgumentException("Cannot set both password and windows authentication."));
 			}
 
-			// Password auth may only be switched on when a password or a Windows account backs it;
-			// a hash alone does not satisfy this check, unlike --password or -p.
-			if (options is { PromptForPassword: false, Password: null, PasswordAuth: not null and not AuthenticationMode.None } && options.WinAccount == null)
+			// Password auth may only be switched on when a password, a hash or a Windows account backs it.
+			if (options is { PromptForPassword: false, Password: null, PasswordHash: null, PasswordAuth: not null and not AuthenticationMode.None } && options.WinAccount == null)
 			{
 				throw DomainException.New(new ArgumentException("Cannot set --password-auth without password or --win-account"));
 			}
