@@ -93,11 +93,11 @@ public class FileTreeTracker
     private void RemoveDirectoryCore(string path)
     {
         string child;
-        while ((child = directories.FirstOrDefault(p => p.StartsWith(path + "/"))!) != null) RemoveDirectoryCore(child);
+        while ((child = directories.FirstOrDefault(p => p.StartsWith(path + "/", StringComparison.OrdinalIgnoreCase))!) != null) RemoveDirectoryCore(child);
 
         // ToArray copies the matches first, because the set cannot be modified while it is being
         // enumerated.
-        foreach (var file in files.Where(p => p.StartsWith(path + "/")).ToArray())
+        foreach (var file in files.Where(p => p.StartsWith(path + "/", StringComparison.OrdinalIgnoreCase)).ToArray())
             RemoveFileCore(file);
 
         if (directories.Remove(path))
@@ -117,9 +117,9 @@ public class FileTreeTracker
     {
         var wasTracked = directories.Remove(oldPath);
         string child;
-        while ((child = directories.FirstOrDefault(p => p.StartsWith(oldPath + "/"))!) != null) MoveDirectoryCore(child, newPath + "/" + child.Substring(oldPath.Length + 1, child.Length - (oldPath.Length + 1)));
+        while ((child = directories.FirstOrDefault(p => p.StartsWith(oldPath + "/", StringComparison.OrdinalIgnoreCase))!) != null) MoveDirectoryCore(child, newPath + "/" + child.Substring(oldPath.Length + 1, child.Length - (oldPath.Length + 1)));
 
-        foreach (var file in files.Where(p => p.StartsWith(oldPath + "/")).ToArray())
+        foreach (var file in files.Where(p => p.StartsWith(oldPath + "/", StringComparison.OrdinalIgnoreCase)).ToArray())
         {
             var movedFile = newPath + "/" + file.Substring(oldPath.Length + 1, file.Length - (oldPath.Length + 1));
             MoveFileCore(file, movedFile);
