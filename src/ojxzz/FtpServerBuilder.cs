@@ -82,10 +82,10 @@ public partial class FtpServerBuilder(
       // An empty lookup result and a result with no IPv4 address are reported separately, so the
       // message shows which case failed.
       if (addresses.Length == 0)
-        hwhqk.vjagt($"Failed to resolve external address [s]{GetEscapedAddress()}[/]: No addresses found.");
+        throw hwhqk.vjagt($"Failed to resolve external address [s]{GetEscapedAddress()}[/]: No addresses found.");
       var ipv4Addresses = addresses.Where(static address => address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork).ToArray();
       if (ipv4Addresses.Length == 0)
-        hwhqk.vjagt($"No IPv4 addresses found for external address [s]{GetEscapedAddress()}[/].");
+        throw hwhqk.vjagt($"No IPv4 addresses found for external address [s]{GetEscapedAddress()}[/].");
       // Only the first IPv4 address is used, even when the lookup returns several.
       return ipv4Addresses[0];
     }
