@@ -18,7 +18,16 @@ public static class ServiceWrapping
 
         var contentLoader = kernel.Resolve<RuntimeContentLoader>();
         var runtimeContents = await contentLoader.LoadAsync().ConfigureAwait(false);
-        foreach (var content in runtimeContents) ((IRuntimeComponent)content).Start();
+        try
+        {
+            foreach (var content in runtimeContents) ((IRuntimeComponent)content).Start();
+        }
+        catch
+        {
+            // A failed start disposes every component, so those started before it stop again.
+            foreach (var content in runtimeContents) ((IRuntimeComponent)content).Dispose();
+            throw;
+        }
 
         var stateHolder = kernel.Resolve<StateHolder<RuntimeState>>();
         // The state is cloned and replaced rather than changed in place, so readers holding the
