@@ -41,6 +41,8 @@ namespace Rebex.BuruSftp
             {
                 try
                 {
+                    if (_processes.ContainsKey(session.Info.SessionId))
+                        throw new InvalidOperationException("Previous command has not finished yet.");
                     var currentDirectory = channel.CurrentDirectory;
                     var workingDirectory = ctx.Session.GetNativePath(currentDirectory);
                     PipeHelper.CreatePipe(out var outputRead, out var outputWrite, 524288);
@@ -56,12 +58,11 @@ namespace Rebex.BuruSftp
                         StandardOutput = outputWrite,
                     };
 
-                    if (_processes.ContainsKey(session.Info.SessionId))
-                        throw new InvalidOperationException("Previous command has not finished yet.");
+                    var added = false;
                     try
                     {
                         using var remoteProcess = RemoteProcess.Start(poptions, true, null);
-                        if (!_processes.TryAdd(session.Info.SessionId, remoteProcess))
+                        if (!(added = _processes.TryAdd(session.Info.SessionId, remoteProcess)))
                             throw new InvalidOperationException("Previous command has not finished yet. Race condition.");
 
                         Task outputTask = PipeHelper.CopyToStreamAsync(outputRead, channel.GetOutputStream(), true);
@@ -73,7 +74,10 @@ namespace Rebex.BuruSftp
                     }
                     finally
                     {
-                        _processes.TryRemove(session.Info.SessionId, out var _);
+                        // Only this command's own entry is removed; a rejected one leaves the running
+                        // command's entry and closes its unused pipes.
+                        if (added) _processes.TryRemove(session.Info.SessionId, out var _);
+                        else foreach (var pipe in new[] { outputRead, outputWrite, errorRead, errorWrite }) pipe.Dispose();
                     }
                 }
                 catch (Exception exc)
