@@ -47,10 +47,9 @@ public class VirtualFileServer : IDisposable
         _virtualServer = VirtualServerFactory.Create(_rootFileSystem);
         // If anything below throws, Dispose undoes the mounts added so far along with the root, so
         // a partly built server is never left behind.
-        _sessionListener = new SessionListener(_virtualServer, _runtimeContentProvider);
-
         try
         {
+            _sessionListener = new SessionListener(_virtualServer, _runtimeContentProvider);
             if (userMounts.Count <= 0)
             {
                 var defaultMount = new RestrictedDirectory();
@@ -110,7 +109,7 @@ public class VirtualFileServer : IDisposable
         var rootFileSystem = DisposableHelpers.TakeOwnership(ref _rootFileSystem);
         if (rootFileSystem is not null)
         {
-            _sessionListener.Dispose();
+            _sessionListener?.Dispose();
             _virtualServer.Dispose();
 
             while (_mounts.TryPop(out var mountItem))
