@@ -24,7 +24,9 @@ namespace Rebex.BuruSftp
             var aliases = File.ReadAllLines(filename)
                 .Select(SplitLine)
                 .Where(e => e.Alias is not null)
-                .ToDictionary(e => e.Alias, e => e.Command);
+                // An alias defined again on a later line takes that line's command.
+                .GroupBy(e => e.Alias)
+                .ToDictionary(g => g.Key, g => g.Last().Command);
 
             return aliases!;
 
