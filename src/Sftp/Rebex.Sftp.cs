@@ -186,10 +186,7 @@ public class Terminal : IProcess, IAsyncDisposable
         if ((shellProcess is LinuxShellProcess lsp)
                 && this.x > 0 && this.y > 0)
         {
-            // Forwards the raw arguments, not the stored fields, so a zero or negative dimension
-            // on this call reaches the shell even though the stored size kept its earlier positive
-            // value.
-            lsp.SetWindowSize((short)x, (short)y);
+            lsp.SetWindowSize(this.x, this.y);
         }
     }
 
