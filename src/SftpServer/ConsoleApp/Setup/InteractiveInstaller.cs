@@ -169,7 +169,7 @@ namespace Rebex.SftpServer.ConsoleApp.Setup
                 }
                 catch (System.ServiceProcess.TimeoutException e)
                 {
-                    ServiceControlHandler.InstallationFailed("burusftp.exe run");
+                    ServiceControlHandler.InstallationFailed(service == _buruwaSvcInstallHandler ? "burusftpwa.exe run" : "burusftp.exe run");
                     throw e.PreserveStackTrace();
                 }
             }
