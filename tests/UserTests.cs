@@ -242,17 +242,17 @@ public sealed class UserTests : IDisposable
     [Fact]
     public void FilezillaUsersConvertWithGroupPathsAndApproximateRights()
     {
-        var users = lygnr.eqrhf(FzConfig(
+        var users = FilezillaUser.ReadUsers(FzConfig(
             FzUser("eve", true, Sha512("pw"), "staff", Permission("/srv/eve", ["FileRead", "FileDelete", "DirDelete"], "/home")),
             FzUser("mal", true, "md5ish", null)));
-        var eve = users[0].rtioe();
+        var eve = users[0].ToUser();
         Assert.Equal([("/home", "/srv/eve", FileAccessRights.Read | FileAccessRights.Delete), ("/eve", "/srv/home/eve", FileAccessRights.Read | FileAccessRights.Write | FileAccessRights.Create)],
             eve.ayetd.Select(p => (p.VirtualPath, p.PhysicalPath, p.FileAccess)));
         Assert.True(eve.nplzt!.Verify("pw"));
-        Assert.Equal("staff", users[0].xqxku!.sccfv);
-        Assert.Null(users[1].xqxku);
-        Assert.Throws<NotSupportedException>(() => users[1].rtioe());
-        Assert.Equal(new[] { "/" }, atbnn.hqjsd(Permission("/x", [])).rknhm);
+        Assert.Equal("staff", users[0].Group!.Name);
+        Assert.Null(users[1].Group);
+        Assert.Throws<NotSupportedException>(() => users[1].ToUser());
+        Assert.Equal(new[] { "/" }, FilezillaPermission.FromElement(Permission("/x", [])).Aliases);
     }
 
     [Fact]

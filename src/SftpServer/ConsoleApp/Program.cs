@@ -480,10 +480,10 @@ namespace Rebex.SftpServer.ConsoleApp
         /// </summary>
         private void HandleFilezillaUserImport(FilezillaUserImportCliOptions opts)
         {
-            var path = jlgvm.rhagv(opts.ConfigPath);
+            var path = FilezillaUserConfigImporter.GetUserConfig(opts.ConfigPath);
             var um = _sp.Resolve<IUserManager>();
-            var cfgImporter = new jlgvm(path, um);
-            cfgImporter.lcjqf();
+            var cfgImporter = new FilezillaUserConfigImporter(path, um);
+            cfgImporter.Import();
         }
     }
 }

@@ -3,33 +3,33 @@ using System.Xml.XPath;
 
 namespace Rebex.SftpServer.ConsoleApp.Filezilla;
 
-public class hcviv
+public class FilezillaGroup
 {
-    public required string sccfv { get; set; }
+    public required string Name { get; set; }
 
-    public required atbnn[] bqcih { get; set; }
+    public required FilezillaPermission[] Permissions { get; set; }
 
-    public static hcviv dzezk(XElement element)
+    public static FilezillaGroup FromElement(XElement element)
     {
         // A group without a Name attribute aborts the whole import instead of being skipped.
-        var result = new hcviv
+        var result = new FilezillaGroup
         {
-            sccfv = element.Attribute("Name")?.Value
+            Name = element.Attribute("Name")?.Value
                     ?? throw new InvalidOperationException("Missing Name attribute."),
-            bqcih = element.XPathSelectElements("./Permissions/Permission")
-                .Select(atbnn.hqjsd)
+            Permissions = element.XPathSelectElements("./Permissions/Permission")
+                .Select(FilezillaPermission.FromElement)
                 .ToArray()
         };
 
         return result;
     }
 
-    public static hcviv[] jjwzg(XDocument document)
+    public static FilezillaGroup[] ReadGroups(XDocument document)
     {
         // Only groups in a Groups element are matched, and each becomes one entry that users later
         // find by exact name.
         return document.XPathSelectElements("//Groups/Group")
-            .Select(dzezk)
+            .Select(FromElement)
             .ToArray();
     }
 }

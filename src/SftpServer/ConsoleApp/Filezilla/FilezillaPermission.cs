@@ -4,43 +4,43 @@ using Rebex.SftpServer.Config;
 
 namespace Rebex.SftpServer.ConsoleApp.Filezilla;
 
-public class atbnn
+public class FilezillaPermission
 {
-    public required string[] rknhm { get; set; }
+    public required string[] Aliases { get; set; }
 
-    public FileAccessRights uqyzi { get; set; }
+    public FileAccessRights AccessRights { get; set; }
 
-    public required string zdbmx { get; set; }
+    public required string PhysicalPath { get; set; }
 
-    public RuntimeConfig.PathMapping[] rtrpx(string username, bool fillUsername)
+    public RuntimeConfig.PathMapping[] ToPathMappings(string username, bool fillUsername)
     {
         // Only group permissions substitute ":u" with the username, letting one group path serve
         // every member; user paths are taken literally.
         string Optional(string s) => fillUsername ? s.Replace(":u", username) : s;
 
         // Each alias produces its own mapping to the same physical directory with the same rights.
-        var root = rknhm.Select(vp => new RuntimeConfig.PathMapping
+        var root = Aliases.Select(vp => new RuntimeConfig.PathMapping
         {
-            FileAccess = uqyzi,
-            PhysicalPath = Optional(zdbmx),
+            FileAccess = AccessRights,
+            PhysicalPath = Optional(PhysicalPath),
             VirtualPath = Optional(vp)
         }).ToArray();
 
         return root;
     }
 
-    public static atbnn hqjsd(XElement elm)
+    public static FilezillaPermission FromElement(XElement elm)
     {
         var aliases = elm
             .XPathSelectElements("./Aliases/Alias")
             .Select(el => el.Value)
             .ToArray();
 
-        var result = new atbnn
+        var result = new FilezillaPermission
         {
-            rknhm = aliases.Length == 0 ? ["/"] : aliases,
-            zdbmx = elm.Attribute("Dir")?.Value ?? throw new InvalidOperationException("Missing attribute 'Dir'."),
-            uqyzi = GetAccessRights(elm),
+            Aliases = aliases.Length == 0 ? ["/"] : aliases,
+            PhysicalPath = elm.Attribute("Dir")?.Value ?? throw new InvalidOperationException("Missing attribute 'Dir'."),
+            AccessRights = GetAccessRights(elm),
         };
 
         return result;
@@ -52,7 +52,7 @@ public class atbnn
         // which falls through to the unchanged branch.
         var rights = Enum.GetValues(typeof(FilezillaDirectoryPermission))
             .Cast<FilezillaDirectoryPermission>()
-            .Select(p => user.aamnk(p.ToString(), false) ? p : default)
+            .Select(p => user.GetBoolOption(p.ToString(), false) ? p : default)
             .Aggregate(FileAccessRights.None, (current, r) =>
             {
                 // Several FileZilla flags collapse into one right, for example FileRead plus

@@ -3,7 +3,7 @@ using Rebex.SftpServer.Config;
 
 namespace Rebex.SftpServer.ConsoleApp.Filezilla;
 
-public class jlgvm
+public class FilezillaUserConfigImporter
 {
     private const string DefaultConfigFileName = "FileZilla Server.xml";
     private const string DefaultConfigDirectory = @"c:\Program Files (x86)\FileZilla Server";
@@ -11,7 +11,7 @@ public class jlgvm
     private readonly string sourcePath;
     private readonly qihmm userStore;
 
-    public jlgvm(string configPath, qihmm users)
+    public FilezillaUserConfigImporter(string configPath, qihmm users)
     {
         if (configPath == null)
             throw new ArgumentNullException(nameof(configPath));
@@ -28,7 +28,7 @@ public class jlgvm
     /// An empty path falls back to the default install directory, and a directory gets the default
     /// file name appended; only an existing file is returned.
     /// </summary>
-    public static string rhagv(string configurationPath)
+    public static string GetUserConfig(string configurationPath)
     {
         if (string.IsNullOrWhiteSpace(configurationPath))
             configurationPath = DefaultConfigDirectory;
@@ -42,11 +42,11 @@ public class jlgvm
         return configurationPath;
     }
 
-    public void lcjqf()
+    public void Import()
     {
         #region Load and query source configuration
         Serilog.Log.Information("Importing users from \"{File:l}\"", sourcePath);
-        var ftpUsers = lygnr.eqrhf(this.document);
+        var ftpUsers = FilezillaUser.ReadUsers(this.document);
         if (ftpUsers.Length == 0)
         {
             Serilog.Log.Warning("No users found");
@@ -56,16 +56,16 @@ public class jlgvm
         // Eligible users are sorted by name so the listing and the import follow the same stable
         // order.
         var ftpUsersOk = ftpUsers
-            .Where(u => u.ngokj)
-            .OrderBy(u => u.ktznu)
+            .Where(u => u.Enabled)
+            .OrderBy(u => u.Name)
             .ToArray();
 
         if (ftpUsersOk.Length == 0)
             Serilog.Log.Warning("There are no users eligible for import - all users were marked as disabled.");
 
         var skippedAsDisabled = ftpUsers
-            .Where(u => !u.ngokj)
-            .OrderBy(u => u.ktznu)
+            .Where(u => !u.Enabled)
+            .OrderBy(u => u.Name)
             .ToArray();
 
         if (skippedAsDisabled.Length > 0)
@@ -73,7 +73,7 @@ public class jlgvm
             Serilog.Log.Warning("{Users} user(s) are marked as disabled and are not eligible for import:", skippedAsDisabled.Length);
 
             foreach (var disabledUser in skippedAsDisabled)
-                Serilog.Log.Information("  {Username:l}", disabledUser.ktznu);
+                Serilog.Log.Information("  {Username:l}", disabledUser.Name);
         }
 
         // This return is delayed until after the disabled users are listed, so the log still
@@ -81,13 +81,13 @@ public class jlgvm
         if (ftpUsersOk.Length == 0)
             return;
 
-        var existingUsers = ftpUsersOk.Where(u => userStore.jgvgs(u.ktznu)).ToArray();
+        var existingUsers = ftpUsersOk.Where(u => userStore.jgvgs(u.Name)).ToArray();
         if (existingUsers.Length > 0)
         {
             Serilog.Log.Warning("Found {Users} user(s) which already exist in Buru database and won't be added: ", existingUsers.Length);
 
             foreach (var disabledUser in existingUsers)
-                Serilog.Log.Information("  {Username:l}", disabledUser.ktznu);
+                Serilog.Log.Information("  {Username:l}", disabledUser.Name);
         }
 
         // Except works on reference equality here, which holds because existingUsers was filtered
@@ -101,7 +101,7 @@ public class jlgvm
 
         // Conversion happens before the prompt, so a user with a non-SHA-512 password or missing
         // permissions throws before anything is written.
-        var users = ftpUsersOk.Select(f => f.rtioe()).ToArray();
+        var users = ftpUsersOk.Select(f => f.ToUser()).ToArray();
         Serilog.Log.Information("The following {Count} user(s) will be imported: ", users.Length);
         foreach (var user in users)
         {

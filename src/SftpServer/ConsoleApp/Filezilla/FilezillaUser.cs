@@ -6,64 +6,64 @@ using Rebex.SftpServer.ConsoleApp;
 
 namespace Rebex.SftpServer.ConsoleApp.Filezilla;
 
-public class lygnr
+public class FilezillaUser
 {
-    public bool ngokj { get; set; }
+    public bool Enabled { get; set; }
 
-    public hcviv? xqxku { get; set; }
+    public FilezillaGroup? Group { get; set; }
 
-    public required string ktznu { get; set; }
+    public required string Name { get; set; }
 
-    public string? wfsyo { get; set; }
+    public string? PasswordHash { get; set; }
 
-    public IList<atbnn>? qcbyn { get; set; }
+    public IList<FilezillaPermission>? Permissions { get; set; }
 
-    public string? rpaih { get; set; }
+    public string? Salt { get; set; }
 
-    public pnmbt rtioe()
+    public pnmbt ToUser()
     {
-        ArgumentNullException.ThrowIfNull(qcbyn, "Permissions");
-        ArgumentNullException.ThrowIfNull(wfsyo, "Pass");
+        ArgumentNullException.ThrowIfNull(Permissions, "Permissions");
+        ArgumentNullException.ThrowIfNull(PasswordHash, "Pass");
 
-        var groupDirs = xqxku?.bqcih.SelectMany(p => p.rtrpx(ktznu, true))
+        var groupDirs = Group?.Permissions.SelectMany(p => p.ToPathMappings(Name, true))
             ?? Enumerable.Empty<RuntimeConfig.PathMapping>();
 
-        var userDirs = qcbyn
-            .SelectMany(p => p.rtrpx(ktznu, false));
+        var userDirs = Permissions
+            .SelectMany(p => p.ToPathMappings(Name, false));
 
         // The stored password must be a 128-character hex string, which is 64 bytes, the size of a
         // SHA-512 digest.
-        if (wfsyo.Length != 128)
+        if (PasswordHash.Length != 128)
             throw new NotSupportedException("Password is not SHA-512.");
 
         // Each pair of hex characters becomes one byte, for example "ff" gives 255, and a non-hex
         // pair throws FormatException.
-        var hash = Enumerable.Range(0, wfsyo.Length / 2)
-            .Select(p => byte.Parse(wfsyo.Substring(p * 2, 2), System.Globalization.NumberStyles.HexNumber))
+        var hash = Enumerable.Range(0, PasswordHash.Length / 2)
+            .Select(p => byte.Parse(PasswordHash.Substring(p * 2, 2), System.Globalization.NumberStyles.HexNumber))
             .ToArray();
 
-        var result = new pnmbt(ktznu)
+        var result = new pnmbt(Name)
         {
-            nplzt = new ihxkz(hash, HashingAlgorithmId.SHA512, System.Text.Encoding.ASCII.GetBytes(rpaih), SaltOrder.PasswordFirst),
+            nplzt = new ihxkz(hash, HashingAlgorithmId.SHA512, System.Text.Encoding.ASCII.GetBytes(Salt), SaltOrder.PasswordFirst),
             ayetd = userDirs.Concat(groupDirs).Distinct(VirtualPathComparer.Instance).ToList()
         };
 
         return result;
     }
 
-    private static lygnr FromElement(XElement user, hcviv[] ftpGroups)
+    private static FilezillaUser FromElement(XElement user, FilezillaGroup[] ftpGroups)
     {
-        var groupName = user.lyjnb("Group");
-        var result = new lygnr
+        var groupName = user.GetOption("Group");
+        var result = new FilezillaUser
         {
-            ktznu = user.Attribute("Name")?.Value ?? throw new ArgumentException("Missing attribute 'Name'."),
-            ngokj = user.aamnk("Enabled"),
-            wfsyo = user.lyjnb("Pass"),
-            rpaih = user.lyjnb("Salt"),
-            xqxku = ftpGroups.SingleOrDefault(p => p.sccfv == groupName),
-            qcbyn = user
+            Name = user.Attribute("Name")?.Value ?? throw new ArgumentException("Missing attribute 'Name'."),
+            Enabled = user.GetBoolOption("Enabled"),
+            PasswordHash = user.GetOption("Pass"),
+            Salt = user.GetOption("Salt"),
+            Group = ftpGroups.SingleOrDefault(p => p.Name == groupName),
+            Permissions = user
                 .XPathSelectElements("./Permissions/Permission")
-                .Select(atbnn.hqjsd)
+                .Select(FilezillaPermission.FromElement)
                 .ToList()
         };
 
@@ -71,11 +71,11 @@ public class lygnr
     }
 
     /// <summary>
-    /// Make array of <see cref="lygnr"/> based on XML "FileZilla Server.xml" deserialized to <see cref="XDocument"/>.
+    /// Make array of <see cref="FilezillaUser"/> based on XML "FileZilla Server.xml" deserialized to <see cref="XDocument"/>.
     /// </summary>
-    public static lygnr[] eqrhf(XDocument xmlConfig)
+    public static FilezillaUser[] ReadUsers(XDocument xmlConfig)
     {
-        var groups = hcviv.jjwzg(xmlConfig);
+        var groups = FilezillaGroup.ReadGroups(xmlConfig);
 
         return xmlConfig
             .XPathSelectElements("//Users/User")
@@ -95,18 +95,18 @@ public class lygnr
     }
 }
 
-internal static class wwnlh
+internal static class FilezillaXmlExtensions
 {
     private static XElement? FindOption(XElement elm, string name) => elm.XPathSelectElement("./Option[@Name=\"" + name + "\"]");
-    public static bool aamnk(this XElement elm, string name, bool? defu = null)
+    public static bool GetBoolOption(this XElement elm, string name, bool? defaultValue = null)
     {
         var option = FindOption(elm, name);
         if (option == null)
         {
-            if (!defu.HasValue)
+            if (!defaultValue.HasValue)
                 throw new KeyNotFoundException($"Element {name} was not found in {elm}");
             else
-                return defu.Value;
+                return defaultValue.Value;
         }
 
         // Only "1" or "0", ignoring surrounding whitespace, are accepted; any other value throws.
@@ -118,5 +118,5 @@ internal static class wwnlh
         };
     }
 
-    public static string? lyjnb(this XElement elm, string name) => FindOption(elm, name)?.Value;
+    public static string? GetOption(this XElement elm, string name) => FindOption(elm, name)?.Value;
 }
