@@ -247,8 +247,8 @@ public sealed class UserTests : IDisposable
             FzUser("mal", true, "md5ish", null)));
         var eve = users[0].ToUser();
         Assert.Equal([("/home", "/srv/eve", FileAccessRights.Read | FileAccessRights.Delete), ("/eve", "/srv/home/eve", FileAccessRights.Read | FileAccessRights.Write | FileAccessRights.Create)],
-            eve.ayetd.Select(p => (p.VirtualPath, p.PhysicalPath, p.FileAccess)));
-        Assert.True(eve.nplzt!.Verify("pw"));
+            eve.Paths.Select(p => (p.VirtualPath, p.PhysicalPath, p.FileAccess)));
+        Assert.True(eve.Password!.Verify("pw"));
         Assert.Equal("staff", users[0].Group!.Name);
         Assert.Null(users[1].Group);
         Assert.Throws<NotSupportedException>(() => users[1].ToUser());

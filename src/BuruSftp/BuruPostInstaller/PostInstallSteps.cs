@@ -207,12 +207,12 @@ public static class PostInstallSteps
     public static void CreateUser(
         IKernel container, UserSetupConfiguration userEditModel)
     {  
-        cqjak userManager = container.Resolve<cqjak>(); 
-        pnmbt user = userEditModel.ToUser(userManager);  
+        IUserManager userManager = container.Resolve<IUserManager>(); 
+        UserData user = userEditModel.ToUser(userManager);  
         // Admin access replaces any roles the user had with just "webadmin".
         if(userEditModel.AdminAccess)  
-            user.bguvz = new[] { "webadmin" };  
-        userManager.eibzz(user);  
+            user.Roles = new[] { "webadmin" };  
+        userManager.AddUser(user);  
     }
 
     public static void CreateFirewallRules(

@@ -117,23 +117,23 @@ public class UserSetupConfiguration : ModelBase
 	/// Builds a password-authenticated user. A non-blank root folder is mapped to "/" with full
 	/// access.
 	/// </summary>
-	public pnmbt ToUser(cqjak userManager)
+	public UserData ToUser(IUserManager userManager)
 	{
-		pnmbt user = new pnmbt
+		UserData user = new UserData
 		{
-			dwuij = Username.Trim(),
-			tgyjc = AuthenticationMode.Password
+			Name = Username.Trim(),
+			PasswordAuth = AuthenticationMode.Password
 		};
 		string text = RootDirectory.Trim();
 		if (text != string.Empty)
 		{
-			user.ayetd = new PathMapping[1]
+			user.UserDirs = new PathMapping[1]
 			{
 				new PathMapping("/", text, FileAccessRights.FullAccess)
 			};
 		}
 		// The password is trimmed here, but Validate compares the untrimmed values.
-		userManager.orwct(user, Password.Trim());
+		userManager.SetUserPassword(user, Password.Trim());
 		return user;
 	}
 }

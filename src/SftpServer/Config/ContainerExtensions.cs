@@ -54,7 +54,7 @@ public static class ContainerExtensions
 
             Component.For<UserDatabase, IUserDatabase>().UsingFactoryMethod(() => new UserDatabase(AppDataPath.UserDatabasePath)).LifestyleSingleton(),
             Component.For<UserRepository>().LifestyleSingleton(),
-            Component.For<IUserManager, qihmm, cqjak>().ImplementedBy<UserManager>().LifestyleSingleton(),
+            Component.For<IUserManager>().ImplementedBy<UserManager>().LifestyleSingleton(),
             Component.For<IValidator<User>>().ImplementedBy<UserValidator>().LifestyleSingleton(),
             Component.For<IUserLockoutService>().ImplementedBy<UserLockoutService>().LifestyleSingleton(),
             Component.For<UserOptions>().LifestyleTransient(),

@@ -1,13 +1,13 @@
-using ojxzz;
+using System.Collections.ObjectModel;
 
 namespace Rebex.SftpServer.Users;
 
-public interface IUserManager : qihmm
+public interface IUserManager
 {
 	/// <summary>
 	/// Gives the path mappings that apply to a user in the given context.
 	/// </summary>
-	myvpv<IUserPathMapping> GetPathMappingsForUser(pnmbt user, jyvbq context);
+	ReadOnlyCollection<IUserPathMapping> GetPathMappingsForUser(UserData user, PathMappingProtocol context);
 
 	void AddUser(UserData user);
 	void UpdateUser(UserData user);

@@ -1,5 +1,3 @@
-using ojxzz;
-
 namespace Rebex.SftpServer.Users;
 
 public interface IUserPathMapping
@@ -7,5 +5,5 @@ public interface IUserPathMapping
 	/// <summary>
 	/// Gives the single mapping this object holds.
 	/// </summary>
-	rcnmk GetPathMapping();
+	RuntimeConfig.PathMapping GetPathMapping();
 }

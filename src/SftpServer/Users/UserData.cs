@@ -6,7 +6,7 @@ using Rebex.SftpServer.Terminal;
 namespace Rebex.SftpServer.Users;
 
 /// <summary>
-/// The stored user record (one LiteDB document in users.ldb). Obfuscated and other names are aliases of its members.
+/// The stored user record (one LiteDB document in users.ldb). Other names are aliases of its members.
 /// </summary>
 public class UserData
 {
@@ -51,13 +51,6 @@ public class UserData
 	[BsonIgnore] public IReadOnlyList<PathMapping> PathMappings => Paths;
 	[BsonIgnore] public ShellSettings ShellConfig => Shell;
 	[BsonIgnore] public string? CustomNote => Description;
-
-	// obfuscated names (FileZilla import, installer)
-	[BsonIgnore] public string dwuij { get => Name; set => Name = value; }
-	[BsonIgnore] public AuthenticationMode tgyjc { get => PasswordAuth; set => PasswordAuth = value; }
-	[BsonIgnore] public IReadOnlyList<PathMapping> ayetd { get => Paths; set => Paths = value.ToList(); }
-	[BsonIgnore] public PasswordProposition? nplzt { get => Password; set => Password = value; }
-	[BsonIgnore] public string[] bguvz { get => Roles; set => Roles = value; }
 }
 
 /// <summary>

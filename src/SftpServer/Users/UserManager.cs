@@ -1,13 +1,12 @@
 using System.Collections.ObjectModel;
 using FluentValidation;
-using ojxzz;
 
 namespace Rebex.SftpServer.Users
 {
 	/// <summary>
 	/// The one user manager: users kept in <see cref="UserDatabase"/> (users.ldb).
 	/// </summary>
-	public class UserManager(UserDatabase database) : IUserManager, cqjak
+	public class UserManager(UserDatabase database) : IUserManager
 	{
 		private readonly UserValidator validator = new();
 
@@ -54,13 +53,8 @@ namespace Rebex.SftpServer.Users
 
 		public bool TryGetUserByName(string name, out UserRuntimeConfig user) => TryGetUserData(name, out user);
 
-		public myvpv<IUserPathMapping> GetPathMappingsForUser(pnmbt user, jyvbq context) =>
-			new(context == jyvbq.Ftp && user.FtpEnabled == false ? [] : user.Paths.Cast<IUserPathMapping>().ToList());
-
-		public bool jgvgs(string name) => UserExists(name);
-		public void rxbnc(pnmbt user) => AddUser(user);
-		public void orwct(pnmbt user, string password) => SetUserPassword(user, password);
-		public void eibzz(pnmbt user) => AddUser(user);
+		public ReadOnlyCollection<IUserPathMapping> GetPathMappingsForUser(UserData user, PathMappingProtocol context) =>
+			new(context == PathMappingProtocol.Ftp && user.FtpEnabled == false ? [] : user.Paths.Cast<IUserPathMapping>().ToList());
 	}
 
 	/// <summary>
@@ -78,44 +72,18 @@ namespace Rebex.SftpServer.Users
 			RuleFor(u => u.WindowsAccount).Must(a => UserData.WindowsAccountError(a!) == null).When(u => u.WindowsAccount != null).WithMessage(u => UserData.WindowsAccountError(u.WindowsAccount!)!);
 		}
 	}
-}
-
-namespace ojxzz
-{
-	/// <summary>
-	/// User lookup and add, as the FileZilla importer uses it.
-	/// </summary>
-	public interface qihmm
-	{
-		bool jgvgs(string name);
-		void rxbnc(pnmbt user);
-	}
-
-	/// <summary>
-	/// Password set and user add, as the installer uses it.
-	/// </summary>
-	public interface cqjak
-	{
-		void orwct(pnmbt user, string password);
-		void eibzz(pnmbt user);
-	}
-
-	/// <summary>
-	/// A read-only list of items handed out by the user manager.
-	/// </summary>
-	public class myvpv<T>(IList<T> items) : ReadOnlyCollection<T>(items);
 
 	/// <summary>
 	/// The protocol a user's path mappings are asked for.
 	/// </summary>
-	public enum jyvbq { Sftp, Ftp }
+	public enum PathMappingProtocol { Sftp, Ftp }
 
 	/// <summary>
 	/// Items a user-change handler receives: a removed user, a changed user and the change's context.
 	/// </summary>
-	public record lyzam(string Username);
+	public record RemovedUser(string Username);
 
-	public record jstdg(pnmbt User);
+	public record ChangedUser(UserData User);
 
-	public record exczr(bool IsNew);
+	public record UserChangeContext(bool IsNew);
 }

@@ -20,7 +20,7 @@ public class FilezillaUser
 
     public string? Salt { get; set; }
 
-    public pnmbt ToUser()
+    public UserData ToUser()
     {
         ArgumentNullException.ThrowIfNull(Permissions, "Permissions");
         ArgumentNullException.ThrowIfNull(PasswordHash, "Pass");
@@ -42,10 +42,10 @@ public class FilezillaUser
             .Select(p => byte.Parse(PasswordHash.Substring(p * 2, 2), System.Globalization.NumberStyles.HexNumber))
             .ToArray();
 
-        var result = new pnmbt(Name)
+        var result = new UserData(Name)
         {
-            nplzt = new ihxkz(hash, HashingAlgorithmId.SHA512, System.Text.Encoding.ASCII.GetBytes(Salt), SaltOrder.PasswordFirst),
-            ayetd = userDirs.Concat(groupDirs).Distinct(VirtualPathComparer.Instance).ToList()
+            Password = new PasswordProposition(hash, HashingAlgorithmId.SHA512, System.Text.Encoding.ASCII.GetBytes(Salt), SaltOrder.PasswordFirst),
+            Paths = userDirs.Concat(groupDirs).Distinct(VirtualPathComparer.Instance).ToList()
         };
 
         return result;

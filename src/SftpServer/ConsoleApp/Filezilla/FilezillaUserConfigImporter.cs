@@ -9,9 +9,9 @@ public class FilezillaUserConfigImporter
     private const string DefaultConfigDirectory = @"c:\Program Files (x86)\FileZilla Server";
     private readonly XDocument document;
     private readonly string sourcePath;
-    private readonly qihmm userStore;
+    private readonly IUserManager userStore;
 
-    public FilezillaUserConfigImporter(string configPath, qihmm users)
+    public FilezillaUserConfigImporter(string configPath, IUserManager users)
     {
         if (configPath == null)
             throw new ArgumentNullException(nameof(configPath));
@@ -81,7 +81,7 @@ public class FilezillaUserConfigImporter
         if (ftpUsersOk.Length == 0)
             return;
 
-        var existingUsers = ftpUsersOk.Where(u => userStore.jgvgs(u.Name)).ToArray();
+        var existingUsers = ftpUsersOk.Where(u => userStore.UserExists(u.Name)).ToArray();
         if (existingUsers.Length > 0)
         {
             Serilog.Log.Warning("Found {Users} user(s) which already exist in Buru database and won't be added: ", existingUsers.Length);
@@ -105,8 +105,8 @@ public class FilezillaUserConfigImporter
         Serilog.Log.Information("The following {Count} user(s) will be imported: ", users.Length);
         foreach (var user in users)
         {
-            Serilog.Log.Information("  {Username:l}:", user.dwuij);
-            foreach (var path in user.ayetd)
+            Serilog.Log.Information("  {Username:l}:", user.Name);
+            foreach (var path in user.Paths)
             {
                 Serilog.Log.Information(
                     "    {RootDir:l} => {Phys:l} [{Access:l}]",
@@ -126,7 +126,7 @@ public class FilezillaUserConfigImporter
         // Users are added one by one, so a failure partway through leaves the earlier ones in the
         // store.
         foreach (var user in users)
-            userStore.rxbnc(user);
+            userStore.AddUser(user);
 
         Serilog.Log.Information("{Count} user(s) were successfully imported.", users.Length);
         #endregion

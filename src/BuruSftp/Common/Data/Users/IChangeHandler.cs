@@ -1,5 +1,3 @@
-using ojxzz;
-
 namespace Rebex.BuruSftp.Common.Data.Users;
 
 public interface IChangeHandler
@@ -7,7 +5,7 @@ public interface IChangeHandler
 	/// <summary>
 	/// Has two overloads, one for each kind of changed item.
 	/// </summary>
-	void Handle(lyzam item);
+	void Handle(RemovedUser item);
 
-	void Handle(jstdg item, exczr context);
+	void Handle(ChangedUser item, UserChangeContext context);
 }
