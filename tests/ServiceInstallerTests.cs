@@ -8,7 +8,6 @@ using Rebex.SftpServer.ConsoleApp;
 using Rebex.SftpServer.ConsoleApp.Cli;
 using Rebex.SftpServer.ConsoleApp.Installer;
 using Rebex.SftpServer.Users;
-using ojxzz;
 using Spectre.Console;
 using Spectre.Console.Testing;
 using Xunit;
@@ -100,15 +99,15 @@ public sealed class ServiceInstallerTests : IDisposable
 
         handler.HandleVerb(new SvcInstallCliOptions());
         handler.HandleVerb(new SvcInstallCliOptions { ServiceUser = "root" });
-        var registration = Win32ServiceManager.Find(nvrct.qjvtn)!;
+        var registration = Win32ServiceManager.Find(ServiceNames.Sftp)!;
         Assert.EndsWith("burusftp' run --service", registration.CommandLine);
         Assert.Equal("root", registration.Account);
         Assert.True(service.Exists());
 
-        using var server = Running(nvrct.qjvtn);
+        using var server = Running(ServiceNames.Sftp);
         handler.HandleVerb(new SvcStopCliOptions());
         Assert.True(server.WaitForExit(5000));
-        Assert.False(Win32ServiceManager.IsRunning(nvrct.qjvtn));
+        Assert.False(Win32ServiceManager.IsRunning(ServiceNames.Sftp));
         handler.HandleVerb(new SvcUninstallCliOptions());
         Assert.False(service.Exists());
         Assert.Throws<InvalidOperationException>(() => handler.HandleVerb(new SvcUninstallCliOptions()));
@@ -121,7 +120,7 @@ public sealed class ServiceInstallerTests : IDisposable
         var handler = Handler(out _);
         handler.HandleVerb(new SvcInstallCliOptions());
         Assert.Contains("did not start", Assert.ThrowsAny<Exception>(() => handler.HandleVerb(new SvcStartCliOptions())).Message);
-        Assert.Contains("This product is unlicensed", File.ReadAllText(Win32ServiceManager.LogFile(nvrct.qjvtn)));
+        Assert.Contains("This product is unlicensed", File.ReadAllText(Win32ServiceManager.LogFile(ServiceNames.Sftp)));
         Assert.Contains("did not start", Assert.ThrowsAny<Exception>(() => handler.HandleVerb(new SvcRestartCliOptions())).Message);
     }
 
@@ -131,8 +130,8 @@ public sealed class ServiceInstallerTests : IDisposable
         var handler = Handler(out var kernel);
         // services: install, account, automatic start, no start now (twice); user: add, name, root, web admin, password
         Answering(handler, new InstallCliOptions(), "", "", "", "n", "", "", "", "n", "", "alice", _dir, "y", "secret1");
-        Assert.Equal("Automatic", Win32ServiceManager.Find(nvrct.qjvtn)!.StartMode);
-        Assert.True(Win32ServiceManager.Exists(nvrct.fmrlu));
+        Assert.Equal("Automatic", Win32ServiceManager.Find(ServiceNames.Sftp)!.StartMode);
+        Assert.True(Win32ServiceManager.Exists(ServiceNames.WebAdmin));
         Assert.True(kernel.Resolve<IUserManager>().TryGetUserData("alice", out var alice));
         Assert.True(alice.Password!.Verify("secret1"));
         Assert.Equal((_dir, "webadmin"), (alice.PathMappings.Single().PhysicalPath, alice.Roles.Single()));
@@ -145,12 +144,12 @@ public sealed class ServiceInstallerTests : IDisposable
     {
         var handler = Handler(out _);
         // Unlicensed, `run` never stays up, and a failed start ends the installing process: the server's service runs already.
-        using var server = Running(nvrct.qjvtn);
+        using var server = Running(ServiceNames.Sftp);
         handler.HandleVerb(new InstallCliOptions { Silent = true, SshPort = 2300 });
         server.Kill();
         Assert.Contains("- endpoint: 0.0.0.0:2300\n    sftp: true", File.ReadAllText(Const.ServerConfigPath));
-        Assert.EndsWith("burusftp' run --service", Win32ServiceManager.Find(nvrct.qjvtn)!.CommandLine);
-        Assert.EndsWith("burusftpwa' run --service", Win32ServiceManager.Find(nvrct.fmrlu)!.CommandLine);
+        Assert.EndsWith("burusftp' run --service", Win32ServiceManager.Find(ServiceNames.Sftp)!.CommandLine);
+        Assert.EndsWith("burusftpwa' run --service", Win32ServiceManager.Find(ServiceNames.WebAdmin)!.CommandLine);
     }
 
     [Fact]
@@ -163,9 +162,9 @@ public sealed class ServiceInstallerTests : IDisposable
         PostInstallSteps.InstallWebAdminService(new SvcInstallCliOptions());
 
         Answering(handler, new UninstallCliOptions(), "n", "n");
-        Assert.True(Win32ServiceManager.Exists(nvrct.qjvtn) && Win32ServiceManager.Exists(nvrct.fmrlu));
+        Assert.True(Win32ServiceManager.Exists(ServiceNames.Sftp) && Win32ServiceManager.Exists(ServiceNames.WebAdmin));
         Answering(handler, new UninstallCliOptions(), "", "");
-        Assert.False(Win32ServiceManager.Exists(nvrct.qjvtn) || Win32ServiceManager.Exists(nvrct.fmrlu));
+        Assert.False(Win32ServiceManager.Exists(ServiceNames.Sftp) || Win32ServiceManager.Exists(ServiceNames.WebAdmin));
         var backup = Directory.GetDirectories(Path.Combine(_dir, "backup")).Max()!;
         Assert.True(File.Exists(Path.Combine(backup, "data", "users.ldb")) && File.Exists(Path.Combine(backup, "config", "config.yaml")));
     }
@@ -184,7 +183,7 @@ public sealed class ServiceInstallerTests : IDisposable
         Assert.Contains("- endpoint: 0.0.0.0:2300\n    sftp: true", config);
         Assert.DoesNotContain("2222", config);
         Assert.Contains("ipFiltering:", config);
-        Assert.False(Win32ServiceManager.Exists(nvrct.qjvtn));
+        Assert.False(Win32ServiceManager.Exists(ServiceNames.Sftp));
     }
 
     [Fact]

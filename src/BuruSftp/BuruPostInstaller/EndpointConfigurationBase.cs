@@ -16,13 +16,13 @@ public abstract class EndpointConfigurationBase : ModelBase
 	public int Port
 	{
 		get => port;
-		set => radnq(ref port, value, "Port");
+		set => SetProperty(ref port, value, "Port");
 	}
 
 	public bool UseDefault
 	{
 		get => useDefault;
-		set => radnq(ref useDefault, value, "UseDefault");
+		set => SetProperty(ref useDefault, value, "UseDefault");
 	}
 
 	public IEnumerable<IPEndPoint> IPEndPoints => addresses.Select(a => new IPEndPoint(a == "localhost" ? IPAddress.Loopback : IPAddress.Parse(a), Port));

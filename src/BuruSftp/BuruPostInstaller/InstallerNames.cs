@@ -1,34 +1,29 @@
 using System.Net;
 
-namespace ojxzz;
+namespace Rebex.BuruSftp.BuruPostInstaller;
 
 /// <summary>Service names of the server and the web administration.</summary>
-public static class nvrct
+public static class ServiceNames
 {
-    public const string qjvtn = "RebexBuruSftp";
-    public const string fmrlu = "RebexBuruSftpWA";
+    public const string Sftp = "RebexBuruSftp";
+    public const string WebAdmin = "RebexBuruSftpWA";
 }
 
 /// <summary>Arguments a registered service starts its program with.</summary>
-public static class kreff
+public static class ServiceArguments
 {
-    public const string fhrid = "run --service";
+    public const string Run = "run --service";
 }
 
 /// <summary>Default listening addresses of the server and the web administration.</summary>
-public static class ugfqa
+public static class DefaultAddresses
 {
-    public static readonly IPAddress[] dhnah = { IPAddress.Any };
-    public static readonly string[] arkxh = { "localhost" };
+    public static readonly IPAddress[] Sftp = { IPAddress.Any };
+    public static readonly string[] WebAdmin = { "localhost" };
 }
 
-public static class diwoz
-{
-    public static TResult[] ztiie<TSource, TResult>(IEnumerable<TSource> source, Func<TSource, TResult> selector) => source.Select(selector).ToArray();
-}
-
-public static class dioth
+public static class Strings
 {
     /// <summary>Null for a null or empty string.</summary>
-    public static string? fxmui(string? value) => string.IsNullOrEmpty(value) ? null : value;
+    public static string? NullIfEmpty(string? value) => string.IsNullOrEmpty(value) ? null : value;
 }

@@ -4,7 +4,6 @@ using System.Linq;
 using Castle.MicroKernel;
 using Rebex.SftpServer.Cli;
 using Rebex.SftpServer.ConsoleApp.Cli;
-using ojxzz;
 using Serilog;
 
 namespace Rebex.BuruSftp.BuruPostInstaller;
@@ -107,7 +106,7 @@ public static class PostInstallSteps
             var fileName = Path.GetFileName(file);
             // An entry with no folder part, such as "buru.dll", yields an empty directory name, so
             // the search runs in the install folder itself.
-            var dir = Path.Combine(jcrxp.tagwl, Path.GetDirectoryName(file) ?? "");
+            var dir = Path.Combine(AppDataPath.InstallationDirectory, Path.GetDirectoryName(file) ?? "");
             EnumerationOptions opts = new EnumerationOptions()
             {
                 MatchCasing = MatchCasing.CaseInsensitive,
@@ -134,7 +133,7 @@ public static class PostInstallSteps
         }
 
         // cleanup
-        Cleanup(jcrxp.tagwl);
+        Cleanup(AppDataPath.InstallationDirectory);
     }
     /// <summary>
     /// Works bottom-up: child folders are cleared first, so a parent that held only empty folders
@@ -168,20 +167,20 @@ public static class PostInstallSteps
     {  
         // The endpoint settings are written first. Custom endpoints are then applied on top only
         // when the default is not chosen.
-        vzqam.prwav(jcrxp.upmhi, jcrxp.pzcpy);  
+        ListenerConfigUpdater.WriteFromTemplate(AppDataPath.ConfigPath, AppDataPath.SampleDataPath);  
         if (!sshEndpointConfiguration.UseDefault)  
         {  
-            vzqam.hcqqj(jcrxp.upmhi, sshEndpointConfiguration.GetEndpoints());  
+            ListenerConfigUpdater.UpdateConfiguration(AppDataPath.ConfigPath, sshEndpointConfiguration.GetEndpoints());  
         }  
         if (!waEndpointConfiguration.UseDefault)  
         {  
-            vzqam.dpkht(jcrxp.cgcvx, waEndpointConfiguration.GetEndpoints());  
+            ListenerConfigUpdater.UpdateWebConfiguration(AppDataPath.WebConfigPath, waEndpointConfiguration.GetEndpoints());  
         }  
     }  
   
     public static void CreateWebAdminConfiguration()  
     {  
-        vzqam.prwav(jcrxp.hclmb, jcrxp.pzcpy);  
+        ListenerConfigUpdater.WriteFromTemplate(AppDataPath.WebConfigPath, AppDataPath.SampleDataPath);  
     }
 
     public static void InstallSftpService(
@@ -189,8 +188,8 @@ public static class PostInstallSteps
     {
         // The same name and arguments are used again in StartSftpService, so both must change
         // together.
-        ServiceControlHandler serviceInstaller = new ServiceControlHandler(nvrct.qjvtn, "BuruSftpServer",
-            kreff.fhrid);
+        ServiceControlHandler serviceInstaller = new ServiceControlHandler(ServiceNames.Sftp, "BuruSftpServer",
+            ServiceArguments.Run);
         serviceInstaller.Install(sshSvcInstallCliOptionsBase);
     }  
   
@@ -199,8 +198,8 @@ public static class PostInstallSteps
     {
         // The same name and arguments are used again in StartWebAdminService, so both must change
         // together.
-        ServiceControlHandler waServiceInstaller = new ServiceControlHandler(nvrct.fmrlu, "BuruWebAdministration",
-            kreff.fhrid);
+        ServiceControlHandler waServiceInstaller = new ServiceControlHandler(ServiceNames.WebAdmin, "BuruWebAdministration",
+            ServiceArguments.Run);
         waServiceInstaller.Install(waSvcInstallCliOptionsBase);
     }
 
@@ -224,19 +223,19 @@ public static class PostInstallSteps
         // A firewall rule is added only for a service that is being created.
         if (createSvc)  
         {  
-            gfptp.fqdag("Example Buru SFTP Server", jcrxp.bevdv.ljdue, sshEndpointConfiguration.IPEndPoints);  
+            FirewallRules.AddInboundRule("Example Buru SFTP Server", AppDataPath.SftpExecutablePath, sshEndpointConfiguration.IPEndPoints);  
         }  
         if (createWaSvc)  
         {  
-            gfptp.fqdag("Example Buru SFTP Server Web administration", jcrxp.bevdv.arxkx, waCfg.IPEndPoints);  
+            FirewallRules.AddInboundRule("Example Buru SFTP Server Web administration", AppDataPath.WebAdminExecutablePath, waCfg.IPEndPoints);  
         }
     }
 
     public static void StartSftpService(
         ServiceConfiguration svcConfig)
     {
-        ServiceControlHandler serviceInstaller = new ServiceControlHandler(nvrct.qjvtn, "BuruSftpServer",
-            kreff.fhrid);
+        ServiceControlHandler serviceInstaller = new ServiceControlHandler(ServiceNames.Sftp, "BuruSftpServer",
+            ServiceArguments.Run);
         serviceInstaller.Start();
         // Set only after the start call returns. If the start throws, Started stays false.
         svcConfig.Started = true;
@@ -245,10 +244,10 @@ public static class PostInstallSteps
     public static void StartWebAdminService(
         WAServiceConfiguration svcConfig)
     {
-        ServiceControlHandler waServiceInstaller = new ServiceControlHandler(nvrct.fmrlu, "BuruWebAdministration",
-            kreff.fhrid);
+        ServiceControlHandler waServiceInstaller = new ServiceControlHandler(ServiceNames.WebAdmin, "BuruWebAdministration",
+            ServiceArguments.Run);
         // The web administration is a separate program: without it, its service stays registered but stopped.
-        if (!File.Exists(jcrxp.bevdv.arxkx)) { Log.Warning("Web administration program {Path:l} not found; its service was not started.", jcrxp.bevdv.arxkx); return; }
+        if (!File.Exists(AppDataPath.WebAdminExecutablePath)) { Log.Warning("Web administration program {Path:l} not found; its service was not started.", AppDataPath.WebAdminExecutablePath); return; }
         waServiceInstaller.Start();
         svcConfig.Started = true;
     }

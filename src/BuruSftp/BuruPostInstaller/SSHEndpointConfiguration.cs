@@ -8,7 +8,7 @@ public class SSHEndpointConfiguration : EndpointConfigurationBase
 	/// Defaults to port 22.
 	/// </summary>
 	public SSHEndpointConfiguration()
-		: base(22, global::ojxzz.diwoz.ztiie<IPAddress, string>(global::ojxzz.ugfqa.dhnah, (IPAddress p) => p.ToString()))
+		: base(22, DefaultAddresses.Sftp.Select(p => p.ToString()))
 	{
 	}
 }

@@ -38,7 +38,7 @@ public abstract class ServiceConfigurationBase : ModelBase
 		}
 		set
 		{
-			base.radnq(ref registerAsService, value, "RegisterAsService");
+			base.SetProperty(ref registerAsService, value, "RegisterAsService");
 		}
 	}
 
@@ -50,7 +50,7 @@ public abstract class ServiceConfigurationBase : ModelBase
 		}
 		set
 		{
-			base.radnq(ref startImmediately, value, "StartImmediately");
+			base.SetProperty(ref startImmediately, value, "StartImmediately");
 		}
 	}
 
@@ -62,7 +62,7 @@ public abstract class ServiceConfigurationBase : ModelBase
 		}
 		set
 		{
-			base.radnq(ref useCustomAccount, value, "UseCustomAccount");
+			base.SetProperty(ref useCustomAccount, value, "UseCustomAccount");
 		}
 	}
 
@@ -76,7 +76,7 @@ public abstract class ServiceConfigurationBase : ModelBase
 		}
 		set
 		{
-			base.radnq(ref username, value, "Username");
+			base.SetProperty(ref username, value, "Username");
 		}
 	}
 
@@ -88,7 +88,7 @@ public abstract class ServiceConfigurationBase : ModelBase
 		}
 		set
 		{
-			base.radnq(ref friendlyName, value, "FriendlyName");
+			base.SetProperty(ref friendlyName, value, "FriendlyName");
 		}
 	}
 
@@ -100,7 +100,7 @@ public abstract class ServiceConfigurationBase : ModelBase
 		}
 		set
 		{
-			base.radnq(ref confirmPassword, value, "ConfirmPassword");
+			base.SetProperty(ref confirmPassword, value, "ConfirmPassword");
 		}
 	}
 
@@ -112,7 +112,7 @@ public abstract class ServiceConfigurationBase : ModelBase
 		}
 		set
 		{
-			base.radnq(ref password, value, "Password");
+			base.SetProperty(ref password, value, "Password");
 		}
 	}
 
@@ -124,7 +124,7 @@ public abstract class ServiceConfigurationBase : ModelBase
 		}
 		set
 		{
-			base.radnq(ref started, value, "Started");
+			base.SetProperty(ref started, value, "Started");
 		}
 	}
 
@@ -148,7 +148,7 @@ public abstract class ServiceConfigurationBase : ModelBase
 			}
 			// The user must resolve to an existing account before the service is installed under
 			// it.
-			if (!global::ojxzz.eyqqs.xnqkz(Username, out global::ojxzz.eyqqs sid))
+			if (!AccountSid.TryLookup(Username, out AccountSid sid))
 			{
 				return ErrorHandler.ShowError("User " + Username + " does not exist");
 			}
@@ -164,11 +164,11 @@ public abstract class ServiceConfigurationBase : ModelBase
 	{
 		// The start mode is always Automatic. The username is trimmed, but the password is passed
 		// through as entered.
-		string password = global::ojxzz.dioth.fxmui(Password);
+		string password = Strings.NullIfEmpty(Password);
 		return new SvcInstallCliOptions
 		{
 			ServiceUser = Username.Trim(),
-			ServicePassword = ((password != null) ? global::ojxzz.iaopj<string>.dmolb(password) : global::ojxzz.iaopj<string>.ijqzh),
+			ServicePassword = ((password != null) ? Optional<string>.Some(password) : Optional<string>.None),
 			StartMode = ServiceStartMode.Automatic
 		};
 	}

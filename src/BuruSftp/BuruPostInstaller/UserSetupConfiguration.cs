@@ -3,7 +3,6 @@ using Rebex.SftpServer;
 using Rebex.SftpServer.Config.RuntimeConfig;
 using Rebex.SftpServer.Users;
 using Rebex.SftpServer.Util;
-using ojxzz;
 
 namespace Rebex.BuruSftp.BuruPostInstaller;
 
@@ -27,9 +26,9 @@ public class UserSetupConfiguration : ModelBase
 		}
 		set
 		{
-			radnq(ref username, value, "Username");
+			SetProperty(ref username, value, "Username");
 			// CreateUser is derived from Username, so its change is raised here too.
-			marsi("CreateUser");
+			OnPropertyChanged("CreateUser");
 		}
 	}
 
@@ -46,7 +45,7 @@ public class UserSetupConfiguration : ModelBase
 		}
 		set
 		{
-			radnq(ref password, value, "Password");
+			SetProperty(ref password, value, "Password");
 		}
 	}
 
@@ -58,7 +57,7 @@ public class UserSetupConfiguration : ModelBase
 		}
 		set
 		{
-			radnq(ref repeatPassword, value, "RepeatPassword");
+			SetProperty(ref repeatPassword, value, "RepeatPassword");
 		}
 	}
 
@@ -70,7 +69,7 @@ public class UserSetupConfiguration : ModelBase
 		}
 		set
 		{
-			radnq(ref adminAccess, value, "AdminAccess");
+			SetProperty(ref adminAccess, value, "AdminAccess");
 		}
 	}
 
@@ -82,7 +81,7 @@ public class UserSetupConfiguration : ModelBase
 		}
 		set
 		{
-			radnq(ref rootDirectory, value, "RootDirectory");
+			SetProperty(ref rootDirectory, value, "RootDirectory");
 		}
 	}
 

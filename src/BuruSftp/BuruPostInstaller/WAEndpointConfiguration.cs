@@ -8,7 +8,7 @@ public class WAEndpointConfiguration : EndpointConfigurationBase
 	public string WebAdminUrl => $"http://localhost:{Port}/";
 
 	public WAEndpointConfiguration()
-		: base(8880, global::ojxzz.ugfqa.arkxh)
+		: base(8880, DefaultAddresses.WebAdmin)
 	{
 	}
 }

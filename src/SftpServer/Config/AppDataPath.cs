@@ -39,6 +39,8 @@ public static class AppDataPath
     public static string ResolvePath(string path) => Path.GetFullPath(path, InstallationDirectory);
 
     public static string ExecutablePath(string name) => Path.Combine(ProgramDirectory, OperatingSystem.IsWindows() ? name + ".exe" : name);
+    public static string SftpExecutablePath => ExecutablePath("burusftp");
+    public static string WebAdminExecutablePath => ExecutablePath("burusftpwa");
 
     public static void CreateFolders()
     {
@@ -64,18 +66,6 @@ public static class Const
 public static class jcrxp
 {
     public static string igqts => AppDataPath.LicenseFilePath;
-    public static string tagwl => AppDataPath.InstallationDirectory;
-    public static string upmhi => AppDataPath.ConfigPath;
-    public static string pzcpy => AppDataPath.SampleDataPath;
-    public static string cgcvx => AppDataPath.WebConfigPath;
-    public static string hclmb => AppDataPath.WebConfigPath;
-    public static Executables bevdv { get; } = new();
-
-    public sealed class Executables
-    {
-        public string ljdue => AppDataPath.ExecutablePath("burusftp");
-        public string arxkx => AppDataPath.ExecutablePath("burusftpwa");
-    }
 }
 
 public static class PathHelper

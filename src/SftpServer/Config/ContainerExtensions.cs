@@ -8,6 +8,7 @@ using Castle.MicroKernel.SubSystems.Configuration;
 using Castle.Windsor;
 using FluentValidation;
 using Rebex.BuruSftp;
+using Rebex.BuruSftp.BuruPostInstaller;
 using Rebex.SftpServer.ConsoleApp.Cli;
 using Rebex.SftpServer.ConsoleApp.Options;
 using Rebex.SftpServer.ConsoleApp.Setup;
@@ -67,8 +68,8 @@ public static class ContainerExtensions
             Component.For<ILicenseProvider>().ImplementedBy<LicenseProvider>().LifestyleSingleton(),
             Component.For<LicenseManager>().LifestyleTransient(),
 
-            Component.For<ServiceControlHandler>().Named("RebexBuruSftp").UsingFactoryMethod(() => new ServiceControlHandler(nvrct.qjvtn, "BuruSftpServer", kreff.fhrid)).LifestyleTransient(),
-            Component.For<ServiceControlHandler>().Named("RebexBuruSftpWA").UsingFactoryMethod(() => new ServiceControlHandler(nvrct.fmrlu, "BuruWebAdministration", kreff.fhrid)).LifestyleTransient(),
+            Component.For<ServiceControlHandler>().Named("RebexBuruSftp").UsingFactoryMethod(() => new ServiceControlHandler(ServiceNames.Sftp, "BuruSftpServer", ServiceArguments.Run)).LifestyleTransient(),
+            Component.For<ServiceControlHandler>().Named("RebexBuruSftpWA").UsingFactoryMethod(() => new ServiceControlHandler(ServiceNames.WebAdmin, "BuruWebAdministration", ServiceArguments.Run)).LifestyleTransient(),
             Component.For<InteractiveInstaller>().DependsOn(Dependency.OnComponent("buruSvcInstallHandler", "RebexBuruSftp"), Dependency.OnComponent("buruwaSvcInstallHandler", "RebexBuruSftpWA")).LifestyleTransient(),
             Component.For<UserInstallerCliHandler>().DependsOn(Dependency.OnComponent("buruSvcInstallHandler", "RebexBuruSftp"), Dependency.OnComponent("buruwaSvcInstallHandler", "RebexBuruSftpWA")).LifestyleTransient(),
             Component.For<UninstallHandler>().LifestyleTransient(),

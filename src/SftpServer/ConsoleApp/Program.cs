@@ -377,8 +377,8 @@ namespace Rebex.SftpServer.ConsoleApp
                 {
                     if (installOptions.SshPort > 0)
                     {
-                        vzqam
-                            .hcqqj(Const.ServerConfigPath, sshEndpointConfiguration.GetEndpoints());
+                        ListenerConfigUpdater
+                            .UpdateConfiguration(Const.ServerConfigPath, sshEndpointConfiguration.GetEndpoints());
                     }
                 }
                 else

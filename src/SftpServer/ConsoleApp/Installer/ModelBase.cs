@@ -13,15 +13,15 @@ public abstract class ModelBase : INotifyPropertyChanged
     public event PropertyChangedEventHandler? PropertyChanged;
 
     /// <summary>Sets the field and raises PropertyChanged when the value changes.</summary>
-    protected bool radnq<T>(ref T field, T value, string propertyName)
+    protected bool SetProperty<T>(ref T field, T value, string propertyName)
     {
         if (EqualityComparer<T>.Default.Equals(field, value)) return false;
         field = value;
-        marsi(propertyName);
+        OnPropertyChanged(propertyName);
         return true;
     }
 
-    protected void marsi(string propertyName) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+    protected void OnPropertyChanged(string propertyName) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
 }
 
 public abstract class ErrorHandler

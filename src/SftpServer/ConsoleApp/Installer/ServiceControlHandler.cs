@@ -1,5 +1,5 @@
 using DasMulli.Win32.ServiceUtils;
-using ojxzz;
+using Rebex.BuruSftp.BuruPostInstaller;
 using Rebex.SftpServer.Cli;
 using Spectre.Console;
 
@@ -18,7 +18,7 @@ public class ServiceControlHandler
 
     public ServiceControlHandler(string serviceName, string displayName, string arguments)
     {
-        var program = serviceName == nvrct.fmrlu ? jcrxp.bevdv.arxkx : jcrxp.bevdv.ljdue;
+        var program = serviceName == ServiceNames.WebAdmin ? AppDataPath.WebAdminExecutablePath : AppDataPath.SftpExecutablePath;
         Options = new ServiceOptions(serviceName, displayName, "'" + program.Replace("'", @"'\''") + "' " + arguments);
     }
 
@@ -83,7 +83,7 @@ public class ServiceControlHandler
 
     public static void InstallationFailed(string command) => AnsiConsole.WriteLine("The service did not start. " + FailureHint(command));
 
-    private static string FailureHint(string command, string service = nvrct.qjvtn) => $"Run '{command}' to see why, or see {Win32ServiceManager.LogFile(service)}.";
+    private static string FailureHint(string command, string service = ServiceNames.Sftp) => $"Run '{command}' to see why, or see {Win32ServiceManager.LogFile(service)}.";
 
     private void RequireRegistered()
     {

@@ -1,4 +1,4 @@
-using ojxzz;
+using Rebex.BuruSftp.BuruPostInstaller;
 
 namespace Rebex.SftpServer.ConsoleApp.Installer;
 
@@ -39,7 +39,7 @@ public class ServiceAccountValidator
         if (account.IsBuiltIn) return;
         void Check()
         {
-            if (!eyqqs.xnqkz(account.UserName, out _)) throw new ArgumentException($"User {account.UserName} does not exist.");
+            if (!AccountSid.TryLookup(account.UserName, out _)) throw new ArgumentException($"User {account.UserName} does not exist.");
         }
         if (_status == null) Check();
         else StatusRunner.RunActionWithStatus(_status, "Checking account " + account.UserName, Check);

@@ -22,16 +22,6 @@ namespace Rebex.SftpServer.Util
 	}
 }
 
-namespace ojxzz
-{
-	/// <summary>Other name of <see cref="Rebex.SftpServer.Util.Optional{T}"/>: <c>dmolb</c> is Some, <c>ijqzh</c> None.</summary>
-	public static class iaopj<T>
-	{
-		public static Rebex.SftpServer.Util.Optional<T> dmolb(T value) => Rebex.SftpServer.Util.Optional<T>.Some(value);
-		public static Rebex.SftpServer.Util.Optional<T> ijqzh => Rebex.SftpServer.Util.Optional<T>.None;
-	}
-}
-
 // Namespaces the first-commit files import; their types live elsewhere.
 namespace Rebex.SftpServer.Util.Legacy { }
 namespace Rebex.SftpServer.Util.Model { }

@@ -1,13 +1,13 @@
-namespace ojxzz;
+namespace Rebex.BuruSftp.BuruPostInstaller;
 
 /// <summary>
 /// An account of this machine (stands in for a Windows account SID): looked up in /etc/passwd.
 /// </summary>
-public sealed class eyqqs
+public sealed class AccountSid
 {
-    private eyqqs() { }
+    private AccountSid() { }
 
-    public static bool xnqkz(string userName, out eyqqs sid)
+    public static bool TryLookup(string userName, out AccountSid sid)
     {
         sid = null;
         var name = userName.Trim();
@@ -19,7 +19,7 @@ public sealed class eyqqs
             var f = line.Split(':');
             if (f.Length > 2 && f[0] == name && int.TryParse(f[2], out _))
             {
-                sid = new eyqqs();
+                sid = new AccountSid();
                 return true;
             }
         }

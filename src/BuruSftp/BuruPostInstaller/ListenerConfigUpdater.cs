@@ -1,15 +1,15 @@
 using YamlDotNet.Serialization;
 
-namespace ojxzz;
+namespace Rebex.BuruSftp.BuruPostInstaller;
 
 /// <summary>
 /// Writes the server and web administration configurations from their templates and rewrites their endpoints
 /// in place, keeping the rest of the file and its comments.
 /// </summary>
-public static class vzqam
+public static class ListenerConfigUpdater
 {
     /// <summary>Writes the configuration from its template in the folder (config.yaml from config-default.yaml) unless it exists.</summary>
-    public static void prwav(string configPath, string templateFolder)
+    public static void WriteFromTemplate(string configPath, string templateFolder)
     {
         if (File.Exists(configPath)) return;
         Directory.CreateDirectory(Path.GetDirectoryName(configPath)!);
@@ -17,7 +17,7 @@ public static class vzqam
     }
 
     /// <summary>Replaces the SSH bindings of the server configuration; each keeps the options of the first binding.</summary>
-    public static void hcqqj(string configPath, IEnumerable<string> endpoints)
+    public static void UpdateConfiguration(string configPath, IEnumerable<string> endpoints)
     {
         var text = File.ReadAllText(configPath);
         var config = new DeserializerBuilder().Build().Deserialize<Dictionary<string, object>>(text) ?? new();
@@ -27,7 +27,7 @@ public static class vzqam
     }
 
     /// <summary>Replaces the listening endpoints of the web administration configuration.</summary>
-    public static void dpkht(string configPath, IEnumerable<string> endpoints)
+    public static void UpdateWebConfiguration(string configPath, IEnumerable<string> endpoints)
     {
         var text = File.Exists(configPath) ? File.ReadAllText(configPath) : "";
         File.WriteAllText(configPath, ReplaceBlock(text, "endpoints", endpoints.Select(e => $"  - {e}\n")));
