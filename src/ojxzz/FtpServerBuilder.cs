@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Rebex.Net.Servers;
+using Rebex.SftpServer.Config.RuntimeConfig;
 
 public partial class FtpServerBuilder(
   bgzbb serverSetup, krhjp serverFactory, qqqzw userProvider, xzzhn accessProvider, wvjfe auditProvider, luwpp runtimeConfig
@@ -23,8 +24,8 @@ public partial class FtpServerBuilder(
         {
           FtpServerBuilder.ConfigureFtp(listener, server);
 
-          foreach (var handler in listener.fjurh)
-            ((kxjzj)server).ibfxg.Add(handler);
+          foreach (var port in listener.fjurh)
+            server.PassivePorts.Add(port);
 
           // Each server gets its own checker instance.
           var checker = new dypib(runtimeConfig.rsmwd.Check, userProvider, accessProvider, auditProvider);
@@ -100,31 +101,31 @@ public partial class FtpServerBuilder(
   {
     FileServerProtocol protocol;
 
-    var settings = server.uoonb;
+    var settings = server.FtpSettings;
 
-    // Modes 2 and 4 share one setting value, and any unlisted mode throws instead of falling back
-    // to a default.
-    settings.qkxrw = listener.mnpbz switch
+    // Explicit and implicit TLS share one setting value, and any unlisted mode throws instead of
+    // falling back to a default.
+    settings.ControlTls = listener.mnpbz switch
     {
-      (Rebex.SftpServer.Config.RuntimeConfig.FtpMode)1 => (puatf)1,
-      (Rebex.SftpServer.Config.RuntimeConfig.FtpMode)3 => (puatf)2,
-      (Rebex.SftpServer.Config.RuntimeConfig.FtpMode)2 => (puatf)0,
-      (Rebex.SftpServer.Config.RuntimeConfig.FtpMode)4 => (puatf)0,
+      FtpMode.Plain => FtpTlsMode.Disabled,
+      FtpMode.ExplicitTlsOptional => FtpTlsMode.Optional,
+      FtpMode.ExplicitTls => FtpTlsMode.Required,
+      FtpMode.ImplicitTls => FtpTlsMode.Required,
       _ => throw new System.ArgumentOutOfRangeException()
     };
 
     // This setting is copied from the one chosen above, so the two always match.
-    server.uoonb.bwznd = server.uoonb.qkxrw;
-    server.uoonb.mfbvq = listener.ktilm;
+    server.FtpSettings.DataTls = server.FtpSettings.ControlTls;
+    server.FtpSettings.Certificate = listener.ktilm;
 
     if (listener.qkapg is not null)
-      server.uoonb.bdgpw = listener.qkapg;
+      server.FtpSettings.PassiveAddress = listener.qkapg;
 
-    // Only mode 4 registers under protocol 6, and every other mode that gets past the switch
-    // registers under 5.
-    protocol = listener.mnpbz == (Rebex.SftpServer.Config.RuntimeConfig.FtpMode)4
-      ? (FileServerProtocol)6
-      : (FileServerProtocol)5;
+    // Only implicit TLS registers under FtpImplicitTls, and every other mode that gets past the
+    // switch registers under Ftp.
+    protocol = listener.mnpbz == FtpMode.ImplicitTls
+      ? FileServerProtocol.FtpImplicitTls
+      : FileServerProtocol.Ftp;
 
     ListenerBinding.RegisterListeners(listener.mkcjs, server, protocol);
   }

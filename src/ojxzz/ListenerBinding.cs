@@ -49,7 +49,7 @@ public static class ListenerBinding
         : endPoint.Address.ToString();
 
       ftmen.vshpy.wggsf($"Server will listen for [s]{protocol}[/] requests on [s]{addressString}:{endPoint.Port}[/].");
-      server.dvdny(endPoint, protocol);
+      server.Bind(endPoint, protocol);
     }
   }
 }

@@ -15,43 +15,36 @@ using Microsoft.Extensions.DependencyInjection;
 namespace Rebex.Net.Servers;
 
 /// <summary>TLS on an FTP connection: required, not offered, or offered.</summary>
-public enum puatf { Required = 0, Disabled = 1, Optional = 2 }
-
-/// <summary>The passive (data) ports an FTP server may use; empty means any.</summary>
-public interface kxjzj
-{
-    ICollection<int> ibfxg { get; }
-}
+public enum FtpTlsMode { Required = 0, Disabled = 1, Optional = 2 }
 
 public class FtpServerSettings
 {
     /// <summary>TLS on the control connection.</summary>
-    public puatf qkxrw { get; set; } = puatf.Disabled;
+    public FtpTlsMode ControlTls { get; set; } = FtpTlsMode.Disabled;
 
     /// <summary>TLS on data connections.</summary>
-    public puatf bwznd { get; set; } = puatf.Disabled;
+    public FtpTlsMode DataTls { get; set; } = FtpTlsMode.Disabled;
 
     /// <summary>The server certificate.</summary>
-    public X509Certificate2? mfbvq { get; set; }
+    public X509Certificate2? Certificate { get; set; }
 
     /// <summary>The address announced for passive data connections.</summary>
-    public IPAddress? bdgpw { get; set; }
+    public IPAddress? PassiveAddress { get; set; }
 }
 
-public partial class FileServer : kxjzj
+public partial class FileServer
 {
     private const string SessionClaim = "session";
     private readonly List<ServiceProvider> _ftpHosts = new();
     private readonly ConcurrentDictionary<int, (SessionInfo Session, IUnixFileSystem FileSystem)> _ftpSessions = new();
 
-    public FtpServerSettings uoonb { get; } = new();
+    public FtpServerSettings FtpSettings { get; } = new();
 
-    public ICollection<int> ibfxg { get; } = new List<int>();
+    /// <summary>The passive (data) ports an FTP server may use; empty means any.</summary>
+    public ICollection<int> PassivePorts { get; } = new List<int>();
 
     /// <summary>The file system of a logged-in FTP session; null refuses FTP to it.</summary>
     public Func<SessionInfo, IUnixFileSystem?>? FtpFileSystem { get; set; }
-
-    public void dvdny(IPEndPoint endPoint, FileServerProtocol protocol) => Bind(endPoint, protocol);
 
     partial void StartFtp()
     {
@@ -64,16 +57,16 @@ public partial class FileServer : kxjzj
             services.AddFtpServer(builder =>
             {
                 if (protocol == FileServerProtocol.FtpImplicitTls)
-                    builder.UseImplicitTls(uoonb.mfbvq ?? throw new InvalidOperationException("No server certificate for implicit FTPS."));
+                    builder.UseImplicitTls(FtpSettings.Certificate ?? throw new InvalidOperationException("No server certificate for implicit FTPS."));
             });
             services.Configure<FtpServerOptions>(o => (o.ServerAddress, o.Port) = (endPoint.Address.ToString(), endPoint.Port));
             if (protocol == FileServerProtocol.Ftp)
-                services.Configure<AuthTlsOptions>(o => o.ServerCertificate = uoonb.qkxrw == puatf.Disabled ? null : uoonb.mfbvq);
+                services.Configure<AuthTlsOptions>(o => o.ServerCertificate = FtpSettings.ControlTls == FtpTlsMode.Disabled ? null : FtpSettings.Certificate);
             services.Configure<SimplePasvOptions>(o =>
             {
-                o.PublicAddress = uoonb.bdgpw;
-                if (ibfxg.Count != 0)
-                    (o.PasvMinPort, o.PasvMaxPort) = (ibfxg.Min(), ibfxg.Max());
+                o.PublicAddress = FtpSettings.PassiveAddress;
+                if (PassivePorts.Count != 0)
+                    (o.PasvMinPort, o.PasvMaxPort) = (PassivePorts.Min(), PassivePorts.Max());
             });
             services.AddScoped<IMembershipProvider>(sp => new Membership(this, sp.GetRequiredService<IFtpConnectionAccessor>(), protocol == FileServerProtocol.FtpImplicitTls));
             services.AddSingleton<IFileSystemClassFactory>(new FileSystems(this));
@@ -125,7 +118,7 @@ public partial class FileServer : kxjzj
         public Task<MemberValidationResult> ValidateUserAsync(string username, string password)
         {
             var connection = accessor.FtpConnection;
-            if (server.uoonb.qkxrw == puatf.Required && !implicitTls && connection.Features.Get<PlainControl>() is { } plain
+            if (server.FtpSettings.ControlTls == FtpTlsMode.Required && !implicitTls && connection.Features.Get<PlainControl>() is { } plain
                 && (Delegate?)connection.Features.Get<ISecureConnectionFeature>()?.CloseEncryptedControlStream == plain.Close)
                 return Task.FromResult(new MemberValidationResult(MemberValidationStatus.InvalidLogin));
             var session = server.RaisePasswordLogin(username, password, (IPEndPoint)connection.RemoteEndPoint);
@@ -161,7 +154,7 @@ public partial class FileServer : kxjzj
 
         public Task InvokeAsync(FtpExecutionContext context, FtpCommandExecutionDelegate next)
         {
-            if (server.uoonb.bwznd == puatf.Required && Transfers.Contains(context.Command.Name)
+            if (server.FtpSettings.DataTls == FtpTlsMode.Required && Transfers.Contains(context.Command.Name)
                 && context.Connection.Features.Get<PlainControl>() is { } plain
                 && (Delegate?)context.Connection.Features.Get<ISecureConnectionFeature>()?.CreateEncryptedStream == plain.Create)
                 return context.Connection.WriteAsync(new FtpResponse(521, "Data connection must be protected (PROT P)."), context.CommandAborted);
