@@ -11,9 +11,7 @@ namespace burusftp
     /// </summary>
     public abstract class ServerConfigurator
     {
-        public virtual Task<FileServer[]> Load() => arzhm();
-
-        public virtual Task<FileServer[]> arzhm() => Task.FromResult(Array.Empty<FileServer>());
+        public virtual Task<FileServer[]> Load() => Task.FromResult(Array.Empty<FileServer>());
 
         protected static FileServer CreateServer(IServerFactory serverFactory) => serverFactory.Create();
 

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Security.Cryptography.X509Certificates;
+using Spectre.Console;
 using YamlDotNet.Serialization;
 
 namespace Rebex.SftpServer.Config.RuntimeConfig
@@ -18,9 +19,7 @@ namespace Rebex.SftpServer.Config
 {
     public partial class BuruSftpConfiguration
     {
-        [YamlMember(Alias = "ftp")] public ojxzz.FtpConfig iazpz { get; set; } = new();
-
-        [YamlIgnore] public IPFilteringConfig rsmwd => IPFiltering;
+        [YamlMember(Alias = "ftp")] public ojxzz.FtpConfig Ftp { get; set; } = new();
     }
 }
 
@@ -31,14 +30,14 @@ namespace ojxzz
     /// <summary>The <c>ftp</c> section of config.yaml.</summary>
     public class FtpConfig
     {
-        [YamlMember(Alias = "listeners")] public wisbl[] mmsbm { get; set; } = [];
+        [YamlMember(Alias = "listeners")] public FtpListenerConfig[] Listeners { get; set; } = [];
     }
 
     /// <summary>
     /// One FTP listener: "address:port", mode, the address announced for passive data connections, the server
     /// certificate for TLS modes (PEM with its key file) and the passive port range ("first-last").
     /// </summary>
-    public class wisbl
+    public class FtpListenerConfig
     {
         public string Endpoint { get; set; } = "0.0.0.0:21";
         public FtpMode Mode { get; set; } = FtpMode.Plain;
@@ -47,16 +46,15 @@ namespace ojxzz
         public string? CertificateKey { get; set; }
         public string? PassivePorts { get; set; }
 
-        [YamlIgnore] public EndPoint avoaw => ctodk.Parse(Endpoint);
-        [YamlIgnore] public ExternalHost? gdrrd => string.IsNullOrWhiteSpace(ExternalAddress) ? null : new ExternalHost(ExternalAddress.Trim());
-        [YamlIgnore] public FtpMode bnssb => Mode;
-        [YamlIgnore] public X509Certificate2? qknta => Mode == FtpMode.Plain ? null : LoadCertificate();
-        [YamlIgnore] public int[] jcusn => ParsePorts();
+        [YamlIgnore] public EndPoint BindingEndPoint => ListenerEndpoint.Parse(Endpoint);
+        [YamlIgnore] public ExternalHost? ExternalHost => string.IsNullOrWhiteSpace(ExternalAddress) ? null : new ExternalHost(ExternalAddress.Trim());
+        [YamlIgnore] public X509Certificate2? ServerCertificate => Mode == FtpMode.Plain ? null : LoadCertificate();
+        [YamlIgnore] public int[] PassivePortNumbers => ParsePorts();
 
         private X509Certificate2 LoadCertificate()
         {
             if (string.IsNullOrWhiteSpace(Certificate))
-                throw hwhqk.vjagt($"FTP listener [s]{ftmen.anjud(Endpoint)}[/] in mode [s]{Mode}[/] needs a certificate (create one with [s]certgen[/]).");
+                throw UserError.Throw($"FTP listener [s]{Markup.Escape(Endpoint)}[/] in mode [s]{Mode}[/] needs a certificate (create one with [s]certgen[/]).");
             var key = AppDataPath.ResolvePath(CertificateKey ?? Path.ChangeExtension(Certificate, ".key"));
             return X509Certificate2.CreateFromPemFile(AppDataPath.ResolvePath(Certificate), key);
         }
@@ -67,18 +65,18 @@ namespace ojxzz
                 return [];
             var parts = PassivePorts.Split('-', 2, StringSplitOptions.TrimEntries);
             if (!ushort.TryParse(parts[0], out var first) || !ushort.TryParse(parts[^1], out var last) || first == 0 || last < first)
-                throw hwhqk.vjagt($"Invalid FTP passive port range [s]{ftmen.anjud(PassivePorts)}[/]: expected [s]first-last[/].");
+                throw UserError.Throw($"Invalid FTP passive port range [s]{Markup.Escape(PassivePorts)}[/]: expected [s]first-last[/].");
             return Enumerable.Range(first, last - first + 1).ToArray();
         }
     }
 
     /// <summary>A resolved listener: mode, external address, endpoints, certificate and passive ports.</summary>
-    public record tbjpv(FtpMode mnpbz, IPAddress? qkapg, IPEndPoint[] mkcjs, X509Certificate2? ktilm, int[] fjurh);
+    public record ResolvedFtpListener(FtpMode Mode, IPAddress? ExternalAddress, IPEndPoint[] EndPoints, X509Certificate2? Certificate, int[] PassivePorts);
 
     /// <summary>The external host name or address of a listener.</summary>
     public readonly record struct ExternalHost(string Name)
     {
-        public async Task<HostLookup> fquvq()
+        public async Task<HostLookup> LookupAsync()
         {
             if (IPAddress.TryParse(Name, out var address))
                 return new HostLookup([address], null);
@@ -97,6 +95,6 @@ namespace ojxzz
 
     public sealed record HostLookup(IPAddress[] Addresses, string? Error)
     {
-        public IPAddress[] eqdef(Func<string, Exception> error) => Error is null ? Addresses : throw error(Error);
+        public IPAddress[] AddressesOrThrow(Func<string, Exception> error) => Error is null ? Addresses : throw error(Error);
     }
 }

@@ -6,16 +6,17 @@ using System.Linq;
 using System.Threading.Tasks;
 using Rebex.Net.Servers;
 using Rebex.SftpServer.Config.RuntimeConfig;
+using Spectre.Console;
 
 public partial class FtpServerBuilder(
   bgzbb serverSetup, krhjp serverFactory, qqqzw userProvider, xzzhn accessProvider, wvjfe auditProvider, luwpp runtimeConfig
 ) : ixkrz
 {
-  public override async Task<mkseg[]> arzhm()
+  public override async Task<mkseg[]> Load()
   {
     // Addresses are resolved and checked for duplicates before any server is built, so a collision
     // stops startup with no listener registered.
-    var listeners = await FtpServerBuilder.ResolveListenersAsync(runtimeConfig.iazpz.mmsbm).ConfigureAwait(false);
+    var listeners = await FtpServerBuilder.ResolveListenersAsync(runtimeConfig.Ftp.Listeners).ConfigureAwait(false);
 
     var servers = new List<mkseg>();
     foreach (var listener in listeners)
@@ -24,23 +25,23 @@ public partial class FtpServerBuilder(
         {
           FtpServerBuilder.ConfigureFtp(listener, server);
 
-          foreach (var port in listener.fjurh)
+          foreach (var port in listener.PassivePorts)
             server.PassivePorts.Add(port);
 
           // Each server gets its own checker instance.
-          var checker = new dypib(runtimeConfig.rsmwd.Check, userProvider, accessProvider, auditProvider);
-          vsgdo(checker, serverSetup, server);
+          var checker = new dypib(runtimeConfig.IPFiltering.Check, userProvider, accessProvider, auditProvider);
+          ConfigureProvider(checker, serverSetup, server);
 
           return server;
-        })(qxipm(serverFactory))
+        })(CreateServer(serverFactory))
       );
 
     return servers.ToArray();
   }
 
-  private static async System.Threading.Tasks.Task<tbjpv[]> ResolveListenersAsync(wisbl[] listenerConfigs)
+  private static async System.Threading.Tasks.Task<ResolvedFtpListener[]> ResolveListenersAsync(FtpListenerConfig[] listenerConfigs)
   {
-    var endPoints = await ListenerBinding.ResolveBindingAddressesAsync(listenerConfigs.Select(static config => config.avoaw)).ConfigureAwait(false);
+    var endPoints = await ListenerBinding.ResolveBindingAddressesAsync(listenerConfigs.Select(static config => config.BindingEndPoint)).ConfigureAwait(false);
 
     // Zip pairs each config with the endpoints resolved from its own address, which relies on the
     // resolver keeping input order.
@@ -52,7 +53,7 @@ public partial class FtpServerBuilder(
     ).ConfigureAwait(false);
   }
 
-  private static async System.Threading.Tasks.Task<tbjpv> ResolveListenerAsync(wisbl listenerConfig, System.Net.IPEndPoint[] endPoints)
+  private static async System.Threading.Tasks.Task<ResolvedFtpListener> ResolveListenerAsync(FtpListenerConfig listenerConfig, System.Net.IPEndPoint[] endPoints)
   {
     var resolver = new ExternalAddressResolver
     {
@@ -60,44 +61,44 @@ public partial class FtpServerBuilder(
     };
     var externalAddress = await resolver.ResolveAsync().ConfigureAwait(false);
 
-    return new tbjpv(
-      resolver.Listener.bnssb,
+    return new ResolvedFtpListener(
+      resolver.Listener.Mode,
       externalAddress,
       endPoints,
-      resolver.Listener.qknta,
-      resolver.Listener.jcusn
+      resolver.Listener.ServerCertificate,
+      resolver.Listener.PassivePortNumbers
     );
   }
 
   private sealed class ExternalAddressResolver
   {
-    public wisbl Listener;
+    public FtpListenerConfig Listener;
 
     public async Task<System.Net.IPAddress> ResolveAsync()
     {
       // Without a configured external address, null is returned and no lookup is made.
-      if (!Listener.gdrrd.HasValue) return null;
+      if (!Listener.ExternalHost.HasValue) return null;
 
-      var lookupResult = await Listener.gdrrd.Value.fquvq().ConfigureAwait(false);
-      var addresses = lookupResult.eqdef(CreateResolveError);
+      var lookupResult = await Listener.ExternalHost.Value.LookupAsync().ConfigureAwait(false);
+      var addresses = lookupResult.AddressesOrThrow(CreateResolveError);
       // An empty lookup result and a result with no IPv4 address are reported separately, so the
       // message shows which case failed.
       if (addresses.Length == 0)
-        throw hwhqk.vjagt($"Failed to resolve external address [s]{GetEscapedAddress()}[/]: No addresses found.");
+        throw UserError.Throw($"Failed to resolve external address [s]{GetEscapedAddress()}[/]: No addresses found.");
       var ipv4Addresses = addresses.Where(static address => address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork).ToArray();
       if (ipv4Addresses.Length == 0)
-        throw hwhqk.vjagt($"No IPv4 addresses found for external address [s]{GetEscapedAddress()}[/].");
+        throw UserError.Throw($"No IPv4 addresses found for external address [s]{GetEscapedAddress()}[/].");
       // Only the first IPv4 address is used, even when the lookup returns several.
       return ipv4Addresses[0];
     }
 
-    public string GetEscapedAddress() => ftmen.anjud(Listener.gdrrd.Value.ToString());
+    public string GetEscapedAddress() => Markup.Escape(Listener.ExternalHost.Value.ToString());
 
     public Exception CreateResolveError(string error) =>
-      hwhqk.vjagt($"Failed to resolve external address [s]{GetEscapedAddress()}[/]: [s]{ftmen.anjud(error)}[/]");
+      UserError.Throw($"Failed to resolve external address [s]{GetEscapedAddress()}[/]: [s]{Markup.Escape(error)}[/]");
   }
 
-  private static void ConfigureFtp(tbjpv listener, mkseg server)
+  private static void ConfigureFtp(ResolvedFtpListener listener, mkseg server)
   {
     FileServerProtocol protocol;
 
@@ -105,7 +106,7 @@ public partial class FtpServerBuilder(
 
     // Explicit and implicit TLS share one setting value, and any unlisted mode throws instead of
     // falling back to a default.
-    settings.ControlTls = listener.mnpbz switch
+    settings.ControlTls = listener.Mode switch
     {
       FtpMode.Plain => FtpTlsMode.Disabled,
       FtpMode.ExplicitTlsOptional => FtpTlsMode.Optional,
@@ -116,17 +117,17 @@ public partial class FtpServerBuilder(
 
     // This setting is copied from the one chosen above, so the two always match.
     server.FtpSettings.DataTls = server.FtpSettings.ControlTls;
-    server.FtpSettings.Certificate = listener.ktilm;
+    server.FtpSettings.Certificate = listener.Certificate;
 
-    if (listener.qkapg is not null)
-      server.FtpSettings.PassiveAddress = listener.qkapg;
+    if (listener.ExternalAddress is not null)
+      server.FtpSettings.PassiveAddress = listener.ExternalAddress;
 
     // Only implicit TLS registers under FtpImplicitTls, and every other mode that gets past the
     // switch registers under Ftp.
-    protocol = listener.mnpbz == FtpMode.ImplicitTls
+    protocol = listener.Mode == FtpMode.ImplicitTls
       ? FileServerProtocol.FtpImplicitTls
       : FileServerProtocol.Ftp;
 
-    ListenerBinding.RegisterListeners(listener.mkcjs, server, protocol);
+    ListenerBinding.RegisterListeners(listener.EndPoints, server, protocol);
   }
 }

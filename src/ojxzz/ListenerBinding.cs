@@ -18,11 +18,11 @@ public static class ListenerBinding
   {
     // Every configured address is looked up at the same time, and the results keep the input order
     // so the outer array lines up with the listener configs.
-    var results = await Task.WhenAll(bindingAddresses.Select(static t => ctodk.fawnd(t))).ConfigureAwait(false);
-    var ipEndPoints = results.Select(static t => kidtu.jhony(t)).ToArray();
+    var results = await Task.WhenAll(bindingAddresses.Select(static t => ListenerEndpoint.ResolveAsync(t))).ConfigureAwait(false);
+    var ipEndPoints = results.Select(static t => ResolvedAddresses.ToIPEndPoints(t)).ToArray();
     // Duplicates are checked across the endpoints of all addresses together, so two configs
     // resolving to one IP and port collide even if their text differs.
-    new batga().xoiom(ipEndPoints.SelectMany(static t => t), out System.Net.IPEndPoint[] duplicateEndPoints);
+    new DuplicateEndPointFinder().AreUnique(ipEndPoints.SelectMany(static t => t), out System.Net.IPEndPoint[] duplicateEndPoints);
 
     if (duplicateEndPoints.Length != 0)
     {
@@ -48,7 +48,7 @@ public static class ListenerBinding
         ? $"[[{endPoint.Address}]]"
         : endPoint.Address.ToString();
 
-      ftmen.vshpy.wggsf($"Server will listen for [s]{protocol}[/] requests on [s]{addressString}:{endPoint.Port}[/].");
+      Output.Terminal.MarkupLine($"Server will listen for [s]{protocol}[/] requests on [s]{addressString}:{endPoint.Port}[/].");
       server.Bind(endPoint, protocol);
     }
   }

@@ -6,7 +6,7 @@ using Spectre.Console;
 namespace ojxzz;
 
 /// <summary>Endpoint text and its resolution to IP endpoints.</summary>
-public static class ctodk
+public static class ListenerEndpoint
 {
     public static EndPoint Parse(string endpoint)
     {
@@ -15,10 +15,10 @@ public static class ctodk
         var separator = endpoint.LastIndexOf(':');
         if (separator > 0 && ushort.TryParse(endpoint.AsSpan(separator + 1), out var port) && port != 0)
             return new DnsEndPoint(endpoint.Substring(0, separator), port);
-        throw hwhqk.vjagt($"Invalid FTP listener endpoint [s]{ftmen.anjud(endpoint)}[/]: expected [s]address:port[/].");
+        throw UserError.Throw($"Invalid FTP listener endpoint [s]{Markup.Escape(endpoint)}[/]: expected [s]address:port[/].");
     }
 
-    public static async Task<(int Port, IPAddress[] Addresses)> fawnd(EndPoint endPoint) => endPoint switch
+    public static async Task<(int Port, IPAddress[] Addresses)> ResolveAsync(EndPoint endPoint) => endPoint switch
     {
         IPEndPoint ip => (ip.Port, [ip.Address]),
         DnsEndPoint dns => (dns.Port, await Dns.GetHostAddressesAsync(dns.Host).ConfigureAwait(false)),
@@ -26,45 +26,33 @@ public static class ctodk
     };
 }
 
-public static class kidtu
+public static class ResolvedAddresses
 {
-    public static IPEndPoint[] jhony((int Port, IPAddress[] Addresses) resolved) =>
+    public static IPEndPoint[] ToIPEndPoints((int Port, IPAddress[] Addresses) resolved) =>
         resolved.Addresses.Select(address => new IPEndPoint(address, resolved.Port)).ToArray();
 }
 
 /// <summary>Finds endpoints given more than once.</summary>
-public class batga
+public class DuplicateEndPointFinder
 {
-    public bool xoiom(IEnumerable<IPEndPoint> endPoints, out IPEndPoint[] duplicates)
+    public bool AreUnique(IEnumerable<IPEndPoint> endPoints, out IPEndPoint[] duplicates)
     {
         duplicates = endPoints.GroupBy(e => e).Where(g => g.Count() > 1).Select(g => g.Key).ToArray();
         return duplicates.Length == 0;
     }
 }
 
-public static class hwhqk
+public static class UserError
 {
     /// <summary>Throws the user error whose message is the plain text of the markup.</summary>
     [DoesNotReturn]
-    public static Exception vjagt(string markup) =>
+    public static Exception Throw(string markup) =>
         throw DomainException.New(new InvalidOperationException(Markup.Remove(Output.ToSpectre(markup))));
-}
-
-/// <summary>Markup escaping and status output.</summary>
-public sealed class ftmen
-{
-    public static ftmen vshpy { get; } = new();
-
-    public static string anjud(string text) => Markup.Escape(text);
-
-    public void wggsf(string markup) => Output.Terminal.MarkupLine(markup);
 }
 
 public partial class FtpServerBuilder
 {
-    private static mkseg qxipm(krhjp serverFactory) => CreateServer(serverFactory);
-
-    private static void vsgdo(dypib checker, bgzbb serverSetup, mkseg server)
+    private static void ConfigureProvider(dypib checker, bgzbb serverSetup, mkseg server)
     {
         HandleProvider(checker, serverSetup, server);
         server.FtpFileSystem = session => VirtualFtpFileSystem.Create(checker.ProviderFactory, server, session);
