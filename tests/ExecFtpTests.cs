@@ -3,7 +3,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using Castle.Windsor;
-using ojxzz;
 using Rebex.BuruSftp;
 using Rebex.SftpServer;
 using Rebex.SftpServer.Config;

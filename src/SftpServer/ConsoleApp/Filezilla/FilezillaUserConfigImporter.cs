@@ -37,7 +37,7 @@ public class FilezillaUserConfigImporter
             configurationPath = Path.Combine(configurationPath, DefaultConfigFileName);
 
         if (!File.Exists(configurationPath))
-            throw hdioo.ckxqe(new ArgumentException("FileZilla configuration file cannot be found at " + configurationPath));
+            throw DomainException.New(new ArgumentException("FileZilla configuration file cannot be found at " + configurationPath));
 
         return configurationPath;
     }

@@ -255,14 +255,3 @@ namespace Rebex.SftpServer
 		public static void WriteExceptionDetail(ConsoleError error, string markup) => ConsoleLogger.Error.errorMarkup(markup);
 	}
 }
-
-namespace ojxzz
-{
-	/// <summary>
-	/// Turns exceptions into user errors (other members in other files).
-	/// </summary>
-	public static partial class hdioo
-	{
-		public static Exception ckxqe(Exception e) => Rebex.SftpServer.DomainException.New(e);
-	}
-}

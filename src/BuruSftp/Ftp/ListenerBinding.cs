@@ -1,10 +1,11 @@
-namespace ojxzz;
+namespace burusftp;
 
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Rebex.Net.Servers;
+using Rebex.SftpServer;
 
 public static class ListenerBinding
 {
@@ -32,13 +33,13 @@ public static class ListenerBinding
         Serilog.Log.Error($"Binding error - IP endpoint {endpoint} has already been defined.");
       }
 
-      throw hdioo.efcph(new InvalidOperationException());
+      throw DomainException.Silent(new InvalidOperationException());
     }
 
     return ipEndPoints;
   }
 
-  public static void RegisterListeners(IEnumerable<System.Net.IPEndPoint> endPoints, mkseg server, FileServerProtocol protocol)
+  public static void RegisterListeners(IEnumerable<System.Net.IPEndPoint> endPoints, FileServer server, FileServerProtocol protocol)
   {
     foreach (var endPoint in endPoints)
     {

@@ -5,7 +5,7 @@ using FubarDev.FtpServer.FileSystem.Generic;
 using Rebex.SftpServer;
 using Rebex.SftpServer.ConsoleApp;
 
-namespace ojxzz;
+namespace burusftp;
 
 /// <summary>
 /// An FTP session's view of the user's virtual file system (the same one SFTP serves, client "/" is
@@ -17,7 +17,7 @@ internal sealed class VirtualFtpFileSystem(VirtualServer fs, FileServer server, 
         new GenericAccessMode(true, true, true), new GenericAccessMode(true, false, true), new GenericAccessMode(false, false, false));
 
     /// <summary>The file system of a logged-in session, or null when the user's FTP flag is off.</summary>
-    public static IUnixFileSystem? Create(qqqzw factory, FileServer server, SessionInfo session)
+    public static IUnixFileSystem? Create(FileSystemProviderFactory factory, FileServer server, SessionInfo session)
     {
         if (session.Context is not burusftp.ExecutionContext { User.FtpEnabled: true } context)
         {

@@ -1,4 +1,4 @@
-namespace ojxzz;
+namespace burusftp;
 
 using System;
 using System.Collections.Generic;
@@ -9,19 +9,19 @@ using Rebex.SftpServer.Config.RuntimeConfig;
 using Spectre.Console;
 
 public partial class FtpServerBuilder(
-  bgzbb serverSetup, krhjp serverFactory, qqqzw userProvider, xzzhn accessProvider, wvjfe auditProvider, luwpp runtimeConfig
-) : ixkrz
+  ClientTracker serverSetup, IServerFactory serverFactory, FileSystemProviderFactory userProvider, IAuthorization accessProvider, IPermissions auditProvider, BuruSftpConfiguration runtimeConfig
+) : ServerConfigurator
 {
-  public override async Task<mkseg[]> Load()
+  public override async Task<FileServer[]> Load()
   {
     // Addresses are resolved and checked for duplicates before any server is built, so a collision
     // stops startup with no listener registered.
     var listeners = await FtpServerBuilder.ResolveListenersAsync(runtimeConfig.Ftp.Listeners).ConfigureAwait(false);
 
-    var servers = new List<mkseg>();
+    var servers = new List<FileServer>();
     foreach (var listener in listeners)
       servers.Add(
-        new Func<mkseg, mkseg>(server =>
+        new Func<FileServer, FileServer>(server =>
         {
           FtpServerBuilder.ConfigureFtp(listener, server);
 
@@ -29,7 +29,7 @@ public partial class FtpServerBuilder(
             server.PassivePorts.Add(port);
 
           // Each server gets its own checker instance.
-          var checker = new dypib(runtimeConfig.IPFiltering.Check, userProvider, accessProvider, auditProvider);
+          var checker = new FileSystemProviderAuthorizationCallbacks(runtimeConfig.IPFiltering.Check, userProvider, accessProvider, auditProvider);
           ConfigureProvider(checker, serverSetup, server);
 
           return server;
@@ -98,7 +98,7 @@ public partial class FtpServerBuilder(
       UserError.Throw($"Failed to resolve external address [s]{GetEscapedAddress()}[/]: [s]{Markup.Escape(error)}[/]");
   }
 
-  private static void ConfigureFtp(ResolvedFtpListener listener, mkseg server)
+  private static void ConfigureFtp(ResolvedFtpListener listener, FileServer server)
   {
     FileServerProtocol protocol;
 

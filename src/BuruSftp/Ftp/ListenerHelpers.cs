@@ -3,7 +3,7 @@ using System.Net;
 using Rebex.SftpServer;
 using Spectre.Console;
 
-namespace ojxzz;
+namespace burusftp;
 
 /// <summary>Endpoint text and its resolution to IP endpoints.</summary>
 public static class ListenerEndpoint
@@ -52,7 +52,7 @@ public static class UserError
 
 public partial class FtpServerBuilder
 {
-    private static void ConfigureProvider(dypib checker, bgzbb serverSetup, mkseg server)
+    private static void ConfigureProvider(FileSystemProviderAuthorizationCallbacks checker, ClientTracker serverSetup, FileServer server)
     {
         HandleProvider(checker, serverSetup, server);
         server.FtpFileSystem = session => VirtualFtpFileSystem.Create(checker.ProviderFactory, server, session);

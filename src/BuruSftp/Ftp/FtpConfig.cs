@@ -19,11 +19,11 @@ namespace Rebex.SftpServer.Config
 {
     public partial class BuruSftpConfiguration
     {
-        [YamlMember(Alias = "ftp")] public ojxzz.FtpConfig Ftp { get; set; } = new();
+        [YamlMember(Alias = "ftp")] public burusftp.FtpConfig Ftp { get; set; } = new();
     }
 }
 
-namespace ojxzz
+namespace burusftp
 {
     using Rebex.SftpServer.Config.RuntimeConfig;
 
