@@ -120,7 +120,7 @@ public class FilezillaUserConfigImporter
 
         // Nothing reaches the store unless the operator confirms, so a declined prompt leaves it
         // unchanged.
-        if (!mzcqw.kdkos("Do you wish to proceed?"))
+        if (!YesNoQuestion.Ask("Do you wish to proceed?"))
             return;
 
         // Users are added one by one, so a failure partway through leaves the earlier ones in the

@@ -142,9 +142,9 @@ namespace Rebex.SftpServer
 	/// <summary>
 	/// A yes/no question on the console; only "y" or "yes" agree.
 	/// </summary>
-	public static class mzcqw
+	public static class YesNoQuestion
 	{
-		public static bool kdkos(string question)
+		public static bool Ask(string question)
 		{
 			Console.Write(question + " [y/N] ");
 			var answer = Console.In.ReadLine()?.Trim().ToLowerInvariant();
