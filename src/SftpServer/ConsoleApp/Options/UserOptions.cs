@@ -4,7 +4,6 @@ using Rebex.SftpServer.ConsoleApp;
 using Rebex.SftpServer.ConsoleApp.Cli;
 using Rebex.SftpServer.Licensing;
 using Rebex.SftpServer.Security;
-using Rebex.SftpServer.Server.Options;
 using Rebex.SftpServer.Terminal;
 using Rebex.SftpServer.Users;
 using Spectre.Console;

@@ -1,11 +1,8 @@
 using System;
 using System.ServiceProcess;
 using Rebex.SftpServer.ConsoleApp.Cli;
-using Rebex.SftpServer.Log;
 using Rebex.SftpServer.Util;
 using Rebex.SftpServer.Util.Console;
-using Rebex.SftpServer.Util.Legacy;
-using Rebex.SftpServer.Util.Model;
 using Rebex.SftpServer.WebConfig;
 using Spectre.Console;
 

@@ -21,11 +21,3 @@ namespace Rebex.SftpServer.Util
 		public override string ToString() => HasValue ? value?.ToString() ?? "" : "(none)";
 	}
 }
-
-// Namespaces the first-commit files import; their types live elsewhere.
-namespace Rebex.SftpServer.Util.Legacy { }
-namespace Rebex.SftpServer.Util.Model { }
-namespace Rebex.SftpServer.ConsoleApp.Util { }
-namespace Rebex.SftpServer.Log { }
-namespace Rebex.SftpServer.SshSettings { }
-namespace Rebex.SftpServer.Server.Options { }
