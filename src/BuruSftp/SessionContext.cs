@@ -55,8 +55,7 @@ namespace Rebex.BuruSftp
         public static SessionContext CreateFrom(SafeSession session, UserIdentity? windowsIdentity)
         {
             var server = new SftpServer(session.Channel);
-            var context = new SessionContext(session, server, windowsIdentity);
-            return context;
+            return new SessionContext(session, server, windowsIdentity);
         }
 
         /// <summary>

@@ -82,8 +82,7 @@ namespace Rebex.SftpServer.ConsoleApp
                 {
                     // Blocks on the async start with .Result, so a startup failure surfaces
                     // wrapped in an AggregateException rather than as the inner exception.
-                    var svchost = ServiceWrapping.ConnectApplication(_sp).Result;
-                    return svchost;
+                    return ServiceWrapping.ConnectApplication(_sp).Result;
                 }
                 case CertGenCliOptions cert:
                 {

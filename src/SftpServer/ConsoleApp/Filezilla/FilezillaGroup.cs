@@ -12,7 +12,7 @@ public class FilezillaGroup
     public static FilezillaGroup FromElement(XElement element)
     {
         // A group without a Name attribute aborts the whole import instead of being skipped.
-        var result = new FilezillaGroup
+        return new FilezillaGroup
         {
             Name = element.Attribute("Name")?.Value
                     ?? throw new InvalidOperationException("Missing Name attribute."),
@@ -20,8 +20,6 @@ public class FilezillaGroup
                 .Select(FilezillaPermission.FromElement)
                 .ToArray()
         };
-
-        return result;
     }
 
     public static FilezillaGroup[] ReadGroups(XDocument document)

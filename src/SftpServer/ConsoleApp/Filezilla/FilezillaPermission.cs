@@ -19,14 +19,12 @@ public class FilezillaPermission
         string Optional(string s) => fillUsername ? s.Replace(":u", username) : s;
 
         // Each alias produces its own mapping to the same physical directory with the same rights.
-        var root = Aliases.Select(vp => new RuntimeConfig.PathMapping
+        return Aliases.Select(vp => new RuntimeConfig.PathMapping
         {
             FileAccess = AccessRights,
             PhysicalPath = Optional(PhysicalPath),
             VirtualPath = Optional(vp)
         }).ToArray();
-
-        return root;
     }
 
     public static FilezillaPermission FromElement(XElement elm)
@@ -36,21 +34,19 @@ public class FilezillaPermission
             .Select(el => el.Value)
             .ToArray();
 
-        var result = new FilezillaPermission
+        return new FilezillaPermission
         {
             Aliases = aliases.Length == 0 ? ["/"] : aliases,
             PhysicalPath = elm.Attribute("Dir")?.Value ?? throw new InvalidOperationException("Missing attribute 'Dir'."),
             AccessRights = GetAccessRights(elm),
         };
-
-        return result;
     }
 
     private static FileAccessRights GetAccessRights(XElement user)
     {
         // A missing permission option counts as not granted. Unset flags become the enum default,
         // which falls through to the unchanged branch.
-        var rights = Enum.GetValues(typeof(FilezillaDirectoryPermission))
+        return Enum.GetValues(typeof(FilezillaDirectoryPermission))
             .Cast<FilezillaDirectoryPermission>()
             .Select(p => user.GetBoolOption(p.ToString(), false) ? p : default)
             .Aggregate(FileAccessRights.None, (current, r) =>
@@ -68,7 +64,5 @@ public class FilezillaPermission
                     _ => current
                 };
             });
-
-        return rights;
     }
 }
