@@ -1,5 +1,3 @@
-using System.Net;
-
 namespace Rebex.BuruSftp.BuruPostInstaller;
 
 public class SSHEndpointConfiguration : EndpointConfigurationBase
